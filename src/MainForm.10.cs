@@ -977,6 +977,7 @@ namespace CoursePlayer
                     typeof(SerializableTreeNode[]),
                     typeof(CourseNodeData),
                     typeof(CoursewareNodeData),
+                    typeof(NodeData),
                     typeof(string)
                 };
 

@@ -601,7 +601,7 @@ namespace CoursePlayer
                 // The comboBox3 options follow the keys of the nested map, and the first one is
                 // used to fill comboBox2 at once, so comboBox2 always matches what comboBox3
                 // shows.
-                FillComboBox_P2(comboBox3, part6Items, addDefault: false);
+                FillComboBox_P2(comboBox3, part6Items, isInitialFill: false);
 
                 // 默认选第1个
                 if (comboBox3?.Items.Count > 0)
@@ -613,13 +613,13 @@ namespace CoursePlayer
                 {
                     // With no comboBox3 options, comboBox2 is emptied too, so no stale entries
                     // remain from an earlier course.
-                    FillComboBox_P2(comboBox2, new HashSet<string>(), addDefault: false);
+                    FillComboBox_P2(comboBox2, new HashSet<string>(), isInitialFill: false);
                 }
             }
             else
             {
-                FillComboBox_P2(comboBox3, new HashSet<string>(), addDefault: false);
-                FillComboBox_P2(comboBox2, new HashSet<string>(), addDefault: false);
+                FillComboBox_P2(comboBox3, new HashSet<string>(), isInitialFill: false);
+                FillComboBox_P2(comboBox2, new HashSet<string>(), isInitialFill: false);
             }
         }
 

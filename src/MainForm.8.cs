@@ -935,7 +935,7 @@ namespace CoursePlayer
             this.webBrowser1!.Visible = false;
         }
 
-        private void InitializeDesktop(bool showVideo, bool showPdf, bool showPicList, bool showPic, bool showTextBox, bool showHtml)
+        private void InitializeDesktop(bool showVideo, bool showPdf = false, bool showPicList = false, bool showPic = false, bool showTextBox = false, bool showHtml = false)
         {
             if (this.pictureBox1!.Image != null)
             {

@@ -311,7 +311,7 @@ namespace CoursePlayer
 
                         // 创建水印内容
                         Phrase phrase = new Phrase(stringWaterMark, font);
-                        phrase.SetLeading(0, 1); // 设置行间距
+                        phrase.Leading = fontSize; // 设置行间距（1倍字号）
 
                         // 保存当前图形状态
                         cb.SaveState();
@@ -323,7 +323,7 @@ namespace CoursePlayer
                             float centerY = bottom + height / 2f;
 
                             // 移动到中心点
-                            cb.ConcatCTM(1f, 0f, 0f, 1f, centerX, centerY);
+                            cb.ConcatCtm(1f, 0f, 0f, 1f, centerX, centerY);
 
                             // 45度旋转（Math.PI / 4 = 45度）
                             float angle = (float)Math.PI / 4f;
@@ -331,7 +331,7 @@ namespace CoursePlayer
                             float sin = (float)Math.Sin(angle);
                             // This is a standard rotation matrix. With cos = sin ≈ 0.7071, the
                             // text runs bottom-left to top-right.
-                            cb.ConcatCTM(cos, sin, -sin, cos, 0f, 0f);
+                            cb.ConcatCtm(cos, sin, -sin, cos, 0f, 0f);
 
                             // 绘制斜45度水印（无需预先增加宽度）
                             ColumnText.ShowTextAligned(

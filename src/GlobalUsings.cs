@@ -1,0 +1,2 @@
+global using Bee.Definition;
+global using LorritixExchangeTool.tools;
