@@ -73,7 +73,7 @@ namespace CoursePlayer
         ///////////////////////////////////////////////////////////////////////////
         /// 注册表
         ///////////////////////////////////////////////////////////////////////////
-        public const string REGISTRY_KEY_CHINA = "Software\\Jallatra\\课程平台";
+        public const string REGISTRY_KEY_CHINA = "Software\\Jallatra\\蜂堡课程平台";
         public const string REGISTRY_KEY_GLOBAL = "Software\\Jallatra\\CoursePlayer";
         public const string REGISTRY_KEY_SHIBA_ASSISTANT = "Software\\Jallatra\\大秋助教";
         public const string REGISTRY_KEY_CLOUDDISK = "Software\\Jallatra\\CloudDisk";
