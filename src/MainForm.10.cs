@@ -685,7 +685,7 @@ namespace CoursePlayer
 
                             foreach (string picname in picnames)
                             {
-                                string untreatedFilePath = untreatedFolderPath2+ @"\" + picname;
+                                string untreatedFilePath = untreatedFolderPath2 + "/" + picname;
                                 // Each picture name is checked against its own piclist folder, not
                                 // just against Courses.
                                 if (!IsPathInsideFolder(untreatedFolderPath2, untreatedFilePath))

@@ -555,7 +555,7 @@ namespace CoursePlayer
                     }
                     else if (myNode.ImageIndex == 7)//HTML文件
                     {
-                        InitializeDesktop(false, false, false, false, true, false);
+                        InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
                         string md5 = ToolFunctions.CalculateMD5(fileOrURLName);
                         string fileExtension = Path.GetExtension(fileOrURLName);
@@ -614,7 +614,7 @@ namespace CoursePlayer
                     }
                     else if (myNode.ImageIndex == 8)//word文件
                     {
-                        InitializeDesktop(false, false, false, false, true, false);
+                        InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
                         string md5 = ToolFunctions.CalculateMD5(fileOrURLName);
                         string fileExtension = Path.GetExtension(fileOrURLName);
@@ -669,7 +669,7 @@ namespace CoursePlayer
                     }
                     else if (myNode.ImageIndex == 9)//EXCEL
                     {
-                        InitializeDesktop(false, false, false, false, true, false);
+                        InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
                         string md5 = ToolFunctions.CalculateMD5(fileOrURLName);
                         string fileExtension = Path.GetExtension(fileOrURLName);

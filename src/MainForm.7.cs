@@ -536,7 +536,7 @@ namespace CoursePlayer
             string mp4Or_Tmp = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
 
             string strTempFolder = AppTempFolder;
-            string ret = strTempFolder + @"\" + md5Value + "_decrypt" + mp4Or_Tmp;
+            string ret = Path.Combine(strTempFolder, md5Value + "_decrypt" + mp4Or_Tmp);
             return ret;
         }
         private string GetTempFileFullPath1(string fileName)

@@ -322,7 +322,7 @@ namespace CoursePlayer
 			}
 			else if (tn.ImageIndex == 7)//doc,docx
 			{
-				InitializeDesktop(false, false, false, false, true);
+				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
 				if (!fileExtension.Equals(".docx") && !fileExtension.Equals(".doc"))
 				{
@@ -338,7 +338,7 @@ namespace CoursePlayer
 			}
 			else if (tn.ImageIndex == 8)//ppt
 			{
-				InitializeDesktop(false, false, false, false, true);
+				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
 				if (!fileExtension.Equals(".pptx") && !fileExtension.Equals(".ppt"))
 				{
@@ -352,7 +352,7 @@ namespace CoursePlayer
 			}
 			else if (tn.ImageIndex == 9)//excel
 			{
-				InitializeDesktop(false, false, false, false, true);
+				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
 				if (!fileExtension.Equals(".xlsx") && !fileExtension.Equals(".xls"))
 				{
@@ -455,6 +455,7 @@ namespace CoursePlayer
 					tabControl1.TabPages.Remove(_hiddenTabPage1);
 				}
 				tabControl1.SelectedIndex = 0;
+				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty); // Mono raises no SelectedIndexChanged when pages are inserted or removed
 
 				//显示课程中心名称
 				this.Text = GlobalResource.GetString("蜂堡课程平台") + " - " + CurriculumName;
@@ -474,6 +475,7 @@ namespace CoursePlayer
 					tabControl1.TabPages.Remove(_hiddenTabPage2);
 				}
 				tabControl1.SelectedIndex = 0;
+				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty); // Mono raises no SelectedIndexChanged when pages are inserted or removed
 
 				//刷新课程列表并显示课程中心名称
 				lblProgress.Text = GlobalResource.GetString("正在刷新课程列表...");

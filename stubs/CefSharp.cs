@@ -3,6 +3,7 @@
 // browser events on Load, Back and Forward. It renders nothing.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CefSharp
@@ -81,13 +82,20 @@ namespace CefSharp.WinForms
 
         public void Forward() { if (index < history.Count - 1) Navigate(index + 1); }
 
+        // The address changes at once; the load events follow later, as a browser's do.
         private void Navigate(int to)
         {
             index = to;
+            string address = Address;
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(true));
-            AddressChanged?.Invoke(this, new AddressChangedEventArgs(Address));
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
-            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(Address));
+            AddressChanged?.Invoke(this, new AddressChangedEventArgs(address));
+            SendOrPostCallback loaded = _ =>
+            {
+                LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
+                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(address));
+            };
+            if (SynchronizationContext.Current != null) SynchronizationContext.Current.Post(loaded, null);
+            else loaded(null);
         }
     }
 }

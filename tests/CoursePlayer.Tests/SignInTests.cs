@@ -67,7 +67,7 @@ namespace CoursePlayer.Tests
                 Ui.Run(() => Ui.Call(login, "btnRefresh_Click", login, EventArgs.Empty));
                 Assert.True(Ui.WaitFor(() => Ui.Get<Label>(login, "lblStatus").Text == "请使用COSAPP扫描二维码登录"));
                 StandIn.Scan();
-                Assert.True(Ui.WaitFor(() => login.IsScanSucceeded == 0));
+                Assert.True(Ui.WaitFor(() => login.IsScanSucceeded == 0), Ui.Run(() => Ui.Get<Label>(login, "lblStatus").Text));
             }
             finally
             {

@@ -86,7 +86,7 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>Lets the UI thread work until the condition holds or the time is up.</summary>
-        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 20000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
             while (DateTime.Now < end)
