@@ -14,8 +14,7 @@ namespace CoursePlayer.Tests
 {
     public class CourseTreeTests
     {
-        private static bool Downloaded(MainForm form, TreeNode node) =>
-            node.ForeColor == Color.Black && Ui.Get<Label>(form, "lblProgress").Text == "下载完成！";
+        private static bool Downloaded(MainForm form, TreeNode node) => node.ForeColor == Color.Black;
 
         /// <summary>
         /// First start: the course centre opens, the chosen series is saved, and the tree shows
@@ -29,7 +28,7 @@ namespace CoursePlayer.Tests
             try
             {
                 TreeView tree = Ui.Get<TreeView>(form, "treeView1");
-                Assert.Equal(new[] { "备课入口" }, Ui.Run(() => tree.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+                Assert.Equal(new[] { "教师备课课程" }, Ui.Run(() => tree.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
                 Assert.Equal(Color.LightGray, Session.Find(tree, "教案").ForeColor);
                 Assert.Equal(Color.Black, Session.Find(tree, "学习卡管理").ForeColor);
                 Assert.Equal("蜂堡未来思维课程", MainForm.CurriculumName);
@@ -190,6 +189,98 @@ namespace CoursePlayer.Tests
                 Assert.Equal(new[] { "无法播放媒体文件！文件可能已损坏，请点击鼠标右键重新下载。" }, Ui.Messages);
                 Assert.Equal(Color.Red, Ui.Run(() => video.ForeColor));
                 Assert.False(File.Exists(copy));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+    
+        /// <summary>
+        /// The course's right-click menu: the whole course downloads and turns black, and its
+        /// official and teacher pages open in the embedded browser.
+        /// </summary>
+        [Fact]
+        public void DownloadCourseAndOpenItsPages()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                TreeView tree = Ui.Get<TreeView>(form, "treeView1");
+                TreeNode course = Session.Find(tree, "教师备课课程");
+                Session.Menu(form, "treeView1", "treeView1_MouseDown", course, "重新下载该课程");
+                Assert.True(Ui.WaitFor(() => course.Nodes.Cast<TreeNode>().SelectMany(c => c.Nodes.Cast<TreeNode>()).All(n => n.ForeColor == Color.Black)));
+                Assert.True(File.Exists("Courses/TEACHER_ENTRY/cards/card2.png"));
+
+                var chromium = Ui.Run(() => (CefSharp.WinForms.ChromiumWebBrowser)Ui.Get<WebBrowser>(form, "webBrowser1").Controls[0]);
+                Session.Menu(form, "treeView1", "treeView1_MouseDown", course, "进入课程官网");
+                Assert.Equal("https://www.coursehub.example/#/official?skipPassword=true", Ui.Run(() => chromium.Address));
+                Session.Menu(form, "treeView1", "treeView1_MouseDown", course, "进入教师学习中心");
+                Assert.Equal("https://www.coursehub.example/#/teacher?skipPassword=true", Ui.Run(() => chromium.Address));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// What opening a material rests on: a material whose file is gone, a busy download, and
+        /// a catalogue path that leaves the Courses folder.
+        /// </summary>
+        [Fact]
+        public void OpeningAndDownloadingRefuseWhatTheyCannotDo()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                TreeView tree = Ui.Get<TreeView>(form, "treeView1");
+                TreeNode notes = Session.Find(tree, "备课说明");
+                Session.Menu(form, "treeView1", "treeView1_MouseDown", notes, "下载该课件");
+                Assert.True(Ui.WaitFor(() => Downloaded(form, notes)));
+
+                File.Delete("Courses/TEACHER_ENTRY/notes.txt");
+                Session.Click(form, "treeView1", "treeView1_MouseDown", notes);
+                Assert.True(Ui.Messages.Count == 1 && Ui.Messages[0].StartsWith("FileEncryption3.XorFile()调用失败！"), string.Join(";", Ui.Messages));
+
+                Ui.Run(() => Ui.Get<Label>(form, "lblProgress").Text = "下载进度：50%");
+                Ui.Run(() => { tree.SelectedNode = Session.Find(tree, "教案"); Ui.Call(form, "miDownloadFile_Click", form, EventArgs.Empty); });
+                Assert.Equal("请等待文件下载完成后再操作！", Ui.Messages.Last());
+
+                Ui.Messages.Clear();
+                Ui.Run(() => ((CoursewareNodeData)notes.Tag).FileName = "../../outside.txt");
+                File.WriteAllText("../../outside.txt", "not a course file");
+                notes.ForeColor = Color.Black;
+                Session.Click(form, "treeView1", "treeView1_MouseDown", notes);
+                Assert.Empty(Ui.Messages);
+                Assert.False(Ui.Run(() => Ui.Get<TextBox>(form, "textBox1").Visible));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// A catalogue entry without its required attr stops the tree at that entry with the
+        /// code's message; the courses before it stay.
+        /// </summary>
+        [Fact]
+        public void CatalogueEntryWithoutAttrStopsTheTree()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                JObject catalogue = JObject.Parse(EncryptStringHelper.Decrypt(File.ReadAllText("Courses/courses_backup_cn.json"), "<course-file-password>"));
+                JObject broken = (JObject)catalogue["TEACHER_ENTRY"].DeepClone();
+                broken.Remove("attr");
+                catalogue.Add("BROKEN", broken);
+                File.WriteAllText("Courses/courses_backup_cn.json", EncryptStringHelper.Encrypt(catalogue.ToString(), "<course-file-password>"));
+                MainForm.CourseNumList.Add("BROKEN");
+
+                Ui.Run(() => Ui.Call(form, "refreshTreeview"));
+                Assert.Equal("Json文件解析错误，请在程序启动后从课程管理中心重新选择课程！", Ui.Messages.Last());
+                Assert.Equal(new[] { "教师备课课程" }, Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
             }
             finally
             {

@@ -97,20 +97,24 @@ namespace CoursePlayer.Tests
             return false;
         }
 
+        // A form that is closing can still be listed on the next tick: answer each form once.
+        private static readonly HashSet<Form> answered = new HashSet<Form>();
+
         private static void CloseModals()
         {
             foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
             {
-                if (!form.Modal || !form.Visible || form.DialogResult != DialogResult.None) continue;
+                if (!form.Modal || !form.Visible || answered.Contains(form)) continue;
+                answered.Add(form);
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 if (text != null)
                 {
                     Messages.Add((string)text.GetValue(form));
                     form.DialogResult = MessageAnswer;
                 }
-                else
+                else if (!OnDialog(form))
                 {
-                    OnDialog(form);
+                    answered.Remove(form);
                 }
             }
         }
@@ -123,9 +127,10 @@ namespace CoursePlayer.Tests
         /// <summary>Calls a private member of an object, as its event would.</summary>
         public static object Call(object target, string method, params object[] args)
         {
-            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null,
-                Array.ConvertAll(args, a => a.GetType()), null)?.Invoke(target, args)
-                ?? target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).Invoke(target, args);
+            const BindingFlags all = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+            MethodInfo info = target.GetType().GetMethod(method, all, null, Array.ConvertAll(args, a => a.GetType()), null)
+                ?? target.GetType().GetMethod(method, all);
+            return info.Invoke(target, args);
         }
 
         public static T Get<T>(object target, string field)
