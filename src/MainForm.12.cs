@@ -82,6 +82,8 @@ namespace CoursePlayer
             // 解密后的课件副本存放处
             AppTempFolder = Path.Combine(Path.GetTempPath(), "CoursePlayer");
             Directory.CreateDirectory(AppTempFolder);
+            // 讲堂课件的下载位置（与下载时相同），树的颜色与打开课件都在此查找
+            MyNormeroCourseFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Courses", "NORMERO" + COSNUM);
 
             // 课件播放窗口中的内嵌浏览器
             ChromiumWebBrowser browser = new ChromiumWebBrowser("") { Dock = DockStyle.Fill };

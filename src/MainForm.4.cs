@@ -396,7 +396,7 @@ namespace CoursePlayer
                 enhanceCacheFileName += "-";
                 enhanceCacheFileName += comboBox1_P3.Text;
                 enhanceCacheFileName += "-";
-                enhanceCacheFileName += btnCourse_P3.BackColor == Color.LightBlue ? "课" : "活";
+                enhanceCacheFileName += CA == "0" ? "课" : "活";
                 enhanceCacheFileName += "-";
                 enhanceCacheFileName += comboBox3_P3.Text.Equals("No Date")?"日期不挂钩": comboBox3_P3.Text;
                 enhanceCacheFileName += "-";
@@ -579,7 +579,7 @@ namespace CoursePlayer
             enhanceCacheFileName += "-";
             enhanceCacheFileName += comboBox1_P3.Text;
             enhanceCacheFileName += "-";
-            enhanceCacheFileName += btnCourse_P3.BackColor == Color.LightBlue ? "课" : "活";
+            enhanceCacheFileName += CA == "0" ? "课" : "活";
             enhanceCacheFileName += "-";
             enhanceCacheFileName += comboBox3_P3.Text.Equals("No Date") ? "日期不挂钩" : comboBox3_P3.Text;
             enhanceCacheFileName += "-";

@@ -31,6 +31,7 @@ namespace CoursePlayer
         /// </summary>
         private void treeView2_P3_MouseDown(object sender, MouseEventArgs e)
         {
+            TreeView treeView2_P3 = (TreeView)sender; // treeView2 (我的讲堂) comes here too, through treeView2_MouseDown
             if (e.Button == MouseButtons.Left)
             {
                 // The status text is reset on every left click. This clears any earlier "right
@@ -774,7 +775,7 @@ namespace CoursePlayer
                     {
                         miDownloadFolder.Text = GlobalResource.GetString("下载该目录");
                     }
-                    miDownloadFolder.Click += new System.EventHandler(this.miDownloadFolderTreeView2_P3_Click);
+                    miDownloadFolder.Click += treeView2_P3 == this.treeView2 ? new System.EventHandler(this.miDownloadFolderTreeView2_Click) : new System.EventHandler(this.miDownloadFolderTreeView2_P3_Click);
                     cmenu.MenuItems.Add(miDownloadFolder);
                     treeView2_P3.ContextMenu = cmenu;
                     return;
@@ -903,8 +904,8 @@ namespace CoursePlayer
         /// </summary>
         private void miDownloadFileTreeView2_P3_Click(object sender, EventArgs e)
         {
-            //获取当前节点
-            TreeNode myNode = treeView2_P3.SelectedNode;
+            //获取当前节点（我的讲堂或平台讲堂中可见的那棵树）
+            TreeNode myNode = (treeView2.Visible ? treeView2 : treeView2_P3).SelectedNode;
             //获取当前节点中的扩展属性
             CoursewareNodeData data = myNode.Tag as CoursewareNodeData;
             //获取扩展属性中的课件编号

@@ -81,6 +81,11 @@ namespace CoursePlayer.Tests
                 TextBox text = Ui.Get<TextBox>(form, "textBox1");
                 Assert.True(Ui.Run(() => text.Visible));
                 Assert.Contains("备课说明", Ui.Run(() => text.Text));
+                int size = Ui.Run(() => (int)text.Font.SizeInPoints);
+                Ui.Run(() => Ui.Call(form, "toolStripBtnZoomin_Click", form, EventArgs.Empty));
+                Assert.Equal(size + 1, Ui.Run(() => (int)text.Font.SizeInPoints));
+                Ui.Run(() => Ui.Call(form, "toolStripBtnZoomout_Click", form, EventArgs.Empty));
+                Assert.Equal(size, Ui.Run(() => (int)text.Font.SizeInPoints));
 
                 Ui.MessageAnswer = DialogResult.Cancel;
                 Session.Menu(form, "treeView1", "treeView1_MouseDown", notes, "重新下载该课件");

@@ -1,0 +1,194 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using AxWMPLib;
+using Xunit;
+
+namespace CoursePlayer.Tests
+{
+    public class LectureHallTests
+    {
+        private static string[] Roots(TreeView tree) => Ui.Run(() => tree.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+
+        private static string[] Items(ComboBox box) => Ui.Run(() => box.Items.Cast<object>().Select(i => box.GetItemText(i)).ToArray());
+
+        private static void Select(MainForm form, string tab) =>
+            Ui.Run(() => Ui.Get<TabControl>(form, "tabControl1").SelectedTab = Ui.Get<TabPage>(form, tab));
+
+        private static void Choose(ComboBox box, string text) =>
+            Ui.Run(() => box.SelectedIndex = box.Items.Cast<object>().Select(i => box.GetItemText(i)).ToList().IndexOf(text));
+
+        /// <summary>
+        /// Tab 我的讲堂: the halls, years and categories load; the refresh button builds the
+        /// activity tree (undated, then by month with the ADT node), the lesson tree after 课,
+        /// saves each to TreeCache, and 清空缓存 deletes the cache.
+        /// </summary>
+        [Fact]
+        public void MyLectureHallBuildsAndCachesTrees()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                Select(form, "tabPage2");
+                ComboBox halls = Ui.Get<ComboBox>(form, "comboBox1"), years = Ui.Get<ComboBox>(form, "comboBox3"), types = Ui.Get<ComboBox>(form, "comboBox2");
+                TreeView tree = Ui.Get<TreeView>(form, "treeView2");
+                Button refresh = Ui.Get<Button>(form, "btnRefreshTreeView");
+                Assert.Equal(new[] { "小班数学讲堂", "大班科学讲堂" }, Items(halls));
+                Assert.Equal(new[] { "日期不挂钩", "2023", "2024", "2025", "2026", "2027" }, Items(years));
+                Assert.Equal(new[] { "户外活动" }, Items(types));
+
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "亲子运动会" }, Roots(tree));
+
+                Choose(years, "2026");
+                Assert.Empty(Roots(tree));
+                Assert.Equal(Color.DarkOrange, Ui.Run(() => refresh.BackColor));
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-04" }, Roots(tree));
+                TreeNode trip = Session.Find(tree, "春游");
+                Assert.Equal(new[] { "活动视频", "ADT观察记录" }, Ui.Run(() => trip.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+                Assert.True(File.Exists("TreeCache/COS1001-我的讲堂-小班数学讲堂-活-2026-户外活动.tree"));
+
+                Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
+                Assert.Equal(new[] { "数学课" }, Items(types));
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-03", "2026-04" }, Roots(tree));
+                Assert.Equal(5, Session.Find(tree, "认识数字").Nodes.Count);
+                string cache = "TreeCache/COS1001-我的讲堂-小班数学讲堂-课-2026-数学课.tree";
+                Assert.True(File.Exists(cache));
+
+                Ui.Run(() => tree.Nodes.Clear());
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-03", "2026-04" }, Roots(tree));
+
+                Ui.Run(() => Ui.Call(form, "ItemA_Click", form, EventArgs.Empty));
+                Assert.False(File.Exists(cache));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+    
+        /// <summary>Opens tab 平台讲堂 the way the course centre does, with the first platform hall.</summary>
+        private static MainForm OpenPlatformHall()
+        {
+            MainForm form = Session.OpenWithSeries();
+            Session.ChooseInCurriculumCenter(2);
+            Ui.Run(() => Ui.Call(form, "toolStripBtnCurriculumCenter_Click", form, EventArgs.Empty));
+            return form;
+        }
+
+        private static void RightClick(MainForm form, string treeName, string node, string entry)
+        {
+            TreeView tree = Ui.Get<TreeView>(form, treeName);
+            Session.Menu(form, treeName, treeName == "treeView2" ? "treeView2_MouseDown" : "treeView2_P3_MouseDown", Session.Find(tree, node), entry);
+        }
+
+        private static void LeftClick(MainForm form, string treeName, string node)
+        {
+            TreeView tree = Ui.Get<TreeView>(form, treeName);
+            Session.Click(form, treeName, treeName == "treeView2" ? "treeView2_MouseDown" : "treeView2_P3_MouseDown", Session.Find(tree, node));
+        }
+
+        private static void WaitBlack(MainForm form, string treeName, params string[] nodes)
+        {
+            TreeView tree = Ui.Get<TreeView>(form, treeName);
+            Assert.True(Ui.WaitFor(() => nodes.All(n => Session.Find(tree, n).ForeColor != Color.LightGray)));
+            System.Threading.Thread.Sleep(300);
+            LeftClick(form, treeName, nodes[0]);
+        }
+
+        /// <summary>
+        /// Tab 平台讲堂 with the platform halls: undated and dated lesson trees; a folder and a
+        /// single material download into Courses/NORMERO&lt;COSNUM&gt; in the XOR coding and open
+        /// as a picture list and a text.
+        /// </summary>
+        [Fact]
+        public void PlatformLectureHallTreesDownloadAndOpen()
+        {
+            MainForm form = OpenPlatformHall();
+            try
+            {
+                ComboBox halls = Ui.Get<ComboBox>(form, "comboBox1_P3"), years = Ui.Get<ComboBox>(form, "comboBox3_P3"), types = Ui.Get<ComboBox>(form, "comboBox2_P3");
+                TreeView tree = Ui.Get<TreeView>(form, "treeView2_P3");
+                Button refresh = Ui.Get<Button>(form, "btnRefreshTreeView_P3");
+                Assert.Equal(new[] { "平台美术讲堂", "平台音乐讲堂" }, Items(halls));
+                Assert.Equal("平台美术讲堂", Ui.Run(() => halls.Text));
+                Assert.Equal(new[] { "手工课" }, Items(types));
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "折纸" }, Roots(tree));
+                Assert.True(File.Exists("TreeCache/COS1001-平台讲堂-平台美术讲堂-课-日期不挂钩-手工课.tree"));
+
+                RightClick(form, "treeView2_P3", "折纸", "下载该目录");
+                WaitBlack(form, "treeView2_P3", "折纸步骤", "说明");
+                string folder = Path.Combine("Courses", "NORMERO" + MainForm.COSNUM);
+                Assert.Equal(3, Directory.GetFiles(folder, "*_encrypt.tmp").Length);
+                byte[] notice = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/data/files/normero/notice.txt"));
+                string coded = Directory.GetFiles(folder, "*_encrypt.tmp").Single(f => new FileInfo(f).Length == notice.Length);
+                Assert.NotEqual(notice, File.ReadAllBytes(coded));
+                Assert.Equal(0, LorritixExchangeTool.tools.FileEncryption3.XorFile(coded, "decoded.tmp", out string error));
+                Assert.Equal(notice, File.ReadAllBytes("decoded.tmp"));
+
+                LeftClick(form, "treeView2_P3", "折纸步骤");
+                Assert.Equal(2, Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Controls.Count));
+                LeftClick(form, "treeView2_P3", "说明");
+                Assert.Contains("活动说明", Ui.Run(() => Ui.Get<TextBox>(form, "textBox1").Text));
+
+                Choose(years, "2026");
+                Assert.Equal(new[] { "美术课" }, Items(types));
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-05" }, Roots(tree));
+                RightClick(form, "treeView2_P3", "颜色卡", "下载该课件");
+                WaitBlack(form, "treeView2_P3", "颜色卡");
+                Assert.True(Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Visible));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// Tab 我的讲堂's tree opens its materials through the same handler as tab 3: a folder
+        /// download, the video, an Office file in the browser pane, and the ADT node's QR code;
+        /// downloading the folder again asks first.
+        /// </summary>
+        [Fact]
+        public void MyLectureHallMaterialsOpen()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                Select(form, "tabPage2");
+                Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
+                Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                RightClick(form, "treeView2", "认识数字", "下载该目录");
+                WaitBlack(form, "treeView2", "数字儿歌", "练习册", "教案", "演示文稿", "记录表");
+
+                LeftClick(form, "treeView2", "数字儿歌");
+                AxWindowsMediaPlayer player = Ui.Get<AxWindowsMediaPlayer>(form, "axWindowsMediaPlayer1");
+                Assert.Equal(WMPLib.WMPPlayState.wmppsPlaying, Ui.Run(() => player.playState));
+                LeftClick(form, "treeView2", "教案");
+                Assert.True(Ui.Run(() => Ui.Get<WebBrowser>(form, "webBrowser1").Visible && !Ui.Get<TextBox>(form, "textBox1").Visible));
+
+                Ui.MessageAnswer = DialogResult.Cancel;
+                RightClick(form, "treeView2", "认识数字", "重新下载该目录");
+                Assert.Equal("确定要执行该操作吗？", Ui.Messages.Last());
+
+                Ui.Run(() => Ui.Call(form, "btnActivity_Click", form, EventArgs.Empty));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                LeftClick(form, "treeView2", "ADT观察记录");
+                PictureBox picture = Ui.Get<PictureBox>(form, "pictureBox1");
+                Assert.True(Ui.Run(() => picture.Visible && picture.Image.Width == 300));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+    }
+}
