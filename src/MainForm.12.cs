@@ -92,8 +92,6 @@ namespace CoursePlayer
             browser.LoadingStateChanged += Browser_LoadingStateChanged;
             webBrowser1.Controls.Add(browser);
 
-            // 启动时显示平台课程，平台讲堂页在课程管理中心选择讲堂后才显示
-            tabControl1.TabPages.Remove(_hiddenTabPage2);
             lblProgress.Text = GlobalResource.GetString("蜂堡课程平台");
             InitializeDesktop();
 

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Net;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -184,6 +185,137 @@ namespace CoursePlayer.Tests
                 LeftClick(form, "treeView2", "ADT观察记录");
                 PictureBox picture = Ui.Get<PictureBox>(form, "pictureBox1");
                 Assert.True(Ui.Run(() => picture.Visible && picture.Image.Width == 300));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+    
+        /// <summary>
+        /// The info button: NormeroInfoForm with the hall's name, number and the QR code of
+        /// getQRURL's link; its copy button puts the number on the clipboard; offline it is
+        /// refused.
+        /// </summary>
+        [Fact]
+        public void LectureHallInfoShowsNameNumberAndQrCode()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                Select(form, "tabPage2");
+                string shown = null;
+                Ui.OnDialog = dialog =>
+                {
+                    if (!(dialog is NormeroInfoForm)) return false;
+                    shown = Ui.Get<Label>(dialog, "lblNormeroName").Text + "|" + Ui.Get<Label>(dialog, "lblNormeroNum").Text
+                        + "|" + (Ui.Get<PictureBox>(dialog, "pictureBox1").Image != null);
+                    // The copy button's own message box must not open inside the closer's timer tick.
+                    dialog.BeginInvoke(new Action(() =>
+                    {
+                        Ui.Call(dialog, "btnCopy_Click", dialog, EventArgs.Empty);
+                        dialog.DialogResult = DialogResult.OK;
+                    }));
+                    return true;
+                };
+                Ui.Run(() => Ui.Call(form, "btnNormeroInfo_Click", form, EventArgs.Empty));
+                Assert.Equal("小班数学讲堂|N1001|True", shown);
+                Assert.Equal("讲堂码已经复制到剪贴板！", Ui.Messages.Last());
+                Assert.Equal("N1001", Ui.Run(() => Clipboard.GetText()));
+
+                MainForm.IsOffline = true;
+                Ui.Run(() => Ui.Call(form, "btnNormeroInfo_Click", form, EventArgs.Empty));
+                Assert.Equal("离线模式下该功能无法使用！", Ui.Messages.Last());
+            }
+            finally
+            {
+                MainForm.IsOffline = false;
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// Offline, both lecture-hall tabs fill their selectors from the TreeCache file names and
+        /// show the cached trees, with no server to ask.
+        /// </summary>
+        [Fact]
+        public void OfflineTabsUseTheTreeCache()
+        {
+            MainForm form = OpenPlatformHall();
+            try
+            {
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_P3_Click", form, EventArgs.Empty));
+                Select(form, "tabPage2");
+                Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            form = Session.OpenMainForm(offline: true);
+            try
+            {
+                Select(form, "tabPage2");
+                Assert.Equal(new[] { "小班数学讲堂" }, Items(Ui.Get<ComboBox>(form, "comboBox1")));
+                Assert.Equal(new[] { "2026" }, Items(Ui.Get<ComboBox>(form, "comboBox3")));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-04" }, Roots(Ui.Get<TreeView>(form, "treeView2")));
+
+                Select(form, "tabPage3");
+                Assert.Equal(new[] { "平台美术讲堂" }, Items(Ui.Get<ComboBox>(form, "comboBox1_P3")));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_P3_Click", form, EventArgs.Empty));
+                Assert.Equal(new[] { "折纸" }, Roots(Ui.Get<TreeView>(form, "treeView2_P3")));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// What the halls rest on: an account with no halls hides the selectors, a material whose
+        /// file is missing on the server reports the download error, and a cache file that cannot
+        /// be read gives the code's message.
+        /// </summary>
+        [Fact]
+        public void LectureHallsHandleMissingDataAndBrokenCaches()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                Select(form, "tabPage2");
+                Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
+                Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                TreeView tree = Ui.Get<TreeView>(form, "treeView2");
+                TreeNode song = Session.Find(tree, "数字儿歌");
+                Ui.Run(() => ((CoursewareNodeData)song.Tag).FileName = "http://files.normero.example/normero/missing.mp4");
+                RightClick(form, "treeView2", "数字儿歌", "下载该课件");
+                Assert.True(Ui.WaitFor(() => Ui.Get<Label>(form, "lblProgress").Text.StartsWith("下载出错：")));
+
+                string cache = Directory.GetFiles("TreeCache", "*-课-2026-数学课.tree").Single();
+                File.WriteAllText(cache, "not a tree");
+                Ui.Messages.Clear();
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                Assert.Contains("End of Stream", Ui.Messages.Single());
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+
+            MainForm.COSNUM = "COS9999";
+            form = Ui.Run(() => { var f = new MainForm(); f.Show(); return f; });
+            try
+            {
+                Select(form, "tabPage2");
+                Assert.Empty(Items(Ui.Get<ComboBox>(form, "comboBox1")));
+                Assert.False(Ui.Run(() => Ui.Get<Button>(form, "btnRefreshTreeView").Visible));
             }
             finally
             {

@@ -55,7 +55,11 @@ namespace CoursePlayer.Tests
             closer = (System.Windows.Forms.Timer)invoker.Invoke(new Func<System.Windows.Forms.Timer>(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) => CloseModals();
+                timer.Tick += (s, e) =>
+                {
+                    try { CloseModals(); }
+                    catch (Exception ex) { Messages.Add("closer failed: " + ex.Message); }
+                };
                 timer.Start();
                 return timer;
             }));
