@@ -68,7 +68,7 @@ namespace CoursePlayer
             }
             this._pictureBox = pictureBox1;
             this.originalImage = pictureBox1.Image;
-            originalImageSize = pictureBox1.Image.Size;
+            originalImageSize = pictureBox1.Image?.Size ?? Size.Empty;
             // KeyPreview lets the arrow keys reach ShowPicForm_KeyDown whichever child has focus.
             this.KeyPreview = true; 
             this.KeyDown += ShowPicForm_KeyDown;
@@ -143,7 +143,7 @@ namespace CoursePlayer
                 }
             }
             originalImage = pictureBox1.Image;
-            originalImageSize = pictureBox1.Image.Size;
+            originalImageSize = pictureBox1.Image?.Size ?? Size.Empty;
             this.Load += (s, e) =>
             {
                 initialDisplaySize = GetZoomedImageSize(originalImage, pictureBox1);
@@ -232,7 +232,7 @@ namespace CoursePlayer
             else
             {
                 _index++;
-                if (_index < _flowLayoutPanel.Controls.Count)
+                if (_flowLayoutPanel != null && _index < _flowLayoutPanel.Controls.Count)
                 {
                     var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                     PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
