@@ -116,9 +116,12 @@ namespace CoursePlayer.Tests
                     Messages.Add((string)text.GetValue(form));
                     form.DialogResult = MessageAnswer;
                 }
-                else if (!OnDialog(form))
+                else
                 {
-                    answered.Remove(form);
+                    bool handled;
+                    try { handled = OnDialog(form); }
+                    catch (Exception ex) { Messages.Add("dialog handler failed: " + ex.Message); form.DialogResult = DialogResult.Cancel; handled = true; }
+                    if (!handled) answered.Remove(form);
                 }
             }
         }
@@ -135,6 +138,12 @@ namespace CoursePlayer.Tests
             MethodInfo info = target.GetType().GetMethod(method, all, null, Array.ConvertAll(args, a => a.GetType()), null)
                 ?? target.GetType().GetMethod(method, all);
             return info.Invoke(target, args);
+        }
+
+        /// <summary>A control of a form by its Name.</summary>
+        public static T Find<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true)[0];
         }
 
         public static T Get<T>(object target, string field)

@@ -1,0 +1,182 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Windows.Forms;
+using AxWMPLib;
+using CefSharp.WinForms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CoursePlayer.Tests
+{
+    public class MenuTests
+    {
+        private static void Menu(MainForm form, string handler) => Ui.Run(() => Ui.Call(form, handler, form, EventArgs.Empty));
+
+        /// <summary>工具 > 选项 saves the PDF and web page open methods, and shows them again.</summary>
+        [Fact]
+        public void OptionsSaveTheOpenMethods()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                string shown = null;
+                Ui.OnDialog = dialog =>
+                {
+                    if (!(dialog is OptionForm)) return false;
+                    shown = Ui.Find<RadioButton>(dialog, "rbPdfPictures").Checked + "|" + Ui.Find<RadioButton>(dialog, "rbUrlPlayer").Checked;
+                    Ui.Find<RadioButton>(dialog, "rbPdfViewer").Checked = true;
+                    Ui.Find<RadioButton>(dialog, "rbUrlBrowser").Checked = true;
+                    Ui.Find<Button>(dialog, "btnOK").PerformClick();
+                    return true;
+                };
+                Menu(form, "选项ToolStripMenuItem_Click");
+                Assert.Equal("True|True", shown);
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Session.RegistryKey))
+                {
+                    Assert.Equal("1", key.GetValue("PdfOpenMethod"));
+                    Assert.Equal("System Default Browser", key.GetValue("UrlOpenMethod"));
+                }
+                Menu(form, "toolStripBtnOption_Click");
+                Assert.Equal("False|False", shown);
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// 帮助: About shows the program and its version, 关于本电脑 the system (Windows version
+        /// unknown here), and the update check finds no newer version on the stand-in.
+        /// </summary>
+        [Fact]
+        public void HelpMenuShowsAboutComputerAndVersion()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                string about = null;
+                Ui.OnDialog = dialog =>
+                {
+                    if (!(dialog is About)) return false;
+                    about = Ui.Find<Label>(dialog, "lblName").Text;
+                    dialog.DialogResult = DialogResult.OK;
+                    return true;
+                };
+                Menu(form, "关于蜂堡课程平台ToolStripMenuItem_Click");
+                Assert.Equal("蜂堡课程平台  版本 1.0.0.0", about);
+
+                Menu(form, "关于本电脑ToolStripMenuItem_Click");
+                Assert.Equal("当前电脑为" + (Environment.Is64BitOperatingSystem ? "64" : "32") + "位系统，Windows 未知", Ui.Messages.Last());
+
+                Menu(form, "检测是否有新版本ToolStripMenuItem_Click");
+                Assert.Equal("没有发现新版本！", Ui.Messages.Last());
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// The assistant and the cloud disk offer their downloads when no installed program is
+        /// registered; the learning-card page goes to the system browser, which cannot start here.
+        /// </summary>
+        [Fact]
+        public void OtherProductsOfferDownloadsAndPages()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                Ui.MessageAnswer = DialogResult.Cancel;
+                Menu(form, "大秋助教ToolStripMenuItem_Click");
+                Assert.Equal("未找到大秋助教启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
+                Menu(form, "btnStartCloudDisk_Click");
+                Assert.Equal("未找到蜂堡云盘启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
+                Menu(form, "toolStripBtnCardManage_Click");
+                Assert.StartsWith("无法在系统默认浏览器打开网页！", Ui.Messages.Last());
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>The embedded browser's back and forward follow its history; a new window needs the system browser.</summary>
+        [Fact]
+        public void EmbeddedBrowserGoesBackAndForward()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                var chromium = Ui.Run(() => (ChromiumWebBrowser)Ui.Get<WebBrowser>(form, "webBrowser1").Controls[0]);
+                Ui.Run(() => { chromium.Load("https://www.coursehub.example/a"); chromium.Load("https://www.coursehub.example/b"); });
+                Menu(form, "toolStripBtnBack_Click");
+                Assert.Equal("https://www.coursehub.example/a", Ui.Get<string>(form, "currentUrl"));
+                Menu(form, "toolStripBtnForward_Click");
+                Assert.Equal("https://www.coursehub.example/b", Ui.Get<string>(form, "currentUrl"));
+                Menu(form, "toolStripBtnNewWindow_Click");
+                Assert.Equal("无法在系统默认浏览器打开网页！", Ui.Messages.Last());
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// The local control service plays and pauses the player over HTTP on its localhost port;
+        /// an unknown path changes nothing.
+        /// </summary>
+        [Fact]
+        public void LocalControlServicePlaysAndPauses()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                AxWindowsMediaPlayer player = Ui.Get<AxWindowsMediaPlayer>(form, "axWindowsMediaPlayer1");
+                string video = Path.Combine(Path.GetTempPath(), "control.mp4");
+                File.WriteAllText(video, "video");
+                Ui.Run(() => { player.URL = video; player.Ctlcontrols.pause(); });
+                using (var client = new HttpClient(new HttpClientHandler { UseProxy = false }))
+                {
+                    string Get(string path) => client.GetStringAsync("http://localhost:18088" + path).Result;
+                    Assert.Equal("ok", Get("/api/course/play"));
+                    Assert.Equal(WMPLib.WMPPlayState.wmppsPlaying, Ui.Run(() => player.playState));
+                    Assert.Equal("ok", Get("/api/course/pause"));
+                    Assert.Equal(WMPLib.WMPPlayState.wmppsPaused, Ui.Run(() => player.playState));
+                    Assert.Equal("ok", Get("/api/course/unknown"));
+                    Assert.Equal(WMPLib.WMPPlayState.wmppsPaused, Ui.Run(() => player.playState));
+                }
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>课程管理 > 退出 deletes the decrypted copies, and asks first while a download runs.</summary>
+        [Fact]
+        public void ExitAsksWhileDownloadingAndDeletesDecryptedCopies()
+        {
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                string copy = Path.Combine(MainForm.AppTempFolder, "abc_decrypt.tmp");
+                File.WriteAllText(copy, "decrypted");
+                Ui.Run(() => Ui.Get<Label>(form, "lblProgress").Text = "下载进度：40%");
+                Ui.MessageAnswer = DialogResult.Cancel;
+                Menu(form, "ToolStripMenuItem_Click");
+                Assert.Equal("有文件在下载中，继续退出将停止下载。您确定要继续吗？", Ui.Messages.Last());
+                Assert.False(File.Exists(copy));
+                Assert.True(Ui.Run(() => form.Visible));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+    }
+}
