@@ -178,5 +178,52 @@ namespace CoursePlayer.Tests
                 Session.Close(form);
             }
         }
+    
+        /// <summary>
+        /// The update check's rules against the stand-in's version: a newer minor version is
+        /// offered, a newer build only on the menu's check, and a school listed in ForceUpdate is
+        /// not prompted when nothing is newer.
+        /// </summary>
+        [Fact]
+        public void UpdateCheckComparesVersions()
+        {
+            string versions = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/data/versions.json");
+            string original = File.ReadAllText(versions);
+            MainForm form = Session.OpenWithSeries();
+            try
+            {
+                void Serve(string version, string force) => File.WriteAllText(versions, original.Replace(
+                    "\"VersionNum\": \"1.0.0\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"\"",
+                    "\"VersionNum\": \"" + version + "\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"" + force + "\""));
+                bool Check(bool menu)
+                {
+                    object[] args = { false, menu };
+                    Ui.Run(() => typeof(MainForm).GetMethod("CheckPlatformNewVersion").Invoke(form, args));
+                    return (bool)args[0];
+                }
+                Ui.MessageAnswer = DialogResult.No;
+
+                Serve("1.1.0", "");
+                Assert.True(Check(false));
+                Assert.Equal("发现新版本！是否立即下载并安装？", Ui.Messages.Last());
+
+                Ui.Messages.Clear();
+                Serve("1.0.1", "");
+                Assert.True(Check(false));
+                Assert.Empty(Ui.Messages);
+                Check(true);
+                Assert.Equal("发现新版本！是否立即下载并安装？", Ui.Messages.Last());
+
+                Ui.Messages.Clear();
+                Serve("1.0.0", "COS1001");
+                Assert.False(Check(true));
+                Assert.Empty(Ui.Messages);
+            }
+            finally
+            {
+                File.WriteAllText(versions, original);
+                Session.Close(form);
+            }
+        }
     }
 }
