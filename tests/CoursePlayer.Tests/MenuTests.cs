@@ -225,5 +225,29 @@ namespace CoursePlayer.Tests
                 Session.Close(form);
             }
         }
+    
+        /// <summary>
+        /// The assistant's installer is offered, saved where the user chooses with the download
+        /// panel shown meanwhile, and the panel goes away when the download completes.
+        /// </summary>
+        [Fact]
+        public void InstallerDownloadsToTheChosenFile()
+        {
+            MainForm form = Session.OpenWithSeries();
+            string target = Path.Combine(Path.GetTempPath(), "assistant-" + Guid.NewGuid().ToString("N") + ".zip");
+            try
+            {
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, target);
+                Menu(form, "toolStripBtnShiba_Click");
+                Assert.Equal("未找到大秋助教启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
+                GroupBox panel = Ui.Get<GroupBox>(form, "groupBoxDownload");
+                Assert.True(Ui.WaitFor(() => File.Exists(target) && new FileInfo(target).Length > 0 && !panel.Visible));
+                Assert.Equal((byte)'P', File.ReadAllBytes(target)[0]);
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -155,6 +156,13 @@ namespace CoursePlayer.Tests
                     Assert.Equal(Color.Blue.ToArgb(), page.GetPixel(150, 150).ToArgb());
                     Assert.Equal(Color.Red.ToArgb(), page.GetPixel(50, 20).ToArgb());
                 }
+
+                string saved = Path.Combine(Path.GetTempPath(), "saved-" + Guid.NewGuid().ToString("N") + ".jpg");
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, saved);
+                Ui.Run(() => Ui.Call(form, "btnSave_Click", form, EventArgs.Empty));
+                Assert.StartsWith("图像已成功保存到", Ui.Messages.Last());
+                byte[] jpeg = File.ReadAllBytes(saved);
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { jpeg[0], jpeg[1] });
             }
             finally
             {

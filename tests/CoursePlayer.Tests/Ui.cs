@@ -140,6 +140,17 @@ namespace CoursePlayer.Tests
             return info.Invoke(target, args);
         }
 
+        /// <summary>Answers a save-file dialog (Mono's dialog form) with a path.</summary>
+        public static bool SaveAs(Form dialog, string path)
+        {
+            FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (!(owner?.GetValue(dialog) is FileDialog fileDialog)) return false;
+            const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", field).GetValue(fileDialog)).Text = path;
+            ((Button)typeof(FileDialog).GetField("openSaveButton", field).GetValue(fileDialog)).PerformClick();
+            return true;
+        }
+
         /// <summary>A control of a form by its Name.</summary>
         public static T Find<T>(Control parent, string name) where T : Control
         {
