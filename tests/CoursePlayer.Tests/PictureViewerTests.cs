@@ -99,6 +99,21 @@ namespace CoursePlayer.Tests
                 Assert.Equal(new Size(40, 30), Ui.Run(() => box.Image.Size));
                 Ui.Run(() => Ui.Call(form, "btnPrev_Click", form, EventArgs.Empty));
                 Assert.Equal("已经是第一页", Ui.Messages[1]);
+
+                // Print all: the print dialog is cancelled here; its document prints every page.
+                Ui.Run(() => Ui.Call(form, "btnPrintAll_Click", form, EventArgs.Empty));
+                foreach (var (color, more) in new[] { (Color.Red, true), (Color.Blue, false) })
+                {
+                    using (var page = new Bitmap(50, 50))
+                    using (var g = Graphics.FromImage(page))
+                    {
+                        var bounds = new Rectangle(0, 0, 50, 50);
+                        var args = new PrintPageEventArgs(g, bounds, bounds, new PageSettings());
+                        Ui.Run(() => Ui.Call(form, "PrintDocument_PrintAllPage", form, args));
+                        Assert.Equal(color.ToArgb(), page.GetPixel(25, 25).ToArgb());
+                        Assert.Equal(more, args.HasMorePages);
+                    }
+                }
             }
             finally
             {
