@@ -82,7 +82,8 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// The assistant and the cloud disk offer their downloads when no installed program is
-        /// registered; the learning-card page goes to the system browser, which cannot start here.
+        /// registered; the learning-card, CES, CMS and lecture-hall pages go to the system browser,
+        /// which cannot start here.
         /// </summary>
         [Fact]
         public void OtherProductsOfferDownloadsAndPages()
@@ -95,8 +96,12 @@ namespace CoursePlayer.Tests
                 Assert.Equal("未找到大秋助教启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
                 Menu(form, "btnStartCloudDisk_Click");
                 Assert.Equal("未找到蜂堡云盘启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
-                Menu(form, "toolStripBtnCardManage_Click");
-                Assert.StartsWith("无法在系统默认浏览器打开网页！", Ui.Messages.Last());
+                foreach (string page in new[] { "toolStripBtnCardManage_Click", "toolStripBtnEvaluateManage_Click", "toolStripBtnCMS_Click", "btnStartNormeRo_Click" })
+                {
+                    Ui.Messages.Clear();
+                    Menu(form, page);
+                    Assert.StartsWith("无法在系统默认浏览器打开网页！", Ui.Messages.Single());
+                }
             }
             finally
             {
