@@ -134,7 +134,8 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>
-        /// Strokes drawn with the left button, undone with Ctrl+Z and Esc, redone with Ctrl+Y;
+        /// Strokes drawn with the left button, undone with Ctrl+Z and Esc, redone with Ctrl+Y, and
+        /// through the floating tool panel (colour, width, clear last, clear all);
         /// printing draws the picture and the strokes on the page; the buttons follow the
         /// course's print and save rights.
         /// </summary>
@@ -163,6 +164,15 @@ namespace CoursePlayer.Tests
                 Key(form, "PictureBox1_KeyDown", Keys.Control | Keys.Y);
                 Assert.Single(Lines());
 
+                // The floating tool panel: colour and width for the next stroke, clear last.
+                Assert.True(Ui.Run(() => Ui.Get<Panel>(form, "_floatToolPanel").Visible));
+                Ui.Run(() => { Ui.Get<ComboBox>(form, "_colorComboBox").SelectedIndex = 1; Ui.Get<ComboBox>(form, "_penWidthComboBox").SelectedIndex = 4; });
+                Stroke(80);
+                Assert.Equal(Color.Blue, Ui.Run(() => Ui.Get<List<Color>>(form, "_lineColors").Last()));
+                Assert.Equal(5, Ui.Run(() => Ui.Get<List<int>>(form, "_lineWidths").Last()));
+                Ui.Run(() => Ui.Get<Button>(form, "_btnUndoLast").PerformClick());
+                Assert.Single(Lines());
+
                 using (var page = new Bitmap(200, 200))
                 using (var g = Graphics.FromImage(page))
                 {
@@ -178,6 +188,9 @@ namespace CoursePlayer.Tests
                 Assert.StartsWith("图像已成功保存到", Ui.Messages.Last());
                 byte[] jpeg = File.ReadAllBytes(saved);
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { jpeg[0], jpeg[1] });
+
+                Ui.Run(() => Ui.Get<Button>(form, "_btnClearAll").PerformClick());
+                Assert.Empty(Lines());
             }
             finally
             {
