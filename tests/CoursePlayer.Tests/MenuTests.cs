@@ -132,8 +132,8 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>
-        /// The local control service plays and pauses the player over HTTP on its localhost port;
-        /// an unknown path changes nothing.
+        /// The local control service plays and pauses the player over HTTP on its localhost port,
+        /// opens a lesson in the course tree; an unknown path changes nothing.
         /// </summary>
         [Fact]
         public void LocalControlServicePlaysAndPauses()
@@ -154,6 +154,8 @@ namespace CoursePlayer.Tests
                     Assert.Equal(WMPLib.WMPPlayState.wmppsPaused, Ui.Run(() => player.playState));
                     Assert.Equal("ok", Get("/api/course/unknown"));
                     Assert.Equal(WMPLib.WMPPlayState.wmppsPaused, Ui.Run(() => player.playState));
+                    Assert.Equal("ok", Get("/api/course/open?courseId=" + Uri.EscapeDataString("教师备课") + "&lessonName=1"));
+                    Assert.Equal("教师备课 第1节", Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").SelectedNode.Text));
                 }
             }
             finally
