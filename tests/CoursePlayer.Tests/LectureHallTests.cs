@@ -73,6 +73,15 @@ namespace CoursePlayer.Tests
             }
         }
     
+        /// <summary>Tab 我的讲堂, year 2026, 课 mode, tree refreshed.</summary>
+        private static void ShowMyLessons2026(MainForm form)
+        {
+            Select(form, "tabPage2");
+            Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
+            Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
+            Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+        }
+
         /// <summary>Opens tab 平台讲堂 the way the course centre does, with the first platform hall.</summary>
         private static MainForm OpenPlatformHall()
         {
@@ -163,10 +172,7 @@ namespace CoursePlayer.Tests
             MainForm form = Session.OpenWithSeries();
             try
             {
-                Select(form, "tabPage2");
-                Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
-                Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
-                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                ShowMyLessons2026(form);
                 RightClick(form, "treeView2", "认识数字", "下载该目录");
                 WaitBlack(form, "treeView2", "数字儿歌", "练习册", "教案", "演示文稿", "记录表");
 
@@ -288,10 +294,7 @@ namespace CoursePlayer.Tests
             MainForm form = Session.OpenWithSeries();
             try
             {
-                Select(form, "tabPage2");
-                Choose(Ui.Get<ComboBox>(form, "comboBox3"), "2026");
-                Ui.Run(() => Ui.Call(form, "btnCourse_Click", form, EventArgs.Empty));
-                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                ShowMyLessons2026(form);
                 TreeView tree = Ui.Get<TreeView>(form, "treeView2");
                 TreeNode song = Session.Find(tree, "数字儿歌");
                 Ui.Run(() => ((CoursewareNodeData)song.Tag).FileName = "http://files.normero.example/normero/missing.mp4");
