@@ -72,6 +72,14 @@ namespace CoursePlayer.Tests
 
         public static void Close(MainForm form)
         {
+            // Downloads report on pool threads: let the last ones land before the form goes.
+            Label progress = Ui.Get<Label>(form, "lblProgress");
+            string last = null;
+            while (Ui.Run(() => progress.Text) is string now && now.Contains("下载") && now != last)
+            {
+                last = now;
+                System.Threading.Thread.Sleep(1000);
+            }
             // One program, one control service: the next test's MainForm starts its own.
             Ui.Run(() => { Ui.Get<System.Net.HttpListener>(form, "_httpListener")?.Close(); form.Hide(); form.Dispose(); });
         }
