@@ -586,7 +586,16 @@ namespace CoursePlayer
                 if (childNode != null)
                 {
                     treeView.SelectedNode = childNode;
-                    treeView1_MouseDown(treeView, new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0));
+                    if (treeView == treeView1)
+                    {
+                        treeView1_MouseDown(treeView, new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0));
+                    }
+                    else
+                    {
+                        // treeView2_P3_MouseDown opens the node under the mouse
+                        childNode.EnsureVisible();
+                        treeView2_P3_MouseDown(treeView, new MouseEventArgs(MouseButtons.Left, 1, childNode.Bounds.X + 2, childNode.Bounds.Y + childNode.Bounds.Height / 2, 0));
+                    }
                 }
             }));
         }

@@ -455,7 +455,9 @@ namespace CoursePlayer
 					tabControl1.TabPages.Remove(_hiddenTabPage1);
 				}
 				tabControl1.SelectedIndex = 0;
-				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty); // Mono raises no SelectedIndexChanged when pages are inserted or removed
+				// Mono neither shows the page nor raises SelectedIndexChanged when pages are inserted or removed
+				tabControl1.SelectedTab.Show();
+				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty);
 
 				//显示课程中心名称
 				this.Text = GlobalResource.GetString("蜂堡课程平台") + " - " + CurriculumName;
@@ -475,7 +477,9 @@ namespace CoursePlayer
 					tabControl1.TabPages.Remove(_hiddenTabPage2);
 				}
 				tabControl1.SelectedIndex = 0;
-				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty); // Mono raises no SelectedIndexChanged when pages are inserted or removed
+				// Mono neither shows the page nor raises SelectedIndexChanged when pages are inserted or removed
+				tabControl1.SelectedTab.Show();
+				tabControl1_SelectedIndexChanged(tabControl1, EventArgs.Empty);
 
 				//刷新课程列表并显示课程中心名称
 				lblProgress.Text = GlobalResource.GetString("正在刷新课程列表...");

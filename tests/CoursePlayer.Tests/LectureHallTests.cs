@@ -114,7 +114,7 @@ namespace CoursePlayer.Tests
         /// <summary>
         /// Tab 平台讲堂 with the platform halls: undated and dated lesson trees; a folder and a
         /// single material download into Courses/NORMERO&lt;COSNUM&gt; in the XOR coding and open
-        /// as a picture list and a text.
+        /// as a picture list and a text, and from the control service's play_* paths.
         /// </summary>
         [Fact]
         public void PlatformLectureHallTreesDownloadAndOpen()
@@ -146,6 +146,12 @@ namespace CoursePlayer.Tests
                 Assert.Equal(2, Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Controls.Count));
                 LeftClick(form, "treeView2_P3", "说明");
                 Assert.Contains("活动说明", Ui.Run(() => Ui.Get<TextBox>(form, "textBox1").Text));
+                // The control service's play_* paths open a material beside the selected one.
+                using (var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseProxy = false }))
+                {
+                    Assert.Equal("ok", client.GetStringAsync("http://localhost:18088/api/course/play_number?coursewareName=" + Uri.EscapeDataString("折纸步骤")).Result);
+                }
+                Assert.True(Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Visible));
 
                 Choose(years, "2026");
                 Assert.Equal(new[] { "美术课" }, Items(types));
