@@ -811,7 +811,11 @@ namespace CoursePlayer
                             this.treeView1.Visible = true;
                         }));
 
-                        if (_serverFileToDownload.Equals("http://game-downloads.example/gameDownload/thinking_game.zip"))
+                        if (args.Error != null)
+                        {
+                            System.Windows.Forms.MessageBox.Show(GlobalResource.GetString("下载出错：") + args.Error.Message);
+                        }
+                        else if (_serverFileToDownload.Equals("http://game-downloads.example/gameDownload/thinking_game.zip"))
                         {
                             System.Windows.Forms.MessageBox.Show(GlobalResource.GetString("文件下载成功！解压缩之后无需安装，直接双击目录下的'蜂堡未来思维.exe'文件，即可运行。"), GlobalResource.GetString("下载完成"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http;
 using System.Windows.Forms;
 using AxWMPLib;
@@ -13,6 +15,38 @@ namespace CoursePlayer.Tests
     public class MenuTests
     {
         private static void Menu(MainForm form, string handler) => Ui.Run(() => Ui.Call(form, handler, form, EventArgs.Empty));
+
+        private static readonly string StubData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/data/");
+        private static readonly string Versions = File.ReadAllText(StubData + "versions.json");
+
+        /// <summary>The stand-in's getCoursePlatformVersion answers this version and ForceUpdate list.</summary>
+        private static void ServeVersion(string version, string force) => File.WriteAllText(StubData + "versions.json", Versions.Replace(
+            "\"VersionNum\": \"1.0.0\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"\"",
+            "\"VersionNum\": \"" + version + "\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"" + force + "\""));
+
+        /// <summary>CheckPlatformNewVersion as the start (menu false) or the help menu (true) calls it.</summary>
+        private static bool CheckVersion(MainForm form, bool menu)
+        {
+            object[] args = { false, menu };
+            Ui.Run(() => typeof(MainForm).GetMethod("CheckPlatformNewVersion").Invoke(form, args));
+            return (bool)args[0];
+        }
+
+        /// <summary>
+        /// Counts the program's Application.Exit calls: the form refuses to close for them, which
+        /// keeps the tests' UI thread alive.
+        /// </summary>
+        private static Func<int> CountExits(MainForm form)
+        {
+            int exits = 0;
+            Ui.Run(() => form.FormClosing += (s, e) =>
+            {
+                if (e.CloseReason != CloseReason.ApplicationExitCall) return;
+                e.Cancel = true;
+                exits++;
+            });
+            return () => exits;
+        }
 
         /// <summary>工具 > 选项 saves the PDF and web page open methods, and shows them again.</summary>
         [Fact]
@@ -80,9 +114,11 @@ namespace CoursePlayer.Tests
             }
         }
 
+        private const string Assistant = "Software\\Jallatra\\大秋助教";
+
         /// <summary>
-        /// The assistant and the cloud disk offer their downloads when no installed program is
-        /// registered; the learning-card, CES, CMS and lecture-hall pages go to the system browser,
+        /// The installed assistant starts; the assistant and the cloud disk offer their downloads
+        /// when no installed program is registered; the learning-card, CES, CMS and lecture-hall pages go to the system browser,
         /// which cannot start here.
         /// </summary>
         [Fact]
@@ -91,6 +127,17 @@ namespace CoursePlayer.Tests
             MainForm form = Session.OpenWithSeries();
             try
             {
+                // An installed assistant is started from the folder that the registry names.
+                string folder = Path.Combine(Path.GetTempPath(), "assistant-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "ShibaAssistantWPF.exe"), "#!/bin/sh\ntouch started\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "ShibaAssistantWPF.exe")).WaitForExit();
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Assistant)) key.SetValue("InstallDirectory", folder);
+                Menu(form, "大秋助教ToolStripMenuItem_Click");
+                Assert.True(Ui.WaitFor(() => File.Exists(Path.Combine(folder, "started"))));
+                Assert.Empty(Ui.Messages);
+                Registry.CurrentUser.DeleteSubKeyTree(Assistant);
+
                 Ui.MessageAnswer = DialogResult.Cancel;
                 Menu(form, "大秋助教ToolStripMenuItem_Click");
                 Assert.Equal("未找到大秋助教启动文件！点击确定按钮开始下载，下载后请自行安装。", Ui.Messages.Last());
@@ -133,7 +180,7 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// The local control service plays and pauses the player over HTTP on its localhost port,
-        /// opens a lesson in the course tree; an unknown path changes nothing.
+        /// opens a lesson in the course tree and a material beside it; an unknown path changes nothing.
         /// </summary>
         [Fact]
         public void LocalControlServicePlaysAndPauses()
@@ -156,6 +203,9 @@ namespace CoursePlayer.Tests
                     Assert.Equal(WMPLib.WMPPlayState.wmppsPaused, Ui.Run(() => player.playState));
                     Assert.Equal("ok", Get("/api/course/open?courseId=" + Uri.EscapeDataString("教师备课") + "&lessonName=1"));
                     Assert.Equal("教师备课 第1节", Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").SelectedNode.Text));
+                    Assert.Equal("ok", Get("/api/course/play_textbook?coursewareName=" + Uri.EscapeDataString("备课说明")));
+                    Assert.Equal("备课说明", Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").SelectedNode.Text));
+                    Assert.Equal("点击鼠标右键可下载", Ui.Run(() => Ui.Get<Label>(form, "lblProgress").Text));
                 }
             }
             finally
@@ -179,6 +229,10 @@ namespace CoursePlayer.Tests
                 Assert.Equal("有文件在下载中，继续退出将停止下载。您确定要继续吗？", Ui.Messages.Last());
                 Assert.False(File.Exists(copy));
                 Assert.True(Ui.Run(() => form.Visible));
+
+                Ui.MessageAnswer = DialogResult.OK;
+                Menu(form, "ToolStripMenuItem_Click");
+                Assert.True(Ui.WaitFor(() => form.IsDisposed || !form.Visible));
             }
             finally
             {
@@ -194,41 +248,72 @@ namespace CoursePlayer.Tests
         [Fact]
         public void UpdateCheckComparesVersions()
         {
-            string versions = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/data/versions.json");
-            string original = File.ReadAllText(versions);
             MainForm form = Session.OpenWithSeries();
             try
             {
-                void Serve(string version, string force) => File.WriteAllText(versions, original.Replace(
-                    "\"VersionNum\": \"1.0.0\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"\"",
-                    "\"VersionNum\": \"" + version + "\", \"ReleaseDate\": \"2026-01-10T00:00:00\", \"ForceUpdate\": \"" + force + "\""));
-                bool Check(bool menu)
-                {
-                    object[] args = { false, menu };
-                    Ui.Run(() => typeof(MainForm).GetMethod("CheckPlatformNewVersion").Invoke(form, args));
-                    return (bool)args[0];
-                }
                 Ui.MessageAnswer = DialogResult.No;
 
-                Serve("1.1.0", "");
-                Assert.True(Check(false));
+                ServeVersion("1.1.0", "");
+                Assert.True(CheckVersion(form, false));
                 Assert.Equal("发现新版本！是否立即下载并安装？", Ui.Messages.Last());
 
                 Ui.Messages.Clear();
-                Serve("1.0.1", "");
-                Assert.True(Check(false));
+                ServeVersion("1.0.1", "");
+                Assert.True(CheckVersion(form, false));
                 Assert.Empty(Ui.Messages);
-                Check(true);
+                CheckVersion(form, true);
                 Assert.Equal("发现新版本！是否立即下载并安装？", Ui.Messages.Last());
 
                 Ui.Messages.Clear();
-                Serve("1.0.0", "COS1001");
-                Assert.False(Check(true));
+                ServeVersion("1.0.0", "COS1001");
+                Assert.False(CheckVersion(form, true));
                 Assert.Empty(Ui.Messages);
             }
             finally
             {
-                File.WriteAllText(versions, original);
+                File.WriteAllText(StubData + "versions.json", Versions);
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// A forced update (the school listed in ForceUpdate, or a newer major version) cannot be
+        /// declined: No, or Yes without choosing a file, ends the program; with a file chosen the
+        /// installer downloads and the program ends after saying how to install it.
+        /// </summary>
+        [Fact]
+        public void ForcedUpdateEndsTheProgramUnlessDownloaded()
+        {
+            MainForm form = Session.OpenWithSeries();
+            string target = Path.Combine(Path.GetTempPath(), "installer-" + Guid.NewGuid().ToString("N") + ".zip");
+            try
+            {
+                Func<int> exits = CountExits(form);
+                const string forced = "发现新版本！请下载并安装，否则系统无法使用。现在立即开始下载吗？";
+                Ui.MessageAnswer = DialogResult.No;
+                ServeVersion("1.0.1", "COS1001");
+                CheckVersion(form, false);
+                Assert.Equal(new[] { forced }, Ui.Messages);
+                Assert.Equal(1, exits());
+
+                Ui.Messages.Clear();
+                Ui.MessageAnswer = DialogResult.Yes;
+                ServeVersion("2.0.0", "");
+                CheckVersion(form, false);
+                Assert.Equal(new[] { forced, "在安装新版本之前，系统无法使用！" }, Ui.Messages);
+                Assert.Equal(2, exits());
+
+                Ui.Messages.Clear();
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, target);
+                CheckVersion(form, false);
+                Assert.True(Ui.WaitFor(() => exits() == 3));
+                Assert.Equal(forced, Ui.Messages.First());
+                Assert.StartsWith("文件下载成功！解压缩后双击目录下的‘蜂堡课程平台安装程序.exe’文件即可完成安装！", Ui.Messages.Last());
+                Assert.Equal((byte)'P', File.ReadAllBytes(target)[0]);
+            }
+            finally
+            {
+                File.WriteAllText(StubData + "versions.json", Versions);
                 Session.Close(form);
             }
         }
@@ -253,6 +338,54 @@ namespace CoursePlayer.Tests
             }
             finally
             {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
+        /// The download panel's cancel button stops a running installer download after asking, and
+        /// a failed download says so (not that it succeeded); both give the tree back.
+        /// </summary>
+        [Fact]
+        public void InstallerDownloadFailsOrIsCancelled()
+        {
+            string installers = File.ReadAllText(StubData + "installers.json");
+            MainForm form = Session.OpenWithSeries();
+            string target = Path.Combine(Path.GetTempPath(), "assistant-" + Guid.NewGuid().ToString("N") + ".zip");
+            var holding = new TcpListener(IPAddress.Loopback, 0);
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            try
+            {
+                GroupBox panel = Ui.Get<GroupBox>(form, "groupBoxDownload");
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, target);
+                // A proxy that takes the request and never answers keeps the download running.
+                holding.Start();
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)holding.LocalEndpoint).Port);
+                Menu(form, "toolStripBtnShiba_Click");
+                Assert.True(holding.AcceptTcpClientAsync().Wait(20000));
+                Assert.True(Ui.Run(() => panel.Visible));
+                Ui.Messages.Clear();
+                Ui.MessageAnswer = DialogResult.Yes;
+                Menu(form, "button1_Click");
+                Assert.True(Ui.WaitFor(() => !panel.Visible));
+                Assert.Equal(new[] { "是否要取消下载？" }, Ui.Messages);
+                Assert.True(Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").Visible));
+                WebRequest.DefaultWebProxy = proxy;
+
+                Ui.Messages.Clear();
+                Ui.MessageAnswer = DialogResult.OK;
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, target + ".zip"); // a new file: no overwrite question
+                File.WriteAllText(StubData + "installers.json", installers.Replace("\"大秋助教安装程序.zip\"", "\"gone.zip\""));
+                Menu(form, "toolStripBtnShiba_Click");
+                Assert.True(Ui.WaitFor(() => Ui.Messages.Count == 2 && !panel.Visible));
+                Assert.StartsWith("下载出错：", Ui.Messages.Last());
+                Assert.True(Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").Visible));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                holding.Stop();
+                File.WriteAllText(StubData + "installers.json", installers);
                 Session.Close(form);
             }
         }

@@ -24,6 +24,7 @@ namespace CoursePlayer.Tests
                 if (folder != "" && Directory.Exists(folder)) Directory.Delete(folder, true);
             }
             Registry.CurrentUser.DeleteSubKeyTree(RegistryKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Jallatra\\大秋助教", false);
         }
 
         /// <summary>Answers the course management centre by choosing the entry at index, or Cancel.</summary>
@@ -81,7 +82,7 @@ namespace CoursePlayer.Tests
                 System.Threading.Thread.Sleep(1000);
             }
             // One program, one control service: the next test's MainForm starts its own.
-            Ui.Run(() => { Ui.Get<System.Net.HttpListener>(form, "_httpListener")?.Close(); form.Hide(); form.Dispose(); });
+            Ui.Run(() => { Ui.Get<System.Net.HttpListener>(form, "_httpListener")?.Close(); if (!form.IsDisposed) { form.Hide(); form.Dispose(); } });
         }
 
         public static TreeNode Find(TreeView tree, string text)

@@ -45,7 +45,8 @@ namespace CoursePlayer.Tests
                 created.CreateControl();
                 var handle = created.Handle;
                 ready.Set();
-                Application.Run();
+                // 课程管理 > 退出 ends the loop with Application.ExitThread: start it again.
+                while (true) Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
