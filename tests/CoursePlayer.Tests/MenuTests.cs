@@ -114,10 +114,10 @@ namespace CoursePlayer.Tests
             }
         }
 
-        private const string Assistant = "Software\\Jallatra\\大秋助教";
+        private const string Assistant = "Software\\Jallatra\\大秋助教", CloudDisk = "Software\\Jallatra\\CloudDisk";
 
         /// <summary>
-        /// The installed assistant starts; the assistant and the cloud disk offer their downloads
+        /// The installed assistant and cloud disk start; the assistant and the cloud disk offer their downloads
         /// when no installed program is registered; the learning-card, CES, CMS and lecture-hall pages go to the system browser,
         /// which cannot start here.
         /// </summary>
@@ -127,16 +127,19 @@ namespace CoursePlayer.Tests
             MainForm form = Session.OpenWithSeries();
             try
             {
-                // An installed assistant is started from the folder that the registry names.
-                string folder = Path.Combine(Path.GetTempPath(), "assistant-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "ShibaAssistantWPF.exe"), "#!/bin/sh\ntouch started\n");
-                System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "ShibaAssistantWPF.exe")).WaitForExit();
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Assistant)) key.SetValue("InstallDirectory", folder);
-                Menu(form, "大秋助教ToolStripMenuItem_Click");
-                Assert.True(Ui.WaitFor(() => File.Exists(Path.Combine(folder, "started"))));
-                Assert.Empty(Ui.Messages);
-                Registry.CurrentUser.DeleteSubKeyTree(Assistant);
+                // An installed program is started from the folder that the registry names.
+                foreach (var (key, program, handler) in new[] { (Assistant, "ShibaAssistantWPF.exe", "大秋助教ToolStripMenuItem_Click"), (CloudDisk, "云盘.exe", "btnStartCloudDisk_Click") })
+                {
+                    string folder = Path.Combine(Path.GetTempPath(), "program-" + Guid.NewGuid().ToString("N"));
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, program), "#!/bin/sh\ntouch started\n");
+                    System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, program)).WaitForExit();
+                    using (RegistryKey installed = Registry.CurrentUser.CreateSubKey(key)) installed.SetValue("InstallDirectory", folder);
+                    Menu(form, handler);
+                    Assert.True(Ui.WaitFor(() => File.Exists(Path.Combine(folder, "started"))));
+                    Assert.Empty(Ui.Messages);
+                    Registry.CurrentUser.DeleteSubKeyTree(key);
+                }
 
                 Ui.MessageAnswer = DialogResult.Cancel;
                 Menu(form, "大秋助教ToolStripMenuItem_Click");
@@ -320,7 +323,8 @@ namespace CoursePlayer.Tests
     
         /// <summary>
         /// The assistant's installer is offered, saved where the user chooses with the download
-        /// panel shown meanwhile, and the panel goes away when the download completes.
+        /// panel shown meanwhile, and the panel goes away when the download completes; the same
+        /// for 课程管理 > 未来思维 > 下载蜂堡未来思维互动平台.
         /// </summary>
         [Fact]
         public void InstallerDownloadsToTheChosenFile()
@@ -335,6 +339,10 @@ namespace CoursePlayer.Tests
                 GroupBox panel = Ui.Get<GroupBox>(form, "groupBoxDownload");
                 Assert.True(Ui.WaitFor(() => File.Exists(target) && new FileInfo(target).Length > 0 && !panel.Visible));
                 Assert.Equal((byte)'P', File.ReadAllBytes(target)[0]);
+
+                Ui.OnDialog = dialog => Ui.SaveAs(dialog, target + ".zip");
+                Menu(form, "下载蜂堡未来思维互动平台ToolStripMenuItem_Click");
+                Assert.True(Ui.WaitFor(() => File.Exists(target + ".zip") && new FileInfo(target + ".zip").Length > 0 && !panel.Visible));
             }
             finally
             {

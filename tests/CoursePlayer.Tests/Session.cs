@@ -25,6 +25,7 @@ namespace CoursePlayer.Tests
             }
             Registry.CurrentUser.DeleteSubKeyTree(RegistryKey, false);
             Registry.CurrentUser.DeleteSubKeyTree("Software\\Jallatra\\大秋助教", false);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Jallatra\\CloudDisk", false);
         }
 
         /// <summary>Answers the course management centre by choosing the entry at index, or Cancel.</summary>
