@@ -246,7 +246,7 @@ namespace CoursePlayer.Tests
         /// <summary>
         /// The update check's rules against the stand-in's version: a newer minor version is
         /// offered, a newer build only on the menu's check, and a school listed in ForceUpdate is
-        /// not prompted when nothing is newer.
+        /// not prompted when nothing is newer; a newer curriculum reopens the course centre.
         /// </summary>
         [Fact]
         public void UpdateCheckComparesVersions()
@@ -271,6 +271,15 @@ namespace CoursePlayer.Tests
                 ServeVersion("1.0.0", "COS1001");
                 Assert.False(CheckVersion(form, true));
                 Assert.Empty(Ui.Messages);
+
+                // The curriculum check reopens the course centre only for a newer series version.
+                int centre = 0;
+                Ui.OnDialog = dialog => { centre += dialog is CurriculumCenterForm ? 1 : 0; dialog.DialogResult = DialogResult.Cancel; return true; };
+                Ui.Run(() => Ui.Call(form, "CheckCurriculumNewVersion"));
+                Assert.Equal(0, centre);
+                File.WriteAllText(StubData + "versions.json", Versions.Replace("\"VersionNum\": \"1.0\",", "\"VersionNum\": \"1.1\","));
+                Ui.Run(() => Ui.Call(form, "CheckCurriculumNewVersion"));
+                Assert.Equal(1, centre);
             }
             finally
             {
