@@ -379,7 +379,8 @@ namespace CoursePlayer.Tests
                 holding.Start();
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)holding.LocalEndpoint).Port);
                 Menu(form, "toolStripBtnShiba_Click");
-                Assert.True(holding.AcceptTcpClientAsync().Wait(20000));
+                var request = holding.AcceptTcpClientAsync();
+                Assert.True(request.Wait(20000));
                 Assert.True(Ui.Run(() => panel.Visible));
                 Ui.Messages.Clear();
                 Ui.MessageAnswer = DialogResult.Yes;
@@ -387,6 +388,7 @@ namespace CoursePlayer.Tests
                 Assert.True(Ui.WaitFor(() => !panel.Visible));
                 Assert.Equal(new[] { "是否要取消下载？" }, Ui.Messages);
                 Assert.True(Ui.Run(() => Ui.Get<TreeView>(form, "treeView1").Visible));
+                request.Result.Close();
                 WebRequest.DefaultWebProxy = proxy;
 
                 Ui.Messages.Clear();

@@ -45,8 +45,13 @@ namespace CoursePlayer.Tests
                 created.CreateControl();
                 var handle = created.Handle;
                 ready.Set();
-                // 课程管理 > 退出 ends the loop with Application.ExitThread: start it again.
-                while (true) Application.Run();
+                // 课程管理 > 退出 ends the loop with Application.ExitThread: start it again, with the
+                // context that brings the program's awaits back to this thread (Mono drops it).
+                while (true)
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    Application.Run();
+                }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
