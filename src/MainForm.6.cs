@@ -32,12 +32,13 @@ namespace CoursePlayer
         private void treeView2_P3_MouseDown(object sender, MouseEventArgs e)
         {
             TreeView treeView2_P3 = (TreeView)sender; // treeView2 (我的讲堂) comes here too, through treeView2_MouseDown
-            if (e.Button == MouseButtons.Left)
+            // As in treeView1_MouseDown, a button value of 0 (the control service) opens the selection.
+            if (e.Button == MouseButtons.Left || (int)e.Button == 0)
             {
                 // The status text is reset on every left click. This clears any earlier "right
                 // click to download" hint.
                 lblProgress.Text = GlobalResource.GetString("蜂堡课程平台");
-                TreeNode myNode = treeView2_P3.GetNodeAt(e.X, e.Y);
+                TreeNode myNode = (int)e.Button == 0 ? treeView2_P3.SelectedNode : treeView2_P3.GetNodeAt(e.X, e.Y);
                 if (myNode != null)
                 {
                     // Copying ImageIndex into SelectedImageIndex keeps the icon unchanged when the

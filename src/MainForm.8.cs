@@ -592,9 +592,7 @@ namespace CoursePlayer
                     }
                     else
                     {
-                        // treeView2_P3_MouseDown opens the node under the mouse
-                        childNode.EnsureVisible();
-                        treeView2_P3_MouseDown(treeView, new MouseEventArgs(MouseButtons.Left, 1, childNode.Bounds.X + 2, childNode.Bounds.Y + childNode.Bounds.Height / 2, 0));
+                        treeView2_P3_MouseDown(treeView, new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0));
                     }
                 }
             }));
