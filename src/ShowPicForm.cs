@@ -218,8 +218,9 @@ namespace CoursePlayer
                     zoomFactor = 1.0f;
                     isFirstZoom = true;
                     ClearAnnotations();
-                    initialDisplaySize = GetZoomedImageSize(originalImage, pictureBox1);
                     this.pictureBox1.Image = Image.FromFile(data.ImageFilePath);
+                    initialDisplaySize = GetZoomedImageSize(pictureBox1.Image, pictureBox1);
+                    originalImageSize = pictureBox1.Image.Size;
                     pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
                     hasNewImage = true;
                 }
@@ -239,10 +240,11 @@ namespace CoursePlayer
                     zoomFactor = 1.0f;
                     isFirstZoom = true;
                     ClearAnnotations();
-                    initialDisplaySize = GetZoomedImageSize(originalImage, pictureBox1);
                     try
                     {
                         this.pictureBox1.Image = Image.FromFile(data.ImageFilePath);
+                        initialDisplaySize = GetZoomedImageSize(pictureBox1.Image, pictureBox1);
+                        originalImageSize = pictureBox1.Image.Size;
                         hasNewImage = true;
                     }
                     catch (Exception ex)

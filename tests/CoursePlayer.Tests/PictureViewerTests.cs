@@ -79,6 +79,28 @@ namespace CoursePlayer.Tests
             }
         }
 
+        /// <summary>After a page change, zoom and 默认尺寸 scale that page's picture, not the first one's.</summary>
+        [Fact]
+        public void ZoomAfterPageChangeFitsThatPage()
+        {
+            Ui.Reset();
+            ShowPicForm form = OpenList(MakePicture("tall.png", 300, 450, Color.Red), MakePicture("wide.png", 600, 300, Color.Blue));
+            try
+            {
+                PictureBox box = Ui.Get<PictureBox>(form, "pictureBox1");
+                Ui.Run(() => Ui.Call(form, "btnNext_Click", form, EventArgs.Empty));
+                Ui.Run(() => Ui.Call(form, "btnZoomIn_Click", form, EventArgs.Empty));
+                Size zoomed = Ui.Run(() => box.Image.Size);
+                Ui.Run(() => Ui.Call(form, "btnResetSize_Click", form, EventArgs.Empty));
+                Size reset = Ui.Run(() => box.Image.Size);
+                Assert.True(zoomed.Width > zoomed.Height && reset.Width > reset.Height, zoomed + " " + reset);
+            }
+            finally
+            {
+                Close(form);
+            }
+        }
+
         /// <summary>
         /// Pages by button and arrow key with the first/last page messages; in the one-picture
         /// viewer the arrow keys only say so.
