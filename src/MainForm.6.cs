@@ -69,9 +69,9 @@ namespace CoursePlayer
                     if(myNode.Tag is NodeData)
                     {
                         NodeData  data = (NodeData)myNode.Tag;
-                        // STAFFNAME is sent unescaped as staffID and escaped as staffName.
+                        // STAFFID is sent as staffID and STAFFNAME escaped as staffName.
                         // CourseId, CalendarId and COSNUM are appended unescaped.
-                        string url = "https://www.course-platform.example/#/activityManagementRateH5?courseId=" + data.CourseId + "&calendarId=" + data.CalendarId + "&cosNum=" + COSNUM + "&staffID=" + STAFFNAME + "&staffName=" + Uri.EscapeDataString(STAFFNAME) + "&courseName=" + Uri.EscapeDataString(data.CourseName);
+                        string url = "https://www.course-platform.example/#/activityManagementRateH5?courseId=" + data.CourseId + "&calendarId=" + data.CalendarId + "&cosNum=" + COSNUM + "&staffID=" + STAFFID + "&staffName=" + Uri.EscapeDataString(STAFFNAME) + "&courseName=" + Uri.EscapeDataString(data.CourseName);
                         ShowQRCode(url);
                         return;
                     }

@@ -169,7 +169,8 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// Tab 我的讲堂's tree opens its materials through the same handler as tab 3: a folder
-        /// download, the video, an Office file in the browser pane, and the ADT node's QR code;
+        /// download, the video, an Office file in the browser pane, and the ADT node's QR code
+        /// with the teacher's staff ID;
         /// downloading the folder again asks first.
         /// </summary>
         [Fact]
@@ -197,6 +198,8 @@ namespace CoursePlayer.Tests
                 LeftClick(form, "treeView2", "ADT观察记录");
                 PictureBox picture = Ui.Get<PictureBox>(form, "pictureBox1");
                 Assert.True(Ui.Run(() => picture.Visible && picture.Image.Width == 300));
+                string link = Ui.Run(() => new ZXing.BarcodeReader().Decode((Bitmap)picture.Image).Text);
+                Assert.Contains("&cosNum=COS1001&staffID=8001&staffName=", link);
             }
             finally
             {
