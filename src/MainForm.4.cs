@@ -177,6 +177,7 @@ namespace CoursePlayer
                     comboBox1_P3.DataSource = items;
                     comboBox1_P3.DisplayMember = "CourseName";
                     comboBox1_P3.ValueMember = "ID";
+                    TriggerInitialLinkage_P3();
 
                     //初始化日期下拉框，获取月份数据
                     if (CA == "0")
@@ -294,6 +295,7 @@ namespace CoursePlayer
             {
                 return;
             }
+            comboBox1_P3.Text = part3;
 
             if (_fileRelations_P3.ContainsKey(part3))
             {

@@ -293,6 +293,59 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>
+        /// 平台讲堂 after a restart shows the hall last chosen in the course centre: online with
+        /// the centre cancelled, and offline from the TreeCache.
+        /// </summary>
+        [Fact]
+        public void PlatformHallIsKeptAfterRestart()
+        {
+            MainForm form = OpenPlatformHall();
+            try
+            {
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_P3_Click", form, EventArgs.Empty));
+                Session.ChooseInCurriculumCenter(3);
+                Ui.Run(() => Ui.Call(form, "toolStripBtnCurriculumCenter_Click", form, EventArgs.Empty));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+
+            Session.ChooseInCurriculumCenter(-1);
+            form = Session.OpenMainForm();
+            try
+            {
+                Select(form, "tabPage3");
+                Assert.Equal("平台音乐讲堂", Ui.Run(() => Ui.Get<ComboBox>(form, "comboBox1_P3").Text));
+                Choose(Ui.Get<ComboBox>(form, "comboBox3_P3"), "2026");
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_P3_Click", form, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-06" }, Roots(Ui.Get<TreeView>(form, "treeView2_P3")));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+
+            // Offline the halls come in the order of the cache files: save the one listed last.
+            string saved = Directory.GetFiles("TreeCache").Last().Split('-')[2];
+            Session.SetOption("CurriculumName", saved);
+            form = Session.OpenMainForm(offline: true);
+            try
+            {
+                Select(form, "tabPage3");
+                Assert.Equal(saved, Ui.Run(() => Ui.Get<ComboBox>(form, "comboBox1_P3").Text));
+                Ui.Messages.Clear();
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_P3_Click", form, EventArgs.Empty));
+                Assert.Empty(Ui.Messages);
+                Assert.NotEmpty(Roots(Ui.Get<TreeView>(form, "treeView2_P3")));
+            }
+            finally
+            {
+                Session.Close(form);
+            }
+        }
+
+        /// <summary>
         /// What the halls rest on: an account with no halls hides the selectors, a material whose
         /// file is missing on the server reports the download error, and a cache file that cannot
         /// be read gives the code's message.
