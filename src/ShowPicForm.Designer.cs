@@ -187,6 +187,7 @@ namespace CoursePlayer
             this.Name = "ShowPicForm";
             this.Text = GlobalResource.GetString("图片列表");
             this.Resize += new System.EventHandler(this.ShowPicForm_Resize);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ShowPicForm_FormClosing);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.panel1.ResumeLayout(false);
             this.ResumeLayout(false);

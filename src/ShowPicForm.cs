@@ -182,10 +182,12 @@ namespace CoursePlayer
         }      
         private void ShowPicForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (_pictureBox.Image != null)
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            if (images != null) foreach (Image old in images) old.Dispose();
+            if (pictureBox1.Image != null)
             {
-                _pictureBox.Image.Dispose();
-                _pictureBox.Image = null;
+                pictureBox1.Image.Dispose();
+                pictureBox1.Image = null;
             }
         }
         private void btnPrev_Click(object sender, EventArgs e)
@@ -218,9 +220,18 @@ namespace CoursePlayer
                     zoomFactor = 1.0f;
                     isFirstZoom = true;
                     ClearAnnotations();
-                    this.pictureBox1.Image = Image.FromFile(data.ImageFilePath);
-                    initialDisplaySize = GetZoomedImageSize(pictureBox1.Image, pictureBox1);
-                    originalImageSize = pictureBox1.Image.Size;
+                    try
+                    {
+                        this.pictureBox1.Image = Image.FromFile(data.ImageFilePath);
+                        initialDisplaySize = GetZoomedImageSize(pictureBox1.Image, pictureBox1);
+                        originalImageSize = pictureBox1.Image.Size;
+                    }
+                    catch (Exception ex)
+                    {
+                        _index++;
+                        MessageBox.Show("加载图像失败：" + ex.Message);
+                        return;
+                    }
                     pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
                     hasNewImage = true;
                 }
@@ -249,6 +260,7 @@ namespace CoursePlayer
                     }
                     catch (Exception ex)
                     {
+                        _index--;
                         MessageBox.Show("加载图像失败：" + ex.Message);
                         return;
                     }
@@ -281,6 +293,7 @@ namespace CoursePlayer
         }
         private void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -311,6 +324,9 @@ namespace CoursePlayer
         }
         private void btnPrintAll_Click(object sender, EventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            // The pictures of the previous print are released before they are loaded again.
+            if (images != null) foreach (Image old in images) old.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 // Every sibling file is loaded up front, one per page.
@@ -376,12 +392,14 @@ namespace CoursePlayer
         }
         private void btnZoomIn_Click(object sender, EventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
                 // The file is reloaded on each click so the new size is resampled from the
                 // full-size source. Scaling the previous scaled bitmap again would lose quality.
+                // The copy loaded by the previous click is released first, unless it is shown.
                 originalImage = Image.FromFile(data.ImageFilePath);
             }
             else
@@ -402,6 +420,7 @@ namespace CoursePlayer
         }
         private void btnZoomOut_Click(object sender, EventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -424,6 +443,7 @@ namespace CoursePlayer
         }
         private void btnResetSize_Click(object sender, EventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -491,13 +511,14 @@ namespace CoursePlayer
                 this.AutoScroll = false;
                 this.AutoScrollMinSize = Size.Empty;
             }
-            // Only the width is capped, at client width minus 20; the height is not. Any overflow
-            // is therefore vertical and handled by scrolling, which is why the horizontal bar is
-            // kept hidden.
+            // The width is capped at client width minus 20, and the height shrinks with it so the
+            // picture keeps its proportions. Any overflow is therefore vertical and handled by
+            // scrolling, which is why the horizontal bar is kept hidden.
             int targetWidth = (int)(initialDisplaySize.Width * zoomFactor);
             int maxAvailableWidth = this.ClientSize.Width - 20;
-            targetWidth = Math.Min(targetWidth, maxAvailableWidth);
             int targetHeight = (int)(initialDisplaySize.Height * zoomFactor);
+            if (targetWidth > maxAvailableWidth) targetHeight = (int)((long)targetHeight * maxAvailableWidth / targetWidth);
+            targetWidth = Math.Min(targetWidth, maxAvailableWidth);
             // Bitmap rejects a zero width or height, so both are held at 1 or more.
             targetWidth = Math.Max(1, targetWidth);
             targetHeight = Math.Max(1, targetHeight);
@@ -853,6 +874,7 @@ namespace CoursePlayer
         }
         private void btnSave_Click(object sender, EventArgs e)
         {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -881,11 +903,18 @@ namespace CoursePlayer
                         ? ImageFormat.Jpeg
                         : ImageFormat.Png;
                     // The merged bitmap is the size of the displayed image at its current zoom.
-                    // Marks are drawn in the same pixel coordinates they were captured in.
+                    // Marks are captured in box pixels; while the box is still in Zoom mode they
+                    // are mapped from the fitted, centred picture onto the image pixels.
                     Bitmap mergedBitmap = new Bitmap(pictureBox1.Image.Width, pictureBox1.Image.Height);
                     using (Graphics g = Graphics.FromImage(mergedBitmap))
                     {
                         g.DrawImage(pictureBox1.Image, 0, 0);
+                        if (pictureBox1.SizeMode == PictureBoxSizeMode.Zoom)
+                        {
+                            float scale = Math.Min((float)pictureBox1.ClientSize.Width / mergedBitmap.Width, (float)pictureBox1.ClientSize.Height / mergedBitmap.Height);
+                            g.ScaleTransform(1 / scale, 1 / scale);
+                            g.TranslateTransform(-(pictureBox1.ClientSize.Width - mergedBitmap.Width * scale) / 2, -(pictureBox1.ClientSize.Height - mergedBitmap.Height * scale) / 2);
+                        }
                         for (int i = 0; i < allLines.Count; i++)
                         {
                             var line = allLines[i];

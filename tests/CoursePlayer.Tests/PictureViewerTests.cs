@@ -55,7 +55,10 @@ namespace CoursePlayer.Tests
         private static void Mouse(ShowPicForm form, string handler, int x, int y) =>
             Ui.Run(() => Ui.Call(form, handler, form, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)));
 
-        /// <summary>Zoom in and out in steps of 0.1 up to five times, and back to the fit size.</summary>
+        /// <summary>
+        /// Zoom in and out in steps of 0.1 up to five times, keeping the picture's proportions and
+        /// releasing the copy each click loads, and back to the fit size.
+        /// </summary>
         [Fact]
         public void ZoomStepsAndLimits()
         {
@@ -66,10 +69,14 @@ namespace CoursePlayer.Tests
                 float Factor() => Ui.Run(() => Ui.Get<float>(form, "zoomFactor"));
                 Ui.Run(() => Ui.Call(form, "btnZoomIn_Click", form, EventArgs.Empty));
                 Assert.Equal(1.1f, Factor(), 3);
+                Image loaded = Ui.Run(() => Ui.Get<Image>(form, "originalImage"));
                 Ui.Run(() => Ui.Call(form, "btnZoomOut_Click", form, EventArgs.Empty));
                 Assert.Equal(1.0f, Factor(), 3);
+                Assert.ThrowsAny<Exception>(() => Ui.Run(() => loaded.Width));
                 for (int i = 0; i < 45; i++) Ui.Run(() => Ui.Call(form, "btnZoomIn_Click", form, EventArgs.Empty));
                 Assert.True(Factor() >= 4.99f && Factor() < 5.1f);
+                Size zoomed = Ui.Run(() => Ui.Get<PictureBox>(form, "pictureBox1").Image.Size);
+                Assert.InRange(zoomed.Width * 60f / (zoomed.Height * 80f), 0.99f, 1.01f);
                 Ui.Run(() => Ui.Call(form, "btnResetSize_Click", form, EventArgs.Empty));
                 Assert.Equal(1.0f, Factor(), 3);
             }
@@ -102,14 +109,15 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>
-        /// Pages by button and arrow key with the first/last page messages; in the one-picture
-        /// viewer the arrow keys only say so.
+        /// Pages by button and arrow key with the first/last page messages; a page that cannot be
+        /// loaded says so and keeps the page; in the one-picture viewer the arrow keys only say so.
         /// </summary>
         [Fact]
         public void PagesByButtonAndArrowKeys()
         {
             Ui.Reset();
-            ShowPicForm form = OpenList(MakePicture("p1.png", 40, 30, Color.Red), MakePicture("p2.png", 30, 50, Color.Blue));
+            string first = MakePicture("p1.png", 40, 30, Color.Red);
+            ShowPicForm form = OpenList(first, MakePicture("p2.png", 30, 50, Color.Blue));
             try
             {
                 PictureBox box = Ui.Get<PictureBox>(form, "pictureBox1");
@@ -136,6 +144,13 @@ namespace CoursePlayer.Tests
                         Assert.Equal(more, args.HasMorePages);
                     }
                 }
+
+                Ui.Run(() => Ui.Call(form, "btnNext_Click", form, EventArgs.Empty));
+                File.Delete(first);
+                Ui.Run(() => Ui.Call(form, "btnPrev_Click", form, EventArgs.Empty));
+                Assert.StartsWith("加载图像失败：", Ui.Messages[2]);
+                Key(form, "ShowPicForm_KeyDown", Keys.Right);
+                Assert.Equal("已经是最后一页", Ui.Messages[3]);
             }
             finally
             {
@@ -147,7 +162,7 @@ namespace CoursePlayer.Tests
             {
                 Key(one, "ShowPicForm_KeyDown", Keys.Right);
                 Key(one, "ShowPicForm_KeyDown", Keys.Left);
-                Assert.Equal(new[] { "已经是第一页", "已经是最后一页", "已经是第一页" }, Ui.Messages.GetRange(1, 3).ToArray());
+                Assert.Equal(new[] { "已经是最后一页", "已经是第一页" }, Ui.Messages.GetRange(4, 2).ToArray());
             }
             finally
             {
@@ -210,6 +225,20 @@ namespace CoursePlayer.Tests
                 Assert.StartsWith("图像已成功保存到", Ui.Messages.Last());
                 byte[] jpeg = File.ReadAllBytes(saved);
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { jpeg[0], jpeg[1] });
+
+                // The box still fits the picture (Zoom mode): a mark across its centre is saved
+                // across the picture's centre.
+                Size box = Ui.Run(() => Ui.Get<PictureBox>(form, "pictureBox1").ClientSize);
+                Ui.Run(() => { Ui.Get<ComboBox>(form, "_colorComboBox").SelectedIndex = 0; Ui.Get<ComboBox>(form, "_penWidthComboBox").SelectedIndex = 9; });
+                Mouse(form, "PictureBox1_MouseDown", box.Width / 2 - 40, box.Height / 2);
+                Mouse(form, "PictureBox1_MouseMove", box.Width / 2 + 40, box.Height / 2);
+                Mouse(form, "PictureBox1_MouseUp", box.Width / 2 + 40, box.Height / 2);
+                saved = Path.ChangeExtension(saved, ".png");
+                Ui.Run(() => Ui.Call(form, "btnSave_Click", form, EventArgs.Empty));
+                using (var merged = new Bitmap(saved))
+                {
+                    Assert.Contains(Enumerable.Range(48, 4), y => merged.GetPixel(53, y).R > 200 && merged.GetPixel(53, y).B < 100);
+                }
 
                 Ui.Run(() => Ui.Get<Button>(form, "_btnClearAll").PerformClick());
                 Assert.Empty(Lines());
