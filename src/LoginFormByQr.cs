@@ -48,13 +48,12 @@ namespace CoursePlayer
                 var response = await httpClient.GetStringAsync(url);
 
                 // The server reply is stored whole in uuid; the QR payload carries only the value
-                // extracted from its "uuid" field. If that field is missing, uuid1 is null and the
-                // payload ends after the "cosQRCodeLogin:" prefix, because the check below tests
-                // the raw reply, not uuid1.
+                // extracted from its "uuid" field. If that field is missing, no code is shown and
+                // no polling starts.
                 uuid = response.Trim();
                 string uuid1 = ExtractUuidWithRegex(uuid);
 
-                if (!string.IsNullOrEmpty(uuid))
+                if (!string.IsNullOrEmpty(uuid1))
                 {
                     GenerateQRCode("cosQRCodeLogin:"+ uuid1);
                     // Polling starts only after the QR image is set, so a check never runs against
@@ -207,6 +206,10 @@ namespace CoursePlayer
             catch (Exception ex)
             {
                 Console.WriteLine("Error: " + ex.Message);
+                // A failure after the timer stopped (the sign-in's licence step) is shown, with
+                // the refresh button to start again.
+                lblStatus.Text = ex.Message;
+                btnRefresh.Visible = !checkTimer.Enabled;
             }
         }
 
@@ -215,8 +218,8 @@ namespace CoursePlayer
         {
             isQrCodeValid = true;   //二维码恢复有效
             btnRefresh.Visible = true;
-            // A new UUID replaces the old one; the timer is restarted only if the request returns
-            // a non-empty reply.
+            // A new UUID replaces the old one; the timer is restarted only if the reply holds a
+            // uuid.
             GetUUID();
         }
 

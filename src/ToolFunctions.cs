@@ -127,7 +127,7 @@ namespace CoursePlayer
             {
                 WebRequest request = WebRequest.Create(url);
                 request.Method = "HEAD";
-                HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse();
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse())
                 if (httpWebResponse.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -446,12 +446,17 @@ namespace CoursePlayer
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(responseStream, Encoding.UTF8);
-                returnValue = sr.ReadToEnd();
-                sr.Close();
-                response.Close();
+                // The response and reader are closed on the error path too.
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    Stream responseStream = response.GetResponseStream();
+                    using (StreamReader sr = new StreamReader(responseStream, Encoding.UTF8))
+                    {
+                        returnValue = sr.ReadToEnd();
+                        sr.Close();
+                        response.Close();
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -517,8 +522,8 @@ namespace CoursePlayer
                 {
                     // 检查网络接口类型为以太网或Wi-Fi
                     if ((networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ||
-                         (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ethernet &&
-                          networkInterface.OperationalStatus == OperationalStatus.Up)) &&
+                         networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ethernet) &&
+                          networkInterface.OperationalStatus == OperationalStatus.Up &&
                         (networkInterface.GetIPProperties().GatewayAddresses.Count > 0))
                     {
                         isConnected = true;
