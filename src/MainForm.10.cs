@@ -447,6 +447,8 @@ namespace CoursePlayer
                                     }
                                 }
                             }
+                            // A course number listed twice (a trial catalogue read again) adds the course once.
+                            break;
                         }
                     }
                 }

@@ -35,8 +35,8 @@ namespace CoursePlayer
         {
             /// <summary>
             /// The callback is never continued here, so the browser's own download does not
-            /// proceed. The file is fetched separately by WebClient, and nothing is saved if the
-            /// dialog is cancelled.
+            /// proceed. The file is fetched separately by WebClient, whose progress and end are
+            /// shown, and nothing is saved if the dialog is cancelled.
             /// </summary>
             public void OnBeforeDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IBeforeDownloadCallback callback)
             {
@@ -60,6 +60,14 @@ namespace CoursePlayer
                         // 添加请求头以禁用缓存
                         webClient.Headers.Add("Cache-Control", "no-cache");
                         webClient.Headers.Add("Pragma", "no-cache");
+                        webClient.DownloadProgressChanged += (s, args) => mainForm.UpdateProgress(args.ProgressPercentage);
+                        webClient.DownloadFileCompleted += (s, args) =>
+                        {
+                            webClient.Dispose();
+                            mainForm.UpdateProgress(100);
+                            string message = args.Error == null ? GlobalResource.GetString("下载完毕！") : GlobalResource.GetString("下载文件时出错：") + args.Error.Message;
+                            mainForm.BeginInvoke(new Action(() => MessageBox.Show(message, GlobalResource.GetString("提示"))));
+                        };
 
                         // 使用异步方法下载文件
                         Task.Run(() =>
@@ -79,7 +87,7 @@ namespace CoursePlayer
 
             /// <summary>
             /// Progress and completion here come from the browser's download item, not from the
-            /// WebClient transfer.
+            /// WebClient transfer, which OnBeforeDownload reports itself.
             /// </summary>
             public void OnDownloadUpdated(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IDownloadItemCallback callback)
             {

@@ -175,8 +175,8 @@ namespace CoursePlayer
                     if (
                         parts.Length >= 6
                         && parts[0].Trim() == cos
-                        && parts[1].Trim() == "我的讲堂"
-                        && parts[3].Trim() == "活"
+                        && parts[1].Trim() == GlobalResource.GetString("我的讲堂")
+                        && parts[3].Trim() == GlobalResource.GetString("活")
                         )
                     {
                         // 获取有效字段（去除首尾空格）
@@ -516,8 +516,9 @@ namespace CoursePlayer
                     }
                     btnRefreshTreeView.BackColor = Color.Gainsboro;
                     // Whatever getCurriculum or getActivity left in treeView2 is saved, including
-                    // a "没有课程" placeholder. The error path of getCurriculum clears the tree first.
-                    if (!File.Exists(treeFilePath)) TreeSerializationHelper.SaveTreeToFile(treeView2, treeFilePath);
+                    // a "没有课程" placeholder. Their error paths clear the tree, and an empty tree
+                    // is not saved, so the next refresh asks the server again.
+                    if (!File.Exists(treeFilePath) && treeView2.Nodes.Count > 0) TreeSerializationHelper.SaveTreeToFile(treeView2, treeFilePath);
                 }
             }
             catch (Exception ex)

@@ -536,8 +536,8 @@ namespace CoursePlayer
 
                 btnRefreshTreeView_P3.BackColor = Color.Gainsboro;
 
-                //获取到课程数据之后，把数据存在本地缓存
-                if (!File.Exists(filePath))
+                //获取到课程数据之后，把数据存在本地缓存（出错时树已清空，空树不存）
+                if (!File.Exists(filePath) && treeView2_P3.Nodes.Count > 0)
                 {
                     MainForm.TreeSerializationHelper.SaveTreeToFile(treeView2_P3, filePath);
                 }

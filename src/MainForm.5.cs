@@ -238,8 +238,24 @@ namespace CoursePlayer
                                     CoursewareNodeData coursewareNodeData = new CoursewareNodeData { FileName = fileLink, Type = type2, PicListFiles = "" };
                                     tn2.Tag = coursewareNodeData;
 
-                                    // This branch has no picture-list conversion, so a JSON array
-                                    // Path stays as raw text and PicListFiles stays empty.
+                                    // A Path holding a JSON array of more than one entry becomes a
+                                    // picture list, as in the dated branch.
+                                    if (ToolFunctions.IsValidJson(fileLink))
+                                    {
+                                        var deserializedArray = JsonConvert.DeserializeObject<List<FilePath>>(coursewareNodeData.FileName);
+                                        if (deserializedArray.Count > 1)
+                                        {
+                                            fileLink = "";
+                                            type2 = "piclist";
+                                            coursewareNodeData = new CoursewareNodeData
+                                            {
+                                                FileName = fileLink,
+                                                Type = type2,
+                                                PicListFiles = string.Join("|", deserializedArray.Select(f => f.Path))
+                                            };
+                                            tn2.Tag = coursewareNodeData;
+                                        }
+                                    }
                                     if (type2 == "ChapterFile")
                                     {
                                         var extension = fileLink.Split('.')[fileLink.Split('.').Length - 1];

@@ -357,7 +357,8 @@ namespace CoursePlayer
                         try
                         {
                             InitializeDesktop(false, false, true, false, false, false);
-                            flowLayoutPanel1.Controls.Clear();
+                            // The previous thumbnails are released with their boxes.
+                            ClearFlowLayoutPanelResources();
                             // PicListFiles is a '|'-separated list of image URLs. Each URL is
                             // cached and decrypted on its own under its own MD5 name.
                             string[] picfilenames = data.PicListFiles.ToString().Split('|');
@@ -448,6 +449,7 @@ namespace CoursePlayer
 
                                 //按照比例计算缩略图的宽高
                                 Image thumbnail = img.GetThumbnailImage(nimageBoxWidth, nimageBoxHeight, null, IntPtr.Zero);
+                                img.Dispose();
 
                                 // 创建PictureBox控件并将图像赋值给PictureBox的Image属性
                                 PictureBox pictureBox = new PictureBox();
@@ -467,9 +469,9 @@ namespace CoursePlayer
                         }
                         catch (Exception ex)
                         {
-                            // Errors are only written to the console, so a failure leaves a partly
-                            // filled panel with no message.
+                            // A failure leaves a partly filled panel and says why.
                             Console.WriteLine("Error: " + ex.Message);
+                            MessageBox.Show(ex.Message);
                         }
 
                     }
@@ -729,9 +731,15 @@ namespace CoursePlayer
                         using (WebClient client = new WebClient())
                         {
                             // Text files are read directly from the URL on every click. They are
-                            // not cached or encrypted, and a network failure throws out of the
-                            // handler.
-                            textBox1.Text = client.DownloadString(fileOrURLName);
+                            // not cached or encrypted; a network failure is shown.
+                            try
+                            {
+                                textBox1.Text = client.DownloadString(fileOrURLName);
+                            }
+                            catch (Exception ex)
+                            {
+                                MessageBox.Show(ex.Message);
+                            }
                         }
                     }
                     else if (myNode.ImageIndex == 11)//在线课件

@@ -934,6 +934,9 @@ namespace CoursePlayer
             catch (Exception ex)
             {
                 System.Console.WriteLine("Error: " + ex.Message);
+                // The caller shows the error and stops at the first file that fails.
+                lblProgress.Text = GlobalResource.GetString("下载出错：") + ex.Message;
+                throw;
             }            
         }
 

@@ -642,8 +642,10 @@ namespace CoursePlayer
         private void axWindowsMediaPlayer1_MediaError(object sender, _WMPOCXEvents_MediaErrorEvent e)
         {
             MessageBox.Show(GlobalResource.GetString("无法播放媒体文件！文件可能已损坏，请点击鼠标右键重新下载。"), GlobalResource.GetString("提示"));
-            TreeNode node = treeView1.SelectedNode;
-            CoursewareNodeData nodeData = node.Tag as CoursewareNodeData;
+            // Only a material of the course tree has its copy deleted and is marked here.
+            TreeNode node = treeView1.Visible ? treeView1.SelectedNode : null;
+            CoursewareNodeData nodeData = node?.Tag as CoursewareNodeData;
+            if (nodeData == null) return;
             string fileNameTemplatepath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + nodeData.FileName;
             string tempFileName = GetTempFileFullPath(fileNameTemplatepath);
 

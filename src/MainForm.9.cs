@@ -304,6 +304,8 @@ namespace CoursePlayer
 				{
 					pictureBox1.SizeMode = PictureBoxSizeMode.CenterImage;
 				}
+				// The image was loaded only for its size: it is released at once.
+				image.Dispose();
 
 				// 清除PictureBox中原来的图片
 				if (pictureBox1.Image != null)
@@ -405,9 +407,12 @@ namespace CoursePlayer
 				}
 			}
 
-			// Clear removes the controls without disposing them. Their images were already
-			// released above.
+			// Clear removes the controls without disposing them, so they are disposed after it.
+			// Their images were already released above.
+			Control[] removed = new Control[flowLayoutPanel1.Controls.Count];
+			flowLayoutPanel1.Controls.CopyTo(removed, 0);
 			flowLayoutPanel1.Controls.Clear();
+			foreach (Control control in removed) control.Dispose();
 		}
 
 		/// <summary>

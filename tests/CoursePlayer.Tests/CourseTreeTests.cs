@@ -18,7 +18,8 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// First start: the course centre opens, the chosen series is saved, and the tree shows
-        /// the licensed course with grey materials; a lecture hall chosen later shows tab 平台讲堂;
+        /// the licensed course with grey materials, once however often it is licensed; a lecture
+        /// hall chosen later shows tab 平台讲堂;
         /// Cancel changes nothing.
         /// </summary>
         [Fact]
@@ -38,6 +39,11 @@ namespace CoursePlayer.Tests
                 Assert.NotNull(catalogue["MATH_101"]);
                 JObject definition = JObject.Parse(EncryptStringHelper.Decrypt(File.ReadAllText("Courses_Series_Definition/courses_series_definition.json"), "CURRICULUM_PASSWORD_PLACEHOLDER"));
                 Assert.Equal("1.0", definition["蜂堡未来思维课程"]["version"].ToString());
+
+                // A licensed course number listed twice (a trial catalogue read again) shows once.
+                MainForm.CourseNumList.Add("TEACHER_ENTRY");
+                Ui.Run(() => Ui.Call(form, "refreshTreeview"));
+                Assert.Equal(1, Ui.Run(() => tree.Nodes.Count));
 
                 Session.ChooseInCurriculumCenter(-1);
                 Ui.Run(() => Ui.Call(form, "toolStripBtnCurriculumCenter_Click", form, EventArgs.Empty));

@@ -114,7 +114,9 @@ namespace CoursePlayer.Tests
         /// <summary>
         /// Tab 平台讲堂 with the platform halls: undated and dated lesson trees; a folder and a
         /// single material download into Courses/NORMERO&lt;COSNUM&gt; in the XOR coding and open
-        /// as a picture list and a text, and from the control service's play_* paths.
+        /// as a picture list (the previous thumbnails released) and a text, and from the control
+        /// service's play_* paths; a text or
+        /// picture that the server lacks gives its error.
         /// </summary>
         [Fact]
         public void PlatformLectureHallTreesDownloadAndOpen()
@@ -144,6 +146,7 @@ namespace CoursePlayer.Tests
 
                 LeftClick(form, "treeView2_P3", "折纸步骤");
                 Assert.Equal(2, Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Controls.Count));
+                Control thumbnail = Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Controls[0]);
                 LeftClick(form, "treeView2_P3", "说明");
                 Assert.Contains("活动说明", Ui.Run(() => Ui.Get<TextBox>(form, "textBox1").Text));
                 // The control service's play_* paths open a material beside the selected one.
@@ -152,6 +155,16 @@ namespace CoursePlayer.Tests
                     Assert.Equal("ok", client.GetStringAsync("http://localhost:18088/api/course/play_number?coursewareName=" + Uri.EscapeDataString("折纸步骤")).Result);
                 }
                 Assert.True(Ui.Run(() => Ui.Get<FlowLayoutPanel>(form, "flowLayoutPanel1").Visible));
+                Assert.True(Ui.Run(() => thumbnail.IsDisposed));
+
+                // A text that cannot be fetched and a picture that cannot be downloaded say so.
+                Ui.Run(() => ((CoursewareNodeData)Session.Find(tree, "说明").Tag).FileName = "http://files.normero.example/normero/gone.txt");
+                LeftClick(form, "treeView2_P3", "说明");
+                Assert.Contains("404", Ui.Messages.Last());
+                Ui.Run(() => ((CoursewareNodeData)Session.Find(tree, "折纸步骤").Tag).PicListFiles = "http://files.normero.example/normero/gone.png");
+                RightClick(form, "treeView2_P3", "折纸步骤", "下载该课件");
+                Assert.Contains("404", Ui.Messages.Last());
+                Assert.StartsWith("下载出错：", Ui.Run(() => Ui.Get<Label>(form, "lblProgress").Text));
 
                 Choose(years, "2026");
                 Assert.Equal(new[] { "美术课" }, Items(types));
@@ -169,7 +182,8 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// Tab 我的讲堂's tree opens its materials through the same handler as tab 3: a folder
-        /// download, the video, an Office file in the browser pane, and the ADT node's QR code
+        /// download, the video (a broken copy only says so), an Office file in the browser pane,
+        /// and the ADT node's QR code
         /// with the teacher's staff ID;
         /// downloading the folder again asks first.
         /// </summary>
@@ -186,6 +200,9 @@ namespace CoursePlayer.Tests
                 LeftClick(form, "treeView2", "数字儿歌");
                 AxWindowsMediaPlayer player = Ui.Get<AxWindowsMediaPlayer>(form, "axWindowsMediaPlayer1");
                 Assert.Equal(WMPLib.WMPPlayState.wmppsPlaying, Ui.Run(() => player.playState));
+                File.Delete(Ui.Run(() => player.URL));
+                Ui.Run(() => player.Ctlcontrols.play());
+                Assert.Equal("无法播放媒体文件！文件可能已损坏，请点击鼠标右键重新下载。", Ui.Messages.Last());
                 LeftClick(form, "treeView2", "教案");
                 Assert.True(Ui.Run(() => Ui.Get<WebBrowser>(form, "webBrowser1").Visible && !Ui.Get<TextBox>(form, "textBox1").Visible));
 
@@ -347,8 +364,8 @@ namespace CoursePlayer.Tests
 
         /// <summary>
         /// What the halls rest on: an account with no halls hides the selectors, a material whose
-        /// file is missing on the server reports the download error, and a cache file that cannot
-        /// be read gives the code's message.
+        /// file is missing on the server reports the download error, a cache file that cannot be
+        /// read gives the code's message, and a refresh that fails saves no cache.
         /// </summary>
         [Fact]
         public void LectureHallsHandleMissingDataAndBrokenCaches()
@@ -368,6 +385,17 @@ namespace CoursePlayer.Tests
                 Ui.Messages.Clear();
                 Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
                 Assert.Contains("End of Stream", Ui.Messages.Single());
+
+                // With the network down the refresh fails and saves no cache, so the next one
+                // asks the server again.
+                File.Delete(cache);
+                IWebProxy proxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+                try { Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty)); }
+                finally { WebRequest.DefaultWebProxy = proxy; }
+                Assert.False(File.Exists(cache));
+                Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
+                Assert.Equal(new[] { "2026-03", "2026-04" }, Roots(tree));
             }
             finally
             {

@@ -159,7 +159,10 @@ namespace CoursePlayer.Tests
             }
         }
 
-        /// <summary>The embedded browser's back and forward follow its history; a new window needs the system browser.</summary>
+        /// <summary>
+        /// The embedded browser's back and forward follow its history; a new window needs the
+        /// system browser; a page's download reports its end or error.
+        /// </summary>
         [Fact]
         public void EmbeddedBrowserGoesBackAndForward()
         {
@@ -174,6 +177,19 @@ namespace CoursePlayer.Tests
                 Assert.Equal("https://www.coursehub.example/b", Ui.Get<string>(form, "currentUrl"));
                 Menu(form, "toolStripBtnNewWindow_Click");
                 Assert.Equal("无法在系统默认浏览器打开网页！", Ui.Messages.Last());
+
+                // A page's download goes to the chosen file and reports its end, or its error.
+                foreach (var (name, message) in new[] { ("notice.txt", "下载完毕！"), ("gone.txt", "下载文件时出错：") })
+                {
+                    string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                    Ui.OnDialog = dialog => Ui.SaveAs(dialog, target);
+                    int shown = Ui.Messages.Count;
+                    var item = new CefSharp.DownloadItem { SuggestedFileName = name, OriginalUrl = "http://files.normero.example/normero/" + name };
+                    Ui.Run(() => chromium.DownloadHandler.OnBeforeDownload(chromium, null, item, null));
+                    Assert.True(Ui.WaitFor(() => Ui.Messages.Count > shown), name);
+                    Assert.StartsWith(message, Ui.Messages.Last());
+                    Assert.Equal(name == "notice.txt", File.Exists(target) && new FileInfo(target).Length > 0);
+                }
             }
             finally
             {
