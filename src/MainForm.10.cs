@@ -153,6 +153,10 @@ namespace CoursePlayer
                         Console.WriteLine("Error: " + ex.Message);
                         MessageBox.Show("'" + curriculum_name + "'" + GlobalResource.GetString("文件获取失败！"), GlobalResource.GetString("提示"));
                     }
+                    finally
+                    {
+                        wb.Dispose();
+                    }
                 }
 
                 try

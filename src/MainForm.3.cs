@@ -689,6 +689,11 @@ namespace CoursePlayer
         /// </summary>
         private void btnActivity_Click(object sender, EventArgs e)
         {
+            if (IsOffline)
+            {
+                MessageBox.Show(GlobalResource.GetString("离线模式下该功能无法使用！"), GlobalResource.GetString("提示"));
+                return;
+            }
             if (lblProgress.Text.IndexOf(GlobalResource.GetString("下载进度")) != -1 || lblProgress.Text.IndexOf(GlobalResource.GetString("正在下载...")) != -1)
             {
                 System.Windows.Forms.MessageBox.Show(GlobalResource.GetString("请等待文件下载完成后再操作！"), GlobalResource.GetString("提示"));

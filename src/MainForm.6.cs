@@ -806,8 +806,8 @@ namespace CoursePlayer
                     return;
                 }
 
-                //每次点击节点时，只显示当前选中的节点，不显示上次选中的节点
-                treeView2.SelectedNode = treeNode;
+                //每次点击节点时，只显示当前选中的节点，不显示上次选中的节点（所点的那棵树）
+                treeView2_P3.SelectedNode = treeNode;
                 //首先获取当前选定的节点，存储在树中的ID和名称  
                 CoursewareNodeData data = treeNode.Tag as CoursewareNodeData;
                 //创建右菜单

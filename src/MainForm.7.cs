@@ -466,6 +466,8 @@ namespace CoursePlayer
         #region DownloadCompletedCallback
         private void DownloadCompletedCallback(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            // Each download has a WebClient of its own, released when it ends.
+            (sender as WebClient)?.Dispose();
             try
             {
                 this.Invoke(new System.Action(() =>

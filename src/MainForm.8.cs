@@ -864,13 +864,17 @@ namespace CoursePlayer
 
                             try
                             {
-                                browser.FrameLoadEnd += (s, args) =>
+                                // The handler removes itself and closes its loading form once the page is in.
+                                EventHandler<FrameLoadEndEventArgs> onLoaded = null;
+                                onLoaded = (s, args) =>
                                 {
                                     if (args.Frame.IsMain)
                                     {
-                                        this.Invoke(new Action(() => loadingForm.Hide()));
+                                        browser.FrameLoadEnd -= onLoaded;
+                                        this.Invoke(new Action(() => loadingForm.Close()));
                                     }
                                 };
+                                browser.FrameLoadEnd += onLoaded;
                             }
                             catch (System.Exception ex)
                             {

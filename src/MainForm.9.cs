@@ -920,9 +920,11 @@ namespace CoursePlayer
 				}
 
 				//添加右键菜单项
+				buttonContextMenu?.Dispose();
 				buttonContextMenu = new ContextMenuStrip();
 
-				// A fresh context menu is built each time this tab is selected.
+				// A fresh context menu is built each time this tab is selected; the old one is
+				// released and the button's handler is subscribed once.
 				ToolStripMenuItem itemA = new ToolStripMenuItem("清空缓存");
 				itemA.Click += ItemA_Click;
 				buttonContextMenu.Items.Add(itemA);
@@ -934,6 +936,7 @@ namespace CoursePlayer
 				buttonContextMenu.Items.Add(cancelItem);
 
 				// 将按钮的MouseDown事件处理程序分配给按钮
+				btnRefreshTreeView.MouseDown -= btnRefreshTreeView_MouseDown;
 				btnRefreshTreeView.MouseDown += btnRefreshTreeView_MouseDown;
 			}
 			else if (tabControl1.SelectedTab.Name == "tabPage3")
@@ -952,6 +955,7 @@ namespace CoursePlayer
 				}
 
 				//添加右键菜单项
+				buttonContextMenu_P3?.Dispose();
 				buttonContextMenu_P3 = new ContextMenuStrip();
 
 				ToolStripMenuItem itemA = new ToolStripMenuItem("清空缓存");
@@ -963,6 +967,7 @@ namespace CoursePlayer
 				cancelItem.Click += ItemCancel_P3_Click;
 				buttonContextMenu_P3.Items.Add(cancelItem);
 
+				btnRefreshTreeView_P3.MouseDown -= btnRefreshTreeView_P3_MouseDown;
 				btnRefreshTreeView_P3.MouseDown += btnRefreshTreeView_P3_MouseDown;
 			}
 		}

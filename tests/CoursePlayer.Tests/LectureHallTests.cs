@@ -112,11 +112,11 @@ namespace CoursePlayer.Tests
         }
 
         /// <summary>
-        /// Tab 平台讲堂 with the platform halls: undated and dated lesson trees; a folder and a
-        /// single material download into Courses/NORMERO&lt;COSNUM&gt; in the XOR coding and open
-        /// as a picture list (the previous thumbnails released) and a text, and from the control
-        /// service's play_* paths; a text or
-        /// picture that the server lacks gives its error.
+        /// Tab 平台讲堂 with the platform halls: undated and dated lesson trees (a failed refresh
+        /// saves no cache); a folder and a single material download into
+        /// Courses/NORMERO&lt;COSNUM&gt; in the XOR coding and open as a picture list (the previous
+        /// thumbnails released) and a text, and from the control service's play_* paths; a text
+        /// or picture that the server lacks gives its error.
         /// </summary>
         [Fact]
         public void PlatformLectureHallTreesDownloadAndOpen()
@@ -132,7 +132,17 @@ namespace CoursePlayer.Tests
                 Assert.Equal(new[] { "手工课" }, Items(types));
                 Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
                 Assert.Equal(new[] { "折纸" }, Roots(tree));
-                Assert.True(File.Exists("TreeCache/COS1001-平台讲堂-平台美术讲堂-课-日期不挂钩-手工课.tree"));
+                string cache = "TreeCache/COS1001-平台讲堂-平台美术讲堂-课-日期不挂钩-手工课.tree";
+                Assert.True(File.Exists(cache));
+                // A refresh with the network down saves no cache; the next one asks the server.
+                File.Delete(cache);
+                IWebProxy proxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+                try { Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty)); }
+                finally { WebRequest.DefaultWebProxy = proxy; }
+                Assert.False(File.Exists(cache));
+                Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
+                Assert.Equal(new[] { "折纸" }, Roots(tree));
 
                 RightClick(form, "treeView2_P3", "折纸", "下载该目录");
                 WaitBlack(form, "treeView2_P3", "折纸步骤", "说明");
