@@ -182,13 +182,21 @@ namespace CoursePlayer
         }      
         private void ShowPicForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (images != null) foreach (Image old in images) old.Dispose();
             if (pictureBox1.Image != null)
             {
                 pictureBox1.Image.Dispose();
                 pictureBox1.Image = null;
             }
+        }
+        /// <summary>
+        /// Releases the copy that zoom, print or save last loaded into originalImage, unless it is
+        /// the picture on show.
+        /// </summary>
+        private void ReleaseReloadedImage()
+        {
+            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
         }
         private void btnPrev_Click(object sender, EventArgs e)
         {
@@ -293,7 +301,7 @@ namespace CoursePlayer
         }
         private void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -324,7 +332,7 @@ namespace CoursePlayer
         }
         private void btnPrintAll_Click(object sender, EventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             // The pictures of the previous print are released before they are loaded again.
             if (images != null) foreach (Image old in images) old.Dispose();
             if (_isFromflowLayoutPanel)
@@ -392,14 +400,13 @@ namespace CoursePlayer
         }
         private void btnZoomIn_Click(object sender, EventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
                 // The file is reloaded on each click so the new size is resampled from the
                 // full-size source. Scaling the previous scaled bitmap again would lose quality.
-                // The copy loaded by the previous click is released first, unless it is shown.
                 originalImage = Image.FromFile(data.ImageFilePath);
             }
             else
@@ -420,7 +427,7 @@ namespace CoursePlayer
         }
         private void btnZoomOut_Click(object sender, EventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -443,7 +450,7 @@ namespace CoursePlayer
         }
         private void btnResetSize_Click(object sender, EventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
@@ -874,7 +881,7 @@ namespace CoursePlayer
         }
         private void btnSave_Click(object sender, EventArgs e)
         {
-            if (!object.ReferenceEquals(originalImage, pictureBox1.Image)) originalImage?.Dispose();
+            ReleaseReloadedImage();
             if (_isFromflowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];

@@ -103,6 +103,15 @@ namespace CoursePlayer.Tests
             Session.Click(form, treeName, treeName == "treeView2" ? "treeView2_MouseDown" : "treeView2_P3_MouseDown", Session.Find(tree, node));
         }
 
+        /// <summary>Runs a UI action while every request goes to a closed local port.</summary>
+        private static void WithNetworkDown(Action action)
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            try { Ui.Run(action); }
+            finally { WebRequest.DefaultWebProxy = proxy; }
+        }
+
         private static void WaitBlack(MainForm form, string treeName, params string[] nodes)
         {
             TreeView tree = Ui.Get<TreeView>(form, treeName);
@@ -136,10 +145,7 @@ namespace CoursePlayer.Tests
                 Assert.True(File.Exists(cache));
                 // A refresh with the network down saves no cache; the next one asks the server.
                 File.Delete(cache);
-                IWebProxy proxy = WebRequest.DefaultWebProxy;
-                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
-                try { Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty)); }
-                finally { WebRequest.DefaultWebProxy = proxy; }
+                WithNetworkDown(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
                 Assert.False(File.Exists(cache));
                 Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
                 Assert.Equal(new[] { "折纸" }, Roots(tree));
@@ -399,10 +405,7 @@ namespace CoursePlayer.Tests
                 // With the network down the refresh fails and saves no cache, so the next one
                 // asks the server again.
                 File.Delete(cache);
-                IWebProxy proxy = WebRequest.DefaultWebProxy;
-                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
-                try { Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty)); }
-                finally { WebRequest.DefaultWebProxy = proxy; }
+                WithNetworkDown(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
                 Assert.False(File.Exists(cache));
                 Ui.Run(() => Ui.Call(form, "btnRefreshTreeView_Click", form, EventArgs.Empty));
                 Assert.Equal(new[] { "2026-03", "2026-04" }, Roots(tree));
