@@ -167,7 +167,7 @@ namespace CoursePlayer
                         {
                             // 对于其它类型课件，使用 FileName（可能为典藏封面图片或其它课件文件）
                             string picListStr = data.FileName;
-                            if (node.ImageIndex == 6)
+                            if (node.ImageIndex == CommonConst.ICON_PIC)
                             {
                                 string urlPattern = @"(http[s]?://[^\s""]+)";
                                 Match match = Regex.Match(data.FileName, urlPattern);

@@ -297,8 +297,8 @@ namespace CoursePlayer
 
                             if (tnCourse_module.Text == GlobalResource.GetString("备课入口"))
                             {
-                                tnCourse_module.ImageIndex = 0;
-                                tnCourse_module.SelectedImageIndex = 0;
+                                tnCourse_module.ImageIndex = CommonConst.ICON_FROG;
+                                tnCourse_module.SelectedImageIndex = CommonConst.ICON_FROG;
                             }
 
 
@@ -373,8 +373,8 @@ namespace CoursePlayer
                                     // CoursewareNodeData. Changing this value means changing every
                                     // Tag.ToString() == "category" test.
                                     tnCourseware_module_category.Tag = "category";
-                                    tnCourseware_module_category.ImageIndex = 2;
-                                    tnCourseware_module_category.SelectedImageIndex = 2;
+                                    tnCourseware_module_category.ImageIndex = CommonConst.ICON_FOLDER;
+                                    tnCourseware_module_category.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                     tnCourse_module.Nodes.Add(tnCourseware_module_category);
 
                                     // checkNull stays true until one material in this category is
@@ -497,42 +497,42 @@ namespace CoursePlayer
 
             if (type.ToLower() == "mp4")
             {
-                return 3;
+                return CommonConst.ICON_VIDEO;
             }
             else if (type.ToLower() == "pdf")
             {
-                return 4;
+                return CommonConst.ICON_PDF;
             }
             else if (type.ToLower() == "piclist")
             {
-                return 5;
+                return CommonConst.ICON_PICLIST;
             }
             else if (type.ToLower() == "pic" || type.ToLower() == "png" || type.ToLower() == "jpg" || type.ToLower() == "gif" || type.ToLower() == "bmp")
             {
-                return 6;
+                return CommonConst.ICON_PIC;
             }
             else if (type.ToLower() == "word" || type.ToLower() == "docx" || type.ToLower() == "doc")
             {
-                return 7;
+                return CommonConst.ICON_WORD;
             }
             else if (type.ToLower() == "powerpoint" || type.ToLower() == "pptx" || type.ToLower() == "ppt")
             {
-                return 8;
+                return CommonConst.ICON_PPT;
             }
             else if (type.ToLower() == "excel" || type.ToLower() == "xlsx" || type.ToLower() == "xls")
             {
-                return 9;
+                return CommonConst.ICON_EXCEL;
             }
             else if (type.ToLower() == "text" || type.ToLower() == "txt")
             {
-                return 10;
+                return CommonConst.ICON_TXT;
             }
             else if (type.ToLower() == "url")
             {
-                return 11;
+                return CommonConst.ICON_URL;
             }
 
-            return 12;  // 默认图标
+            return CommonConst.ICON_NONE;  // 默认图标
         }
 
         // 判断路径是否位于指定目录之内

@@ -85,7 +85,7 @@ namespace CoursePlayer
                     // Icon indices set the file type: 3 video, 4 PDF, 5 picture set, 6 picture, 7
                     // HTML, 8 word, 9 excel, 10 text, 11 online courseware. Any other index shows
                     // an "unsupported" message.
-                    if (myNode.ImageIndex == 3)//视频文件
+                    if (myNode.ImageIndex == CommonConst.ICON_VIDEO)//视频文件
                     {
                         InitializeDesktop(true, false, false, false, false, false);
                         {
@@ -150,7 +150,7 @@ namespace CoursePlayer
 
                         }
                     }
-                    else if (myNode.ImageIndex == 4)// pdf文件内置显示
+                    else if (myNode.ImageIndex == CommonConst.ICON_PDF)// pdf文件内置显示
                     {
                         // The viewer pane is shown first. The image path below switches panes
                         // again after conversion.
@@ -351,7 +351,7 @@ namespace CoursePlayer
                         }
 
                     }
-                    else if (myNode.ImageIndex == 5)//图片集文件
+                    else if (myNode.ImageIndex == CommonConst.ICON_PICLIST)//图片集文件
                     {
 
                         try
@@ -475,7 +475,7 @@ namespace CoursePlayer
                         }
 
                     }
-                    else if (myNode.ImageIndex == 6)//图片文件
+                    else if (myNode.ImageIndex == CommonConst.ICON_PIC)//图片文件
                     {
                         InitializeDesktop(false, false, false, true, false, false);
                         // Picture nodes may hold text around a URL. Only the first http or https
@@ -557,7 +557,7 @@ namespace CoursePlayer
                         }
 
                     }
-                    else if (myNode.ImageIndex == 7)//HTML文件
+                    else if (myNode.ImageIndex == CommonConst.ICON_WORD)//word文件
                     {
                         InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
@@ -616,7 +616,7 @@ namespace CoursePlayer
                             }
                         }
                     }
-                    else if (myNode.ImageIndex == 8)//word文件
+                    else if (myNode.ImageIndex == CommonConst.ICON_PPT)//ppt文件
                     {
                         InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
@@ -671,7 +671,7 @@ namespace CoursePlayer
                             }
                         }
                     }
-                    else if (myNode.ImageIndex == 9)//EXCEL
+                    else if (myNode.ImageIndex == CommonConst.ICON_EXCEL)//EXCEL
                     {
                         InitializeDesktop(false, false, false, false, false, true);
                         string fileOrURLName = data.FileName;
@@ -724,7 +724,7 @@ namespace CoursePlayer
                             }
                         }
                     }
-                    else if (myNode.ImageIndex == 10)//文本文件
+                    else if (myNode.ImageIndex == CommonConst.ICON_TXT)//文本文件
                     {
                         InitializeDesktop(false, false, false, false, true, false);
                         string fileOrURLName = data.FileName;
@@ -742,7 +742,7 @@ namespace CoursePlayer
                             }
                         }
                     }
-                    else if (myNode.ImageIndex == 11)//在线课件
+                    else if (myNode.ImageIndex == CommonConst.ICON_URL)//在线课件
                     {
                         // Online courseware is only shown in a browser and never downloaded. The
                         // right-click menu also hides download for "url" nodes.
@@ -797,11 +797,11 @@ namespace CoursePlayer
                 treeNode.SelectedImageIndex = treeNode.ImageIndex;
 
                 // 检查SelectedImageIndex是否为特定值，如果不是，则继续执行  
-                if (treeNode.SelectedImageIndex == 13)
+                if (treeNode.SelectedImageIndex == CommonConst.ICON_ADTQRCODE)
                 {
                     return;
                 }
-                if (treeNode.SelectedImageIndex == 10)
+                if (treeNode.SelectedImageIndex == CommonConst.ICON_TXT)
                 {
                     return;
                 }
@@ -820,7 +820,7 @@ namespace CoursePlayer
                 bool isFileDownload = false;
 
                 // A picture set counts as downloaded as soon as any one of its images is cached.
-                if (treeNode.SelectedImageIndex == 5)//如果是图片集文件我们根据第一张图片是否存在判断
+                if (treeNode.SelectedImageIndex == CommonConst.ICON_PICLIST)//如果是图片集文件我们根据第一张图片是否存在判断
                 {
                     //判断是否下载过图片集
                     string[] picfilenames = data.PicListFiles.ToString().Split('|');
@@ -841,7 +841,7 @@ namespace CoursePlayer
                         }
                     }
                 }
-                else if (treeNode.SelectedImageIndex == 6)//如果是图片，我们根据文件名称是否存在
+                else if (treeNode.SelectedImageIndex == CommonConst.ICON_PIC)//如果是图片，我们根据文件名称是否存在
                 {
                     string regexString = @"(http[s]?://[^\s\""]+)"; // 匹配URL的正则表达式 
 
@@ -851,7 +851,7 @@ namespace CoursePlayer
 
 
                     // In this branch ImageIndex is 6, so the extension is always ".tmp".
-                    string tempFileExtentionName = (treeNode.ImageIndex == 3) ? ".mp4" : ".tmp";
+                    string tempFileExtentionName = (treeNode.ImageIndex == CommonConst.ICON_VIDEO) ? ".mp4" : ".tmp";
 
                     //文件没下载并存在
                     string localFilePath = Path.Combine(MyNormeroCourseFolder, md5tmp + tempFileExtentionName);
@@ -870,7 +870,7 @@ namespace CoursePlayer
                     // Video checks look for "<md5>.mp4" as the plain file, while the left-click
                     // branch checks "<md5>.tmp". Either can turn the label to "re-download"
                     // through the encrypted file.
-                    string tempFileExtentionName = (treeNode.ImageIndex == 3) ? ".mp4" : ".tmp";
+                    string tempFileExtentionName = (treeNode.ImageIndex == CommonConst.ICON_VIDEO) ? ".mp4" : ".tmp";
 
                     //文件没下载并存在
                     string localFilePath = Path.Combine(MyNormeroCourseFolder, md5tmp + tempFileExtentionName);
@@ -944,7 +944,7 @@ namespace CoursePlayer
                 string md5name =data.FileName;
                 // Pictures use the URL found in the node text as the cache key and as the download
                 // source, matching the left-click branch.
-                if (myNode.SelectedImageIndex == 6)
+                if (myNode.SelectedImageIndex == CommonConst.ICON_PIC)
                 {
                     string regexString = @"(http[s]?://[^\s\""]+)"; // 匹配URL的正则表达式 
                     // 在字符串中搜索匹配项
@@ -965,7 +965,7 @@ namespace CoursePlayer
                     try
                     {
                         //如果是图片文件，那么需要先置空后再重新赋值，否则文件无权限。
-                        if (myNode.SelectedImageIndex == 6)
+                        if (myNode.SelectedImageIndex == CommonConst.ICON_PIC)
                         {
                             if (pictureBox1.Image != null)
                             {
@@ -974,7 +974,7 @@ namespace CoursePlayer
                             }
                         }
                         //如果是PDF文件，也需要先置空后再重新赋值，否则文件无权限。
-                        if (myNode.SelectedImageIndex == 4)
+                        if (myNode.SelectedImageIndex == CommonConst.ICON_PDF)
                         {
                             if (pdfViewer1.Document != null)
                             {

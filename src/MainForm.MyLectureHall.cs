@@ -650,8 +650,8 @@ namespace CoursePlayer
                                 string dateNodeName = yearOfPart3 + string.Format("-{0:D2}", month); ;
                                 TreeNode dateNode = new TreeNode(dateNodeName);
                                 dateNode.Tag = "category";
-                                dateNode.ImageIndex = 1;
-                                dateNode.SelectedImageIndex = 1;
+                                dateNode.ImageIndex = CommonConst.ICON_COMPUTER;
+                                dateNode.SelectedImageIndex = CommonConst.ICON_COMPUTER;
                                 dateNode.ToolTipText = dateNodeName;
                                 treeView2.Nodes.Add(dateNode);
                                 for (int j = 0; j < resultList["data"].Count(); j++)
@@ -662,8 +662,8 @@ namespace CoursePlayer
                                     // 以下为课程中的轮次创建树节点
                                     TreeNode resourceNode = new TreeNode(calendarName);
                                     resourceNode.Tag = "category";
-                                    resourceNode.ImageIndex = 2;
-                                    resourceNode.SelectedImageIndex = 2;
+                                    resourceNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                    resourceNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                     resourceNode.ToolTipText = calendarName;
                                     dateNode.Nodes.Add(resourceNode);
                                     TreeNode subResourceNode = null;
@@ -704,14 +704,14 @@ namespace CoursePlayer
                                         // Nodes with icon 10 or 11 are never greyed. Icon 5 is
                                         // treated as a picture list and icon 6 as a chapter image
                                         // when choosing the key to check.
-                                        if (subResourceNode.ImageIndex != 10 && subResourceNode.ImageIndex != 11)//对目标Normero文档进行颜色上的区分
+                                        if (subResourceNode.ImageIndex != CommonConst.ICON_TXT && subResourceNode.ImageIndex != CommonConst.ICON_URL)//对目标Normero文档进行颜色上的区分
                                         {
                                             string menuItemTitle = strPath;
-                                            if (subResourceNode.ImageIndex == 5)
+                                            if (subResourceNode.ImageIndex == CommonConst.ICON_PICLIST)
                                             {
                                                 menuItemTitle = nodeData.PicListFiles.Split('|')[0];
                                             }
-                                            else if (subResourceNode.ImageIndex == 6)
+                                            else if (subResourceNode.ImageIndex == CommonConst.ICON_PIC)
                                             {
                                                 string pattern = @"(http[s]?://[^\s\""]+)";
                                                 Match match = Regex.Match(strPath, pattern);
@@ -741,8 +741,8 @@ namespace CoursePlayer
                         if (isEmptyCalendar)
                         {
                             TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
-                            noCourseNode.ImageIndex = 14;
-                            noCourseNode.SelectedImageIndex = 14;
+                            noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2.Nodes.Add(noCourseNode); // 加入展示
                         }
                     }
@@ -766,8 +766,8 @@ namespace CoursePlayer
                                 string calendarId = tcData["ID"].ToString();
                                 // 以下为课程中的轮次创建树节点
                                 TreeNode resourceNode = new TreeNode(calendarName);
-                                resourceNode.ImageIndex = 2;
-                                resourceNode.SelectedImageIndex = 2;
+                                resourceNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                resourceNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                 resourceNode.ToolTipText = calendarName;
                                 treeView2.Nodes.Add(resourceNode);
                                 TreeNode subResourceNode = null;
@@ -827,14 +827,14 @@ namespace CoursePlayer
                                         subResourceNode.ImageIndex = getIconIndexByFileType(calenType);
                                         subResourceNode.SelectedImageIndex = getIconIndexByFileType(calenType);
                                     }
-                                    if (subResourceNode.ImageIndex != 10 && subResourceNode.ImageIndex != 11)//对目标Normero文档进行颜色上的区分
+                                    if (subResourceNode.ImageIndex != CommonConst.ICON_TXT && subResourceNode.ImageIndex != CommonConst.ICON_URL)//对目标Normero文档进行颜色上的区分
                                     {
                                         string menuItemTitle = strPath;
-                                        if (subResourceNode.ImageIndex == 5)
+                                        if (subResourceNode.ImageIndex == CommonConst.ICON_PICLIST)
                                         {
                                             menuItemTitle = nodeData.PicListFiles.Split('|')[0];
                                         }
-                                        else if (subResourceNode.ImageIndex == 6)
+                                        else if (subResourceNode.ImageIndex == CommonConst.ICON_PIC)
                                         {
                                             string pattern = @"(http[s]?://[^\s\""]+)";
                                             Match match = Regex.Match(strPath, pattern);
@@ -859,8 +859,8 @@ namespace CoursePlayer
                         else
                         {
                             TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
-                            noCourseNode.ImageIndex = 14;
-                            noCourseNode.SelectedImageIndex = 14;
+                            noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2.Nodes.Add(noCourseNode); // 加入展示
                         }
                     }
@@ -881,8 +881,8 @@ namespace CoursePlayer
             else
             {
                 TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
-                noCourseNode.ImageIndex = 14;
-                noCourseNode.SelectedImageIndex = 14;
+                noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                 treeView2.Nodes.Add(noCourseNode); // 加入展示
             }
             loadingProgress.Close();

@@ -81,8 +81,8 @@ namespace CoursePlayer
 
                                 TreeNode childNode = new TreeNode(nodeText1);
                                 childNode.Tag = "category";
-                                childNode.ImageIndex = 1;
-                                childNode.SelectedImageIndex = 1; //设置选中的树节点图标为imagelist的下标1的图片
+                                childNode.ImageIndex = CommonConst.ICON_COMPUTER;
+                                childNode.SelectedImageIndex = CommonConst.ICON_COMPUTER; //设置选中的树节点图标为imagelist的下标1的图片
                                 childNode.ToolTipText = nodeText1;
                                 treeView2.Nodes.Add(childNode);
                                 for (int j = 0; j < jsonResult1["data"].Count(); j++)
@@ -94,8 +94,8 @@ namespace CoursePlayer
 
                                     TreeNode childNode1 = new TreeNode(text1);
                                     childNode1.Tag = "category";
-                                    childNode1.ImageIndex = 2;
-                                    childNode1.SelectedImageIndex = 2;
+                                    childNode1.ImageIndex = CommonConst.ICON_FOLDER;
+                                    childNode1.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                     childNode1.ToolTipText = text1; //设置树节点提示内容
                                     childNode.Nodes.Add(childNode1);
 
@@ -173,18 +173,18 @@ namespace CoursePlayer
                                         }
                                         // Entries with icon index 10 or 11 are never checked for a
                                         // local copy and so are never greyed out.
-                                        if (childNode2.ImageIndex != 10 && childNode2.ImageIndex != 11)
+                                        if (childNode2.ImageIndex != CommonConst.ICON_TXT && childNode2.ImageIndex != CommonConst.ICON_URL)
                                         {
                                             string sourceUrl = text4;
                                             // For index 5 the first picture of the "|"-joined list
                                             // stands for the whole entry when looking for a local
                                             // copy. This relies on PicListFiles holding at least
                                             // one path.
-                                            if (childNode2.ImageIndex == 5)
+                                            if (childNode2.ImageIndex == CommonConst.ICON_PICLIST)
                                             {
                                                 sourceUrl = data.PicListFiles.Split('|')[0];
                                             }
-                                            else if (childNode2.ImageIndex == 6)
+                                            else if (childNode2.ImageIndex == CommonConst.ICON_PIC)
                                             {
                                                 // 正则表达式匹配模式
                                                 // 匹配以 http:// 或 https:// 开头，直到遇到空格或双引号为止的整个连续非特殊字符序列
@@ -236,8 +236,8 @@ namespace CoursePlayer
                                             CalendarId = text2,
                                             CourseName = CourseName + "-" + text1,
                                         };
-                                        node.ImageIndex = 13;
-                                        node.SelectedImageIndex = 13;
+                                        node.ImageIndex = CommonConst.ICON_ADTQRCODE;
+                                        node.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
                                         childNode1.Nodes.Add(node);
                                     }
                                 }
@@ -250,8 +250,8 @@ namespace CoursePlayer
                         if (noActivityFound)
                         {
                             TreeNode childNode = new TreeNode(GlobalResource.GetString("没有活动"));
-                            childNode.ImageIndex = 14;
-                            childNode.SelectedImageIndex = 14;
+                            childNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            childNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2.Nodes.Add(childNode);
                         }
 
@@ -277,8 +277,8 @@ namespace CoursePlayer
                                 int seniorLevelCount = Convert.ToInt32(jsonResult["TargetSettingNum"]);
 
                                 TreeNode childNode = new TreeNode(text1);
-                                childNode.ImageIndex = 2;
-                                childNode.SelectedImageIndex = 2;
+                                childNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                childNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                 childNode.ToolTipText = text1;//设置树节点提示内容
                                 treeView2.Nodes.Add(childNode);
                                 string name = GlobalResource.GetString("ADT观察记录");
@@ -344,14 +344,14 @@ namespace CoursePlayer
                                         childNode2.ImageIndex = getIconIndexByFileType(text5);
                                         childNode2.SelectedImageIndex = getIconIndexByFileType(text5);
                                     }
-                                    if (childNode2.ImageIndex != 10 && childNode2.ImageIndex != 11)
+                                    if (childNode2.ImageIndex != CommonConst.ICON_TXT && childNode2.ImageIndex != CommonConst.ICON_URL)
                                     {
                                         string sourceUrl = text4;
-                                        if (childNode2.ImageIndex == 5)
+                                        if (childNode2.ImageIndex == CommonConst.ICON_PICLIST)
                                         {
                                             sourceUrl = data.PicListFiles.Split('|')[0];
                                         }
-                                        else if (childNode2.ImageIndex == 6)
+                                        else if (childNode2.ImageIndex == CommonConst.ICON_PIC)
                                         {
                                             // 正则表达式匹配模式
                                             // 匹配以 http:// 或 https:// 开头，直到遇到空格或双引号为止的整个连续非特殊字符序列
@@ -393,8 +393,8 @@ namespace CoursePlayer
                                         CalendarId = text2,
                                         CourseName = CourseName + "-" + text1,
                                     };
-                                    node.ImageIndex = 13;
-                                    node.SelectedImageIndex = 13;
+                                    node.ImageIndex = CommonConst.ICON_ADTQRCODE;
+                                    node.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
                                     childNode.Nodes.Add(node);
                                 }
                             }
@@ -402,8 +402,8 @@ namespace CoursePlayer
                         else
                         {
                             TreeNode childNode = new TreeNode(GlobalResource.GetString("没有活动"));
-                            childNode.ImageIndex = 14;
-                            childNode.SelectedImageIndex = 14;
+                            childNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            childNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2.Nodes.Add(childNode);
                         }
                     }
@@ -413,8 +413,8 @@ namespace CoursePlayer
                 else
                 {
                     TreeNode childNode2 = new TreeNode(GlobalResource.GetString("没有活动"));
-                    childNode2.ImageIndex = 14;
-                    childNode2.SelectedImageIndex = 14;
+                    childNode2.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    childNode2.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                     treeView2.Nodes.Add(childNode2);
                 }
 

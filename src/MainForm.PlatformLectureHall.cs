@@ -671,8 +671,8 @@ namespace CoursePlayer
                                 //设置一个月份列表
                                 TreeNode myCategory_month = new TreeNode(month_name);
                                 myCategory_month.Tag = "category";
-                                myCategory_month.ImageIndex = 1;
-                                myCategory_month.SelectedImageIndex = 1;
+                                myCategory_month.ImageIndex = CommonConst.ICON_COMPUTER;
+                                myCategory_month.SelectedImageIndex = CommonConst.ICON_COMPUTER;
                                 myCategory_month.ToolTipText = month_name;
                                 treeView2_P3.Nodes.Add(myCategory_month);
 
@@ -687,8 +687,8 @@ namespace CoursePlayer
                                     // 构建课程树
                                     TreeNode myCategory = new TreeNode(CalendarName);
                                     myCategory.Tag = "category";
-                                    myCategory.ImageIndex = 2;
-                                    myCategory.SelectedImageIndex = 2;
+                                    myCategory.ImageIndex = CommonConst.ICON_FOLDER;
+                                    myCategory.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                     myCategory.ToolTipText = CalendarName;
                                     myCategory_month.Nodes.Add(myCategory);
 
@@ -721,15 +721,15 @@ namespace CoursePlayer
                                         }
 
                                         //除去空节点和文件夹节点是本地的，其他节点就设置为灰色
-                                        if (courseNode.ImageIndex != 10 && courseNode.ImageIndex != 11)
+                                        if (courseNode.ImageIndex != CommonConst.ICON_TXT && courseNode.ImageIndex != CommonConst.ICON_URL)
                                         {
                                             string fileNameOrURL = path;
 
-                                            if (courseNode.ImageIndex == 5) // 图片列表类型
+                                            if (courseNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
                                             {
                                                 fileNameOrURL = nodeTag.PicListFiles.Split('|')[0];
                                             }
-                                            else if (courseNode.ImageIndex == 6) // 图文混编类型
+                                            else if (courseNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
                                             {
                                                 // 使用正则表达式提取FileName字段中的URL
                                                 string regexStr = @"(http[s]?://[^\s\""]+)";
@@ -762,8 +762,8 @@ namespace CoursePlayer
                         {
                             //如果没有课件，也得显示一个节点，因为确实第一个日历节点下没有课件
                             TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                            courseNode1.ImageIndex = 14;
-                            courseNode1.SelectedImageIndex = 14;
+                            courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2_P3.Nodes.Add(courseNode1);
                         }
                     }
@@ -785,8 +785,8 @@ namespace CoursePlayer
 
                                 // 构建课程树
                                 TreeNode myCategory = new TreeNode(CalendarName);
-                                myCategory.ImageIndex = 2;
-                                myCategory.SelectedImageIndex = 2;
+                                myCategory.ImageIndex = CommonConst.ICON_FOLDER;
+                                myCategory.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                 myCategory.ToolTipText = CalendarName;
                                 treeView2_P3.Nodes.Add(myCategory);
 
@@ -845,15 +845,15 @@ namespace CoursePlayer
                                     }
 
                                     //除去空节点和文件夹节点是本地的，其他节点就设置为灰色
-                                    if (courseNode.ImageIndex != 10 && courseNode.ImageIndex != 11)
+                                    if (courseNode.ImageIndex != CommonConst.ICON_TXT && courseNode.ImageIndex != CommonConst.ICON_URL)
                                     {
                                         string fileNameOrURL = path;
 
-                                        if (courseNode.ImageIndex == 5) // 图片列表类型
+                                        if (courseNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
                                         {
                                             fileNameOrURL = nodeTag.PicListFiles.Split('|')[0];
                                         }
-                                        else if (courseNode.ImageIndex == 6) // 图文混编类型
+                                        else if (courseNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
                                         {
                                             // 使用正则表达式提取FileName字段中的URL
                                             string regexStr = @"(http[s]?://[^\s\""]+)";
@@ -884,8 +884,8 @@ namespace CoursePlayer
                         {
                             //如果没有课件，也得显示一个节点，因为确实第一个日历节点下没有课件
                             TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                            courseNode1.ImageIndex = 14;
-                            courseNode1.SelectedImageIndex = 14;
+                            courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2_P3.Nodes.Add(courseNode1);
                         }
                     }
@@ -894,8 +894,8 @@ namespace CoursePlayer
                 {
                     //如果没有课程，也得显示一个节点，因为确实第一个课程节点下没有课件
                     TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                    courseNode1.ImageIndex = 14;
-                    courseNode1.SelectedImageIndex = 14;
+                    courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                     treeView2_P3.Nodes.Add(courseNode1);
                 }
 

@@ -67,8 +67,8 @@ namespace CoursePlayer
                                 string sesstionName = yearTmp + string.Format("-{0:D2}", i);
                                 TreeNode tn = new TreeNode(sesstionName);
                                 tn.Tag = "category";
-                                tn.ImageIndex = 1;
-                                tn.SelectedImageIndex = 1;
+                                tn.ImageIndex = CommonConst.ICON_COMPUTER;
+                                tn.SelectedImageIndex = CommonConst.ICON_COMPUTER;
                                 tn.ToolTipText = sesstionName;
                                 treeView2_P3.Nodes.Add(tn);
 
@@ -81,8 +81,8 @@ namespace CoursePlayer
 
                                     TreeNode tn1 = new TreeNode(actName);
                                     tn1.Tag = "category";
-                                    tn1.ImageIndex = 2;
-                                    tn1.SelectedImageIndex = 2;
+                                    tn1.ImageIndex = CommonConst.ICON_FOLDER;
+                                    tn1.SelectedImageIndex = CommonConst.ICON_FOLDER;
                                     tn1.ToolTipText = actName;
                                     tn.Nodes.Add(tn1);
 
@@ -145,18 +145,18 @@ namespace CoursePlayer
 
                                         // Icons 10 and 11 skip the local cache check, so those
                                         // nodes are never greyed out.
-                                        if (!(tn2.ImageIndex == 10 || tn2.ImageIndex == 11))
+                                        if (!(tn2.ImageIndex == CommonConst.ICON_TXT || tn2.ImageIndex == CommonConst.ICON_URL))
                                         {
                                             string ffileDataName = fileLink;
                                             // For icon 5 the cache key is the first picture path
                                             // in PicListFiles. If PicListFiles is empty, Split
                                             // returns one empty string, so the key is built from
                                             // an empty name.
-                                            if (tn2.ImageIndex == 5)
+                                            if (tn2.ImageIndex == CommonConst.ICON_PICLIST)
                                             {
                                                 ffileDataName = coursewareNodeData.PicListFiles.Split('|')[0];
                                             }
-                                            else if (tn2.ImageIndex == 6)
+                                            else if (tn2.ImageIndex == CommonConst.ICON_PIC)
                                             {
                                                 string urlPattern = @"(http[s]?://[^\s\""]+)";
                                                 System.Text.RegularExpressions.Match matchURL = System.Text.RegularExpressions.Regex.Match(fileLink, urlPattern);
@@ -268,14 +268,14 @@ namespace CoursePlayer
                                         tn2.SelectedImageIndex = (getIconIndexByFileType(type2));
                                     }
 
-                                    if (!(tn2.ImageIndex == 10 || tn2.ImageIndex == 11))
+                                    if (!(tn2.ImageIndex == CommonConst.ICON_TXT || tn2.ImageIndex == CommonConst.ICON_URL))
                                     {
                                         string ffileDataName = fileLink;
-                                        if (tn2.ImageIndex == 5)
+                                        if (tn2.ImageIndex == CommonConst.ICON_PICLIST)
                                         {
                                             ffileDataName = coursewareNodeData.PicListFiles.Split('|')[0];
                                         }
-                                        else if (tn2.ImageIndex == 6)
+                                        else if (tn2.ImageIndex == CommonConst.ICON_PIC)
                                         {
                                             string urlPattern = @"(http[s]?://[^\s\""]+)";
                                             System.Text.RegularExpressions.Match matchURL = System.Text.RegularExpressions.Regex.Match(fileLink, urlPattern);

@@ -35,14 +35,14 @@ namespace CoursePlayer
 			string folderPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + myfolderPath;
 			string courseFullPath = GetTempFileFullPath(folderPath);
 
-			if (tn.ImageIndex == 3)//视频
+			if (tn.ImageIndex == CommonConst.ICON_VIDEO)//视频
 			{
 				InitializeDesktop(true);
 				axWindowsMediaPlayer1.URL = courseFullPath;
 				axWindowsMediaPlayer1.Ctlcontrols.play();
 
 			}
-			else if (tn.ImageIndex == 4)//PDF
+			else if (tn.ImageIndex == CommonConst.ICON_PDF)//PDF
 			{
 				InitializeDesktop(false, true);
 				// A courseware node sits either two levels or one level below the course node, so
@@ -201,7 +201,7 @@ namespace CoursePlayer
 					lblProgress.Refresh();
 				}
 			}
-			else if (tn.ImageIndex == 5)//pdf
+			else if (tn.ImageIndex == CommonConst.ICON_PICLIST)//pdf
 			{
 				InitializeDesktop(false, false, true);
 				TreeNode parentNode = tn.Parent.Parent != null ? tn.Parent.Parent : tn.Parent;//课件节点的父节点的父节点就是jnode
@@ -276,7 +276,7 @@ namespace CoursePlayer
 					}
 				}
 			}
-			else if (tn.ImageIndex == 6)//图片
+			else if (tn.ImageIndex == CommonConst.ICON_PIC)//图片
 			{
 				InitializeDesktop(false, false, false, true);
 				TreeNode parentNode = tn.Parent.Parent != null ? tn.Parent.Parent : tn.Parent;//课件节点的父节点的父节点就是jnode
@@ -322,7 +322,7 @@ namespace CoursePlayer
 					pictureBox1.Tag = pbe;
 				}
 			}
-			else if (tn.ImageIndex == 7)//doc,docx
+			else if (tn.ImageIndex == CommonConst.ICON_WORD)//doc,docx
 			{
 				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
@@ -338,7 +338,7 @@ namespace CoursePlayer
 				File.Copy(courseFullPath, docFileFullPath, true);//将原来.doc文件copy过来,并改变后缀为原文件的后缀，保证浏览器能正确打开此文件
 				webBrowser1.Navigate(docFileFullPath);
 			}
-			else if (tn.ImageIndex == 8)//ppt
+			else if (tn.ImageIndex == CommonConst.ICON_PPT)//ppt
 			{
 				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
@@ -352,7 +352,7 @@ namespace CoursePlayer
 				File.Copy(courseFullPath, pptFileFullPath, true);//将原来.ppt文件copy过来,并改变后缀为原文件的后缀，保证浏览器能正确打开此文件
 				webBrowser1.Navigate(pptFileFullPath);
 			}
-			else if (tn.ImageIndex == 9)//excel
+			else if (tn.ImageIndex == CommonConst.ICON_EXCEL)//excel
 			{
 				InitializeDesktop(false, false, false, false, false, true);
 				string fileExtension = Path.GetExtension(myfolderPath).ToLower();
@@ -366,7 +366,7 @@ namespace CoursePlayer
 				File.Copy(courseFullPath, xlsxFileFullPath, true);//将原来.xls文件copy过来,并改变后缀为原文件的后缀，保证浏览器能正确打开此文件
 				webBrowser1.Navigate(xlsxFileFullPath);
 			}
-			else if (tn.ImageIndex == 10)//txt
+			else if (tn.ImageIndex == CommonConst.ICON_TXT)//txt
 			{
 				InitializeDesktop(false, false, false, false, true);
 				try
@@ -380,7 +380,7 @@ namespace CoursePlayer
 					textBox1.Text = GlobalResource.GetString("文件读取错误");
 				}
 			}
-			else if (tn.ImageIndex == 11)//html
+			else if (tn.ImageIndex == CommonConst.ICON_URL)//html
 			{
 				ShowPageInRequiredWebBrowser(cd.FileName);
 			}
