@@ -48,7 +48,7 @@ namespace CoursePlayer
                 // tree shows only the "no activity" node.
                 if (comboBox2.DataSource != null)
                 {
-                    string CC = comboBox2.SelectedValue.ToString();
+                    string typeID = comboBox2.SelectedValue.ToString();
                     string dateFrom = "";
                     string dateTo = "";
                     string year = "";
@@ -66,61 +66,61 @@ namespace CoursePlayer
                             DateTime lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
                             dateFrom = firstDayOfMonth.ToString("yyyy-MM-dd");
                             dateTo = lastDayOfMonth.ToString("yyyy-MM-dd");
-                            string response1 = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + CourseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + CC);
-                            JObject jsonResult1 = JObject.Parse(response1);
+                            string calendarResponse = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + CourseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + typeID);
+                            JObject calendarJson = JObject.Parse(calendarResponse);
 
                             // A month node is added only for months with at least one activity, so
                             // empty months leave no trace in the tree.
-                            if (jsonResult1["data"].Count()>0)
+                            if (calendarJson["data"].Count()>0)
                             {
                                 noActivityFound = false;
                                 // The month node text is "yyyy-MM", e.g. "2024-03". Its format
                                 // must keep matching IsValidYearMonth below, which decides whether
                                 // the tree is expanded.
-                                string nodeText1 = year + string.Format("-{0:D2}", month);
+                                string monthText = year + string.Format("-{0:D2}", month);
 
-                                TreeNode childNode = new TreeNode(nodeText1);
+                                TreeNode childNode = new TreeNode(monthText);
                                 childNode.Tag = "category";
                                 childNode.ImageIndex = CommonConst.ICON_COMPUTER;
                                 childNode.SelectedImageIndex = CommonConst.ICON_COMPUTER; //设置选中的树节点图标为imagelist的下标1的图片
-                                childNode.ToolTipText = nodeText1;
+                                childNode.ToolTipText = monthText;
                                 treeView2.Nodes.Add(childNode);
-                                for (int j = 0; j < jsonResult1["data"].Count(); j++)
+                                for (int j = 0; j < calendarJson["data"].Count(); j++)
                                 {
-                                    JObject jsonResult = Newtonsoft.Json.Linq.JObject.Parse(jsonResult1["data"][j].ToString());
-                                    string text1 = jsonResult["CalendarName"].ToString(); //获取jsonResult下数据包含的内容
-                                    string text2 = jsonResult["ID"].ToString();
+                                    JObject jsonResult = Newtonsoft.Json.Linq.JObject.Parse(calendarJson["data"][j].ToString());
+                                    string calendarName = jsonResult["CalendarName"].ToString(); //获取jsonResult下数据包含的内容
+                                    string calendarID = jsonResult["ID"].ToString();
                                     int seniorLevelCount = Convert.ToInt32(jsonResult["TargetSettingNum"]);
 
-                                    TreeNode childNode1 = new TreeNode(text1);
-                                    childNode1.Tag = "category";
-                                    childNode1.ImageIndex = CommonConst.ICON_FOLDER;
-                                    childNode1.SelectedImageIndex = CommonConst.ICON_FOLDER;
-                                    childNode1.ToolTipText = text1; //设置树节点提示内容
-                                    childNode.Nodes.Add(childNode1);
+                                    TreeNode activityNode = new TreeNode(calendarName);
+                                    activityNode.Tag = "category";
+                                    activityNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                    activityNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
+                                    activityNode.ToolTipText = calendarName; //设置树节点提示内容
+                                    childNode.Nodes.Add(activityNode);
 
                                     string name = GlobalResource.GetString("ADT观察记录");
                                     TreeNode node = null;
-                                    TreeNode childNode2 = null;
+                                    TreeNode fileNode = null;
 
-                                    string text8 = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + CourseID + "&calendarID=" + text2);
-                                    JObject jsonResult8 = Newtonsoft.Json.Linq.JObject.Parse(text8);
-                                    for (int i = 0; i < jsonResult8["data"].Count(); i++)
+                                    string filesResponse = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + CourseID + "&calendarID=" + calendarID);
+                                    JObject filesJson = Newtonsoft.Json.Linq.JObject.Parse(filesResponse);
+                                    for (int i = 0; i < filesJson["data"].Count(); i++)
                                     {
-                                        JObject jsonResult2 = Newtonsoft.Json.Linq.JObject.Parse(jsonResult8["data"][i].ToString());
-                                        string text3 = jsonResult2["FileName"].ToString(); //获取jsonResult2下数据包含的内容
-                                        string text4 = jsonResult2["Path"].ToString();
-                                        string text5 = jsonResult2["Type"].ToString();
+                                        JObject fileJson = Newtonsoft.Json.Linq.JObject.Parse(filesJson["data"][i].ToString());
+                                        string fileTitle = fileJson["FileName"].ToString(); //获取jsonResult2下数据包含的内容
+                                        string filePath = fileJson["Path"].ToString();
+                                        string fileType = fileJson["Type"].ToString();
 
-                                        childNode2 = new TreeNode(text3);
+                                        fileNode = new TreeNode(fileTitle);
                                         CoursewareNodeData data = new CoursewareNodeData()
                                         {
-                                            FileName = text4,
-                                            Type = text5,
+                                            FileName = filePath,
+                                            Type = fileType,
                                             PicListFiles = "",
                                         };
                                         //link - list
-                                        childNode2.Tag = data;
+                                        fileNode.Tag = data;
 
 
                                         // A Path holding a JSON array of FilePath items is a
@@ -129,7 +129,7 @@ namespace CoursePlayer
                                         // and the paths are joined with "|", e.g.
                                         // ["a.png","b.png"] gives "a.png|b.png". A one-item array
                                         // keeps its raw JSON in FileName and its original Type.
-                                        if (ToolFunctions.IsValidJson(text4))
+                                        if (ToolFunctions.IsValidJson(filePath))
                                         {
                                             List<FilePath> picList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<FilePath>>(data.FileName);
                                             string[] parts = new string[picList.Count];
@@ -140,17 +140,17 @@ namespace CoursePlayer
                                                     parts[k] = picList[k].Path;
                                                 }
 
-                                                text4 = "";
-                                                text5 = "piclist";
+                                                filePath = "";
+                                                fileType = "piclist";
                                                 string result = string.Join("|", parts);
                                                 data = new CoursewareNodeData()
                                                 {
-                                                    FileName = text4,
-                                                    Type = text5,
+                                                    FileName = filePath,
+                                                    Type = fileType,
                                                     PicListFiles = result,
                                                 };
                                                 //link - list
-                                                childNode2.Tag = data;
+                                                fileNode.Tag = data;
                                             }
 
                                         }
@@ -158,40 +158,40 @@ namespace CoursePlayer
                                         // For "ChapterFile" the icon comes from the text after the
                                         // last dot of the path, e.g. "intro.v2.mp4" gives "mp4". A
                                         // path with no dot passes the whole path as the extension.
-                                        if (text5 == "ChapterFile")
+                                        if (fileType == "ChapterFile")
                                         {
                                             // 首先，将路径按"."分割为字符串数组
-                                            string[] parts = text4.Split('.');
+                                            string[] parts = filePath.Split('.');
                                             string fileExtension = parts[parts.Length - 1];
-                                            childNode2.ImageIndex = getIconIndexByFileType(fileExtension);
-                                            childNode2.SelectedImageIndex = getIconIndexByFileType(fileExtension);
+                                            fileNode.ImageIndex = getIconIndexByFileType(fileExtension);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(fileExtension);
                                         }
                                         else
                                         {
-                                            childNode2.ImageIndex = getIconIndexByFileType(text5);
-                                            childNode2.SelectedImageIndex = getIconIndexByFileType(text5);
+                                            fileNode.ImageIndex = getIconIndexByFileType(fileType);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(fileType);
                                         }
                                         // Entries with icon index 10 or 11 are never checked for a
                                         // local copy and so are never greyed out.
-                                        if (childNode2.ImageIndex != CommonConst.ICON_TXT && childNode2.ImageIndex != CommonConst.ICON_URL)
+                                        if (fileNode.ImageIndex != CommonConst.ICON_TXT && fileNode.ImageIndex != CommonConst.ICON_URL)
                                         {
-                                            string sourceUrl = text4;
+                                            string sourceUrl = filePath;
                                             // For index 5 the first picture of the "|"-joined list
                                             // stands for the whole entry when looking for a local
                                             // copy. This relies on PicListFiles holding at least
                                             // one path.
-                                            if (childNode2.ImageIndex == CommonConst.ICON_PICLIST)
+                                            if (fileNode.ImageIndex == CommonConst.ICON_PICLIST)
                                             {
                                                 sourceUrl = data.PicListFiles.Split('|')[0];
                                             }
-                                            else if (childNode2.ImageIndex == CommonConst.ICON_PIC)
+                                            else if (fileNode.ImageIndex == CommonConst.ICON_PIC)
                                             {
                                                 // 正则表达式匹配模式
                                                 // 匹配以 http:// 或 https:// 开头，直到遇到空格或双引号为止的整个连续非特殊字符序列
                                                 string pattern = "(http[s]?://[^\\s\\\"]+)";
 
                                                 // 应用正则表达式匹配
-                                                Match match = Regex.Match(text4, pattern);
+                                                Match match = Regex.Match(filePath, pattern);
 
                                                 // 检查是否成功找到URL
                                                 if (match.Success)
@@ -216,10 +216,10 @@ namespace CoursePlayer
                                             if (!System.IO.File.Exists(localPath)
                                                 & !System.IO.File.Exists(localPath_ext_encrypt_file))
                                             {
-                                                childNode2.ForeColor = System.Drawing.Color.LightGray;
+                                                fileNode.ForeColor = System.Drawing.Color.LightGray;
                                             }
                                         }
-                                        childNode1.Nodes.Add(childNode2);
+                                        activityNode.Nodes.Add(fileNode);
                                     } //for (i)结束
 
                                     // The observation-record node is added after all file nodes,
@@ -233,12 +233,12 @@ namespace CoursePlayer
                                         node.Tag = new NodeData
                                         {
                                             CourseId = CourseID,
-                                            CalendarId = text2,
-                                            CourseName = CourseName + "-" + text1,
+                                            CalendarId = calendarID,
+                                            CourseName = CourseName + "-" + calendarName,
                                         };
                                         node.ImageIndex = CommonConst.ICON_ADTQRCODE;
                                         node.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
-                                        childNode1.Nodes.Add(node);
+                                        activityNode.Nodes.Add(node);
                                     }
                                 }
                             }
@@ -264,48 +264,48 @@ namespace CoursePlayer
                         // For undated activities the date range is left empty and "fromWF=1" is
                         // added. Each activity becomes a top-level node instead of sitting under a
                         // month node.
-                        string response12 = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + CourseID + "&dateFrom=" + dateFrom1 + "&dateTo=" + dateTo1 + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + CC + "&fromWF=1");
-                        JObject jsonResult12 = JObject.Parse(response12);
+                        string calendarResponse = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + CourseID + "&dateFrom=" + dateFrom1 + "&dateTo=" + dateTo1 + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + typeID + "&fromWF=1");
+                        JObject calendarJson = JObject.Parse(calendarResponse);
 
-                        if (jsonResult12["data"].Count()>0)
+                        if (calendarJson["data"].Count()>0)
                         {
-                            for (int j = 0; j < jsonResult12["data"].Count(); j++)
+                            for (int j = 0; j < calendarJson["data"].Count(); j++)
                             {
-                                JObject jsonResult = JObject.Parse(jsonResult12["data"][j].ToString());
-                                string text1 = jsonResult["CalendarName"].ToString(); //获取jsonResult下数据包含的内容
-                                string text2 = jsonResult["ID"].ToString();
+                                JObject jsonResult = JObject.Parse(calendarJson["data"][j].ToString());
+                                string calendarName = jsonResult["CalendarName"].ToString(); //获取jsonResult下数据包含的内容
+                                string calendarID = jsonResult["ID"].ToString();
                                 int seniorLevelCount = Convert.ToInt32(jsonResult["TargetSettingNum"]);
 
-                                TreeNode childNode = new TreeNode(text1);
+                                TreeNode childNode = new TreeNode(calendarName);
                                 childNode.ImageIndex = CommonConst.ICON_FOLDER;
                                 childNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
-                                childNode.ToolTipText = text1;//设置树节点提示内容
+                                childNode.ToolTipText = calendarName;//设置树节点提示内容
                                 treeView2.Nodes.Add(childNode);
                                 string name = GlobalResource.GetString("ADT观察记录");
                                 TreeNode node = null;
-                                TreeNode childNode2 = null;
+                                TreeNode fileNode = null;
 
-                                string text8 = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + CourseID + "&calendarID=" + text2);
-                                JObject jsonResult8 = Newtonsoft.Json.Linq.JObject.Parse(text8);
-                                for (int i = 0; i < jsonResult8["data"].Count(); i++)
+                                string filesResponse = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + CourseID + "&calendarID=" + calendarID);
+                                JObject filesJson = Newtonsoft.Json.Linq.JObject.Parse(filesResponse);
+                                for (int i = 0; i < filesJson["data"].Count(); i++)
                                 {
-                                    JObject jsonResult2 = Newtonsoft.Json.Linq.JObject.Parse(jsonResult8["data"][i].ToString());
-                                    string text3 = jsonResult2["FileName"].ToString(); //获取jsonResult2下数据包含的内容
-                                    string text4 = jsonResult2["Path"].ToString();
-                                    string text5 = jsonResult2["Type"].ToString();
+                                    JObject fileJson = Newtonsoft.Json.Linq.JObject.Parse(filesJson["data"][i].ToString());
+                                    string fileTitle = fileJson["FileName"].ToString(); //获取jsonResult2下数据包含的内容
+                                    string filePath = fileJson["Path"].ToString();
+                                    string fileType = fileJson["Type"].ToString();
 
-                                    childNode2 = new TreeNode(text3);
+                                    fileNode = new TreeNode(fileTitle);
                                     CoursewareNodeData data = new CoursewareNodeData()
                                     {
-                                        FileName = text4,
-                                        Type = text5,
+                                        FileName = filePath,
+                                        Type = fileType,
                                         PicListFiles = "",
                                     };
                                     //link - list
-                                    childNode2.Tag = data;
+                                    fileNode.Tag = data;
 
 
-                                    if (ToolFunctions.IsValidJson(text4))
+                                    if (ToolFunctions.IsValidJson(filePath))
                                     {
                                         List<FilePath> picList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<FilePath>>(data.FileName);
                                         string[] parts = new string[picList.Count];
@@ -316,49 +316,49 @@ namespace CoursePlayer
                                                 parts[k] = picList[k].Path;
                                             }
 
-                                            text4 = "";
-                                            text5 = "piclist";
+                                            filePath = "";
+                                            fileType = "piclist";
                                             string result = string.Join("|", parts);
                                             data = new CoursewareNodeData()
                                             {
-                                                FileName = text4,
-                                                Type = text5,
+                                                FileName = filePath,
+                                                Type = fileType,
                                                 PicListFiles = result,
                                             };
                                             //link - list
-                                            childNode2.Tag = data;
+                                            fileNode.Tag = data;
                                         }
 
                                     }
 
-                                    if (text5 == "ChapterFile")
+                                    if (fileType == "ChapterFile")
                                     {
                                         // 首先，将路径按"."分割为字符串数组
-                                        string[] parts = text4.Split('.');
+                                        string[] parts = filePath.Split('.');
                                         string fileExtension = parts[parts.Length - 1];
-                                        childNode2.ImageIndex = getIconIndexByFileType(fileExtension);
-                                        childNode2.SelectedImageIndex = getIconIndexByFileType(fileExtension);
+                                        fileNode.ImageIndex = getIconIndexByFileType(fileExtension);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(fileExtension);
                                     }
                                     else
                                     {
-                                        childNode2.ImageIndex = getIconIndexByFileType(text5);
-                                        childNode2.SelectedImageIndex = getIconIndexByFileType(text5);
+                                        fileNode.ImageIndex = getIconIndexByFileType(fileType);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(fileType);
                                     }
-                                    if (childNode2.ImageIndex != CommonConst.ICON_TXT && childNode2.ImageIndex != CommonConst.ICON_URL)
+                                    if (fileNode.ImageIndex != CommonConst.ICON_TXT && fileNode.ImageIndex != CommonConst.ICON_URL)
                                     {
-                                        string sourceUrl = text4;
-                                        if (childNode2.ImageIndex == CommonConst.ICON_PICLIST)
+                                        string sourceUrl = filePath;
+                                        if (fileNode.ImageIndex == CommonConst.ICON_PICLIST)
                                         {
                                             sourceUrl = data.PicListFiles.Split('|')[0];
                                         }
-                                        else if (childNode2.ImageIndex == CommonConst.ICON_PIC)
+                                        else if (fileNode.ImageIndex == CommonConst.ICON_PIC)
                                         {
                                             // 正则表达式匹配模式
                                             // 匹配以 http:// 或 https:// 开头，直到遇到空格或双引号为止的整个连续非特殊字符序列
                                             string pattern = "(http[s]?://[^\\s\\\"]+)";
 
                                             // 应用正则表达式匹配
-                                            Match match = Regex.Match(text4, pattern);
+                                            Match match = Regex.Match(filePath, pattern);
 
                                             // 检查是否成功找到URL
                                             if (match.Success)
@@ -375,12 +375,12 @@ namespace CoursePlayer
                                         if (!System.IO.File.Exists(localPath)
                                             & !System.IO.File.Exists(localPath_ext_encrypt_file))
                                         {
-                                            childNode2.ForeColor = System.Drawing.Color.LightGray;
+                                            fileNode.ForeColor = System.Drawing.Color.LightGray;
                                         }
                                     }
 
 
-                                    childNode.Nodes.Add(childNode2);
+                                    childNode.Nodes.Add(fileNode);
                                 } //for (i)结束
 
                                 if (seniorLevelCount > 0)
@@ -390,8 +390,8 @@ namespace CoursePlayer
                                     node.Tag = new NodeData
                                     {
                                         CourseId = CourseID,
-                                        CalendarId = text2,
-                                        CourseName = CourseName + "-" + text1,
+                                        CalendarId = calendarID,
+                                        CourseName = CourseName + "-" + calendarName,
                                     };
                                     node.ImageIndex = CommonConst.ICON_ADTQRCODE;
                                     node.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
@@ -478,9 +478,9 @@ namespace CoursePlayer
                 // 获取选定的课程ID
                 string CourseID = comboBox1.SelectedValue.ToString();
 
-                string text9 = comboBox3.Text.ToString();
+                string yearText = comboBox3.Text.ToString();
                 string isLinkDate = "";
-                if (text9 == GlobalResource.GetString("日期不挂钩"))
+                if (yearText == GlobalResource.GetString("日期不挂钩"))
                 {
                     isLinkDate = "0";
                 }
@@ -503,13 +503,13 @@ namespace CoursePlayer
                     isLinkDate = "0";
                 }
 
-                string text = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarType&cosNum=&createStaff=&type=" + type + "&isLinkDate=" + isLinkDate + "&courseID=" + CourseID);
+                string typesResponse = ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarType&cosNum=&createStaff=&type=" + type + "&isLinkDate=" + isLinkDate + "&courseID=" + CourseID);
                 // An empty response returns early and leaves comboBox2 and its binding unchanged.
-                if (string.IsNullOrEmpty(text))
+                if (string.IsNullOrEmpty(typesResponse))
                 {
                     return;
                 }
-                List<TypeInfo> items = Newtonsoft.Json.JsonConvert.DeserializeObject<List<TypeInfo>>(text);
+                List<TypeInfo> items = Newtonsoft.Json.JsonConvert.DeserializeObject<List<TypeInfo>>(typesResponse);
                 // With no categories comboBox2 is hidden and its binding cleared, and comboBox3
                 // widens to fill its space. This null DataSource is what getActivity reads as "no
                 // activity".
@@ -531,7 +531,7 @@ namespace CoursePlayer
                 // 遍历 List<TypeInfo> 列表，并将每个 TypeInfo 对象转换为 KeyValuePair<string, string> 类型并添加到新的列表中
                 foreach (var item in items)
                 {
-                    // The type ID becomes the combo value and the type name its shown text, so
+                    // The type ID becomes the combo value and the type name its shown typesResponse, so
                     // SelectedValue in getActivity yields the ID.
                     checkedListItems.Add(new KeyValuePair<string, string>(item.TypeId.ToString(), item.TypeName));
                 }

@@ -32,75 +32,75 @@ namespace CoursePlayer
 
                 if (comboBox2_P3.DataSource != null)
                 {
-                    string type = comboBox2_P3.SelectedValue.ToString();
-                    string yearMin = "";
-                    string yearMax = "";
-                    string yearTmp = "";
-                    bool flag = true;
+                    string typeID = comboBox2_P3.SelectedValue.ToString();
+                    string dateFrom = "";
+                    string dateTo = "";
+                    string year = "";
+                    bool noActivityFound = true;
 
                     if (comboBox3_P3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
-                        yearTmp = comboBox3_P3.Text.ToString();
+                        year = comboBox3_P3.Text.ToString();
                         for (int i = 1; i <= 12; i++)
                         {
-                            DateTime s_date = new DateTime(Convert.ToInt32(yearTmp), i, 1);
+                            DateTime firstDayOfMonth = new DateTime(Convert.ToInt32(year), i, 1);
                             // Last day of month i: one month forward then one day back, e.g.
                             // 2024-02-01 gives 2024-02-29, so each request covers exactly that
                             // month.
-                            DateTime e_date = s_date.AddMonths(1).AddDays(-1);
-                            yearMin = s_date.ToString("yyyy-MM-dd");
-                            yearMax = e_date.ToString("yyyy-MM-dd");
+                            DateTime lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
+                            dateFrom = firstDayOfMonth.ToString("yyyy-MM-dd");
+                            dateTo = lastDayOfMonth.ToString("yyyy-MM-dd");
 
                             // One request per month of the chosen year, so a single selected year
                             // costs up to 12 calendar requests plus one file request per activity
                             // found.
-                            JObject jResult = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + yearMin + "&dateTo=" + yearMax + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + type));
+                            JObject jResult = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + typeID));
                             if (jResult["data"].Count() > 0)
                             {
                                 // Cleared as soon as any month has activities; if it stays true
                                 // after all 12 months, a single "no activity" node is added
                                 // instead.
-                                flag = false;
+                                noActivityFound = false;
                                 // Month node label is year plus zero-padded month, e.g. "2024-03";
                                 // the check after the try block tests the first root node's text
                                 // for this shape before expanding.
-                                string sesstionName = yearTmp + string.Format("-{0:D2}", i);
-                                TreeNode tn = new TreeNode(sesstionName);
-                                tn.Tag = "category";
-                                tn.ImageIndex = CommonConst.ICON_COMPUTER;
-                                tn.SelectedImageIndex = CommonConst.ICON_COMPUTER;
-                                tn.ToolTipText = sesstionName;
-                                treeView2_P3.Nodes.Add(tn);
+                                string monthText = year + string.Format("-{0:D2}", i);
+                                TreeNode monthNode = new TreeNode(monthText);
+                                monthNode.Tag = "category";
+                                monthNode.ImageIndex = CommonConst.ICON_COMPUTER;
+                                monthNode.SelectedImageIndex = CommonConst.ICON_COMPUTER;
+                                monthNode.ToolTipText = monthText;
+                                treeView2_P3.Nodes.Add(monthNode);
 
                                 for (int j = 0; j < jResult["data"].Count(); j++)
                                 {
                                     JObject jChild = JObject.Parse(jResult["data"][j].ToString());
                                     string actName = jChild["CalendarName"].ToString();
                                     string actID = jChild["ID"].ToString();
-                                    int TargetSettingNum = Convert.ToInt32(jChild["TargetSettingNum"]);
+                                    int targetSettingNum = Convert.ToInt32(jChild["TargetSettingNum"]);
 
-                                    TreeNode tn1 = new TreeNode(actName);
-                                    tn1.Tag = "category";
-                                    tn1.ImageIndex = CommonConst.ICON_FOLDER;
-                                    tn1.SelectedImageIndex = CommonConst.ICON_FOLDER;
-                                    tn1.ToolTipText = actName;
-                                    tn.Nodes.Add(tn1);
+                                    TreeNode activityNode = new TreeNode(actName);
+                                    activityNode.Tag = "category";
+                                    activityNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                    activityNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
+                                    activityNode.ToolTipText = actName;
+                                    monthNode.Nodes.Add(activityNode);
 
                                     string observName = GlobalResource.GetString("ADT观察记录");
-                                    TreeNode tn3 = null;
-                                    TreeNode tn2 = null;
+                                    TreeNode observationNode = null;
+                                    TreeNode fileNode = null;
 
-                                    JObject jCategoryList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + actID));
-                                    for (int u = 0; u < jCategoryList["data"].Count(); u++)
+                                    JObject jFileList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + actID));
+                                    for (int u = 0; u < jFileList["data"].Count(); u++)
                                     {
-                                        JObject jItem = JObject.Parse(jCategoryList["data"][u].ToString());
+                                        JObject jItem = JObject.Parse(jFileList["data"][u].ToString());
                                         string fileName = jItem["FileName"].ToString();
                                         string fileLink = jItem["Path"].ToString();
-                                        string type2 = jItem["Type"].ToString();
+                                        string fileType = jItem["Type"].ToString();
 
-                                        tn2 = new TreeNode(fileName);
-                                        CoursewareNodeData coursewareNodeData = new CoursewareNodeData { FileName = fileLink, Type = type2, PicListFiles = "" };
-                                        tn2.Tag = coursewareNodeData;
+                                        fileNode = new TreeNode(fileName);
+                                        CoursewareNodeData coursewareNodeData = new CoursewareNodeData { FileName = fileLink, Type = fileType, PicListFiles = "" };
+                                        fileNode.Tag = coursewareNodeData;
                                         // A Path holding a JSON array of more than one entry
                                         // becomes a picture list: its paths are joined with '|'
                                         // into PicListFiles and FileName is emptied. A one-entry
@@ -117,46 +117,46 @@ namespace CoursePlayer
                                                     fileData[n] = deserializedArray[n].Path;
                                                 }
                                                 fileLink = "";
-                                                type2 = "piclist";
+                                                fileType = "piclist";
                                                 string joinedString = string.Join("|", fileData);
                                                 coursewareNodeData = new CoursewareNodeData
                                                 {
                                                     FileName = fileLink,
-                                                    Type = type2,
+                                                    Type = fileType,
                                                     PicListFiles = joinedString
                                                 };
-                                                tn2.Tag = coursewareNodeData;
+                                                fileNode.Tag = coursewareNodeData;
                                             }
                                         }
                                         // ChapterFile icons come from the text after the last '.',
                                         // e.g. "a/b.mp4" gives "mp4"; a link with no '.' passes
                                         // the whole link. Other items use the Type text itself.
-                                        if (type2 == "ChapterFile")
+                                        if (fileType == "ChapterFile")
                                         {
                                             var extension = fileLink.Split('.')[fileLink.Split('.').Length - 1];
-                                            tn2.ImageIndex = ( getIconIndexByFileType(extension));
-                                            tn2.SelectedImageIndex = (getIconIndexByFileType(extension));
+                                            fileNode.ImageIndex = getIconIndexByFileType(extension);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(extension);
                                         }
                                         else
                                         {
-                                            tn2.ImageIndex = (getIconIndexByFileType(type2));
-                                            tn2.SelectedImageIndex = (getIconIndexByFileType(type2));
+                                            fileNode.ImageIndex = getIconIndexByFileType(fileType);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(fileType);
                                         }
 
                                         // Icons 10 and 11 skip the local cache check, so those
                                         // nodes are never greyed out.
-                                        if (!(tn2.ImageIndex == CommonConst.ICON_TXT || tn2.ImageIndex == CommonConst.ICON_URL))
+                                        if (!(fileNode.ImageIndex == CommonConst.ICON_TXT || fileNode.ImageIndex == CommonConst.ICON_URL))
                                         {
                                             string ffileDataName = fileLink;
                                             // For icon 5 the cache key is the first picture path
                                             // in PicListFiles. If PicListFiles is empty, Split
                                             // returns one empty string, so the key is built from
                                             // an empty name.
-                                            if (tn2.ImageIndex == CommonConst.ICON_PICLIST)
+                                            if (fileNode.ImageIndex == CommonConst.ICON_PICLIST)
                                             {
                                                 ffileDataName = coursewareNodeData.PicListFiles.Split('|')[0];
                                             }
-                                            else if (tn2.ImageIndex == CommonConst.ICON_PIC)
+                                            else if (fileNode.ImageIndex == CommonConst.ICON_PIC)
                                             {
                                                 string urlPattern = @"(http[s]?://[^\s\""]+)";
                                                 System.Text.RegularExpressions.Match matchURL = System.Text.RegularExpressions.Regex.Match(fileLink, urlPattern);
@@ -173,40 +173,40 @@ namespace CoursePlayer
                                             string localEncryptTmpPath = Path.Combine(MyNormeroCourseFolder, name + "_encrypt.tmp");
                                             if (!File.Exists(localTmpPath) && !File.Exists(localEncryptTmpPath))
                                             {
-                                                tn2.ForeColor = Color.LightGray;
+                                                fileNode.ForeColor = Color.LightGray;
                                             }
                                         }
-                                        tn1.Nodes.Add(tn2);
+                                        activityNode.Nodes.Add(fileNode);
                                     }
                                     // The observation node is added only when the activity has a
-                                    // positive TargetSettingNum, and carries the course, calendar
+                                    // positive targetSettingNum, and carries the course, calendar
                                     // and combined name for later use.
-                                    if (TargetSettingNum > 0)
+                                    if (targetSettingNum > 0)
                                     {
-                                        tn3 = new TreeNode(observName);
-                                        tn3.Tag = new NodeData { CourseId = courseID, CalendarId = actID, CourseName = courseName + "-" + actName };
-                                        tn3.ImageIndex = (13);
-                                        tn3.SelectedImageIndex = (13);
-                                        tn1.Nodes.Add(tn3);
+                                        observationNode = new TreeNode(observName);
+                                        observationNode.Tag = new NodeData { CourseId = courseID, CalendarId = actID, CourseName = courseName + "-" + actName };
+                                        observationNode.ImageIndex = CommonConst.ICON_ADTQRCODE;
+                                        observationNode.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
+                                        activityNode.Nodes.Add(observationNode);
                                     }
                                 }
                             }
                         }
-                        if (flag == true)
+                        if (noActivityFound == true)
                         {
                             TreeNode tn = new TreeNode(GlobalResource.GetString("没有活动"));
-                            tn.ImageIndex = (14);
-                            tn.SelectedImageIndex = (14);
+                            tn.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            tn.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2_P3.Nodes.Add(tn);
                         }
                     }
                     else
                     {
-                        yearMin = "";
-                        yearMax = "";
+                        dateFrom = "";
+                        dateTo = "";
                         // Dates not linked: one request with empty date bounds and fromWF=1, and
                         // activities become root nodes with no month level.
-                        JObject jResult = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + yearMin + "&dateTo=" + yearMax + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + type + "&fromWF=1"));
+                        JObject jResult = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo + "&courseMode=2&reviewStatus=1&type=ACTIVITY&typeID=" + typeID + "&fromWF=1"));
                         if (jResult["data"].Count() > 0)
                         {
                             for (int j = 0; j < jResult["data"].Count(); j++)
@@ -214,29 +214,29 @@ namespace CoursePlayer
                                 JObject jChild = JObject.Parse(jResult["data"][j].ToString());
                                 string actName = jChild["CalendarName"].ToString();
                                 string actID = jChild["ID"].ToString();
-                                int TargetSettingNum = Convert.ToInt32(jChild["TargetSettingNum"]);
+                                int targetSettingNum = Convert.ToInt32(jChild["TargetSettingNum"]);
 
-                                TreeNode tn1 = new TreeNode(actName);
-                                tn1.ImageIndex = (2);
-                                tn1.SelectedImageIndex = (2);
-                                tn1.ToolTipText = actName;
-                                treeView2_P3.Nodes.Add(tn1);
+                                TreeNode activityNode = new TreeNode(actName);
+                                activityNode.ImageIndex = CommonConst.ICON_FOLDER;
+                                activityNode.SelectedImageIndex = CommonConst.ICON_FOLDER;
+                                activityNode.ToolTipText = actName;
+                                treeView2_P3.Nodes.Add(activityNode);
 
                                 string observName = GlobalResource.GetString("ADT观察记录");
-                                TreeNode tn3 = null;
-                                TreeNode tn2 = null;
+                                TreeNode observationNode = null;
+                                TreeNode fileNode = null;
 
-                                JObject jCategoryList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + actID));
-                                for (int u = 0; u < jCategoryList["data"].Count(); u++)
+                                JObject jFileList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + actID));
+                                for (int u = 0; u < jFileList["data"].Count(); u++)
                                 {
-                                    JObject jItem = JObject.Parse(jCategoryList["data"][u].ToString());
+                                    JObject jItem = JObject.Parse(jFileList["data"][u].ToString());
                                     string fileName = jItem["FileName"].ToString();
                                     string fileLink = jItem["Path"].ToString();
-                                    string type2 = jItem["Type"].ToString();
+                                    string fileType = jItem["Type"].ToString();
 
-                                    tn2 = new TreeNode(fileName);
-                                    CoursewareNodeData coursewareNodeData = new CoursewareNodeData { FileName = fileLink, Type = type2, PicListFiles = "" };
-                                    tn2.Tag = coursewareNodeData;
+                                    fileNode = new TreeNode(fileName);
+                                    CoursewareNodeData coursewareNodeData = new CoursewareNodeData { FileName = fileLink, Type = fileType, PicListFiles = "" };
+                                    fileNode.Tag = coursewareNodeData;
 
                                     // A Path holding a JSON array of more than one entry becomes a
                                     // picture list, as in the dated branch.
@@ -246,36 +246,36 @@ namespace CoursePlayer
                                         if (deserializedArray.Count > 1)
                                         {
                                             fileLink = "";
-                                            type2 = "piclist";
+                                            fileType = "piclist";
                                             coursewareNodeData = new CoursewareNodeData
                                             {
                                                 FileName = fileLink,
-                                                Type = type2,
+                                                Type = fileType,
                                                 PicListFiles = string.Join("|", deserializedArray.Select(f => f.Path))
                                             };
-                                            tn2.Tag = coursewareNodeData;
+                                            fileNode.Tag = coursewareNodeData;
                                         }
                                     }
-                                    if (type2 == "ChapterFile")
+                                    if (fileType == "ChapterFile")
                                     {
                                         var extension = fileLink.Split('.')[fileLink.Split('.').Length - 1];
-                                        tn2.ImageIndex = (getIconIndexByFileType(extension));
-                                        tn2.SelectedImageIndex = (getIconIndexByFileType(extension));
+                                        fileNode.ImageIndex = getIconIndexByFileType(extension);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(extension);
                                     }
                                     else
                                     {
-                                        tn2.ImageIndex = (getIconIndexByFileType(type2));
-                                        tn2.SelectedImageIndex = (getIconIndexByFileType(type2));
+                                        fileNode.ImageIndex = getIconIndexByFileType(fileType);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(fileType);
                                     }
 
-                                    if (!(tn2.ImageIndex == CommonConst.ICON_TXT || tn2.ImageIndex == CommonConst.ICON_URL))
+                                    if (!(fileNode.ImageIndex == CommonConst.ICON_TXT || fileNode.ImageIndex == CommonConst.ICON_URL))
                                     {
                                         string ffileDataName = fileLink;
-                                        if (tn2.ImageIndex == CommonConst.ICON_PICLIST)
+                                        if (fileNode.ImageIndex == CommonConst.ICON_PICLIST)
                                         {
                                             ffileDataName = coursewareNodeData.PicListFiles.Split('|')[0];
                                         }
-                                        else if (tn2.ImageIndex == CommonConst.ICON_PIC)
+                                        else if (fileNode.ImageIndex == CommonConst.ICON_PIC)
                                         {
                                             string urlPattern = @"(http[s]?://[^\s\""]+)";
                                             System.Text.RegularExpressions.Match matchURL = System.Text.RegularExpressions.Regex.Match(fileLink, urlPattern);
@@ -289,26 +289,26 @@ namespace CoursePlayer
                                         string localEncryptTmpPath = Path.Combine(MyNormeroCourseFolder, name + "_encrypt.tmp");
                                         if (!File.Exists(localTmpPath) && !File.Exists(localEncryptTmpPath))
                                         {
-                                            tn2.ForeColor = Color.LightGray;
+                                            fileNode.ForeColor = Color.LightGray;
                                         }
                                     }
-                                    tn1.Nodes.Add(tn2);
+                                    activityNode.Nodes.Add(fileNode);
                                 }
-                                if (TargetSettingNum > 0)
+                                if (targetSettingNum > 0)
                                 {
-                                    tn3 = new TreeNode(observName);
-                                    tn3.Tag = new NodeData { CourseId = courseID, CalendarId = actID, CourseName = courseName + "-" + actName };
-                                    tn3.ImageIndex = (13);
-                                    tn3.SelectedImageIndex = (13);
-                                    tn1.Nodes.Add(tn3);
+                                    observationNode = new TreeNode(observName);
+                                    observationNode.Tag = new NodeData { CourseId = courseID, CalendarId = actID, CourseName = courseName + "-" + actName };
+                                    observationNode.ImageIndex = CommonConst.ICON_ADTQRCODE;
+                                    observationNode.SelectedImageIndex = CommonConst.ICON_ADTQRCODE;
+                                    activityNode.Nodes.Add(observationNode);
                                 }
                             }
                         }
                         else
                         {
                             TreeNode tn1 = new TreeNode(GlobalResource.GetString("没有活动"));
-                            tn1.ImageIndex = (14);
-                            tn1.SelectedImageIndex = (14);
+                            tn1.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            tn1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                             treeView2_P3.Nodes.Add(tn1);
                         }
                     }
@@ -316,8 +316,8 @@ namespace CoursePlayer
                 else
                 {
                     TreeNode tn1 = new TreeNode(GlobalResource.GetString("没有活动"));
-                    tn1.ImageIndex = (14);
-                    tn1.SelectedImageIndex = (14);
+                    tn1.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    tn1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
                     treeView2_P3.Nodes.Add(tn1);
                 }
             }
