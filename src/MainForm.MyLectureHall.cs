@@ -556,23 +556,23 @@ namespace CoursePlayer
         /// refresh button orange, so that the next refresh fetches from the server. Unlike the
         /// refresh handler, this name always uses COSNUM and always includes the comboBox3 segment.
         /// </summary>
-        private void ItemA_Click(object sender, EventArgs e)
+        private void ItemClearCache_Click(object sender, EventArgs e)
         {
-            string filePath1 = "";
-            filePath1 += COSNUM.ToString();
-            filePath1 += "-";
-            filePath1 += GlobalResource.GetString("我的讲堂");
-            filePath1 += "-";
-            filePath1 += comboBox1.Text;
-            filePath1 += "-";
-            filePath1 += btnCourse.BackColor == Color.LightBlue ? GlobalResource.GetString("课") : GlobalResource.GetString("活");
-            filePath1 += "-";
-            filePath1 += comboBox3.Text;
-            filePath1 += "-";
-            filePath1 += (comboBox2.Text.Equals("") ? GlobalResource.GetString("无分区") : comboBox2.Text);
-            filePath1 += ".tree";
+            string cacheFileName = "";
+            cacheFileName += COSNUM.ToString();
+            cacheFileName += "-";
+            cacheFileName += GlobalResource.GetString("我的讲堂");
+            cacheFileName += "-";
+            cacheFileName += comboBox1.Text;
+            cacheFileName += "-";
+            cacheFileName += btnCourse.BackColor == Color.LightBlue ? GlobalResource.GetString("课") : GlobalResource.GetString("活");
+            cacheFileName += "-";
+            cacheFileName += comboBox3.Text;
+            cacheFileName += "-";
+            cacheFileName += (comboBox2.Text.Equals("") ? GlobalResource.GetString("无分区") : comboBox2.Text);
+            cacheFileName += ".tree";
 
-            string filePath = Path.Combine("TreeCache", filePath1);
+            string filePath = Path.Combine("TreeCache", cacheFileName);
             try
             {
                 if (File.Exists(filePath))
@@ -613,20 +613,20 @@ namespace CoursePlayer
             treeView2.Nodes.Clear(); // 清除现有展示的讲堂资料
             treeView2.ShowNodeToolTips = true;
 
-            string part1 = comboBox1.SelectedValue.ToString();
-            string course1 = comboBox1.Text.ToString();
+            string courseID = comboBox1.SelectedValue.ToString();
+            string courseName = comboBox1.Text.ToString();
             if (comboBox2.DataSource != null)
             {
-                string part6 = comboBox2.SelectedValue.ToString();
+                string typeID = comboBox2.SelectedValue.ToString();
                 string dateFrom = "";
                 string dateTo = "";
-                string yearOfPart3 = "";
+                string year = "";
                 bool isEmptyCalendar = true;
                 try
                 {
                     if (comboBox3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
-                        yearOfPart3 = comboBox3.Text.ToString();
+                        year = comboBox3.Text.ToString();
                         // Twelve calendar requests are made for every refresh, even for months
                         // without lessons. Each month with lessons adds one request per lesson.
                         for (int month = 1; month <= 12; month++)
@@ -636,18 +636,18 @@ namespace CoursePlayer
                             // throw and leads to the catch below. The last day is the first of the
                             // next month minus one day, so a February in a leap year ends on the
                             // 29th.
-                            DateTime first = new DateTime(Convert.ToInt32(yearOfPart3), month, 1);
+                            DateTime first = new DateTime(Convert.ToInt32(year), month, 1);
                             DateTime last = first.AddMonths(1).AddDays(-1.0);
                             dateFrom = first.ToString("yyyy-MM-dd");
                             dateTo = last.ToString("yyyy-MM-dd");
                             JObject resultList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID"
-                                                                                                   + "&courseID=" + part1 + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo
-                                                                                                   + "&courseMode=" + "2" + "&reviewStatus=" + "1" + "&type=" + "" + "&typeID=" + part6));
+                                                                                                   + "&courseID=" + courseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo
+                                                                                                   + "&courseMode=" + "2" + "&reviewStatus=" + "1" + "&type=" + "" + "&typeID=" + typeID));
                             if (resultList["data"].Count() > 0)//解析服务器返回数据 已调用成功
                             {
                                 isEmptyCalendar = false;
                                 //创建时间根节点
-                                string dateNodeName = yearOfPart3 + string.Format("-{0:D2}", month); ;
+                                string dateNodeName = year + string.Format("-{0:D2}", month);
                                 TreeNode dateNode = new TreeNode(dateNodeName);
                                 dateNode.Tag = "category";
                                 dateNode.ImageIndex = CommonConst.ICON_COMPUTER;
@@ -669,7 +669,7 @@ namespace CoursePlayer
                                     TreeNode subResourceNode = null;
                                     // 获取课程中具体资源列表
                                     JObject result = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID="
-                                                                                                       + part1 + "&calendarID=" + calendarId));
+                                                                                                       + courseID + "&calendarID=" + calendarId));
                                     for (int i = 0; i < result["data"].Count(); i++)
                                     {
                                         JObject tData = JObject.Parse(result["data"][i].ToString());
@@ -755,8 +755,8 @@ namespace CoursePlayer
 
                         //调阅日期不挂钩课程表内容，根据课程内容直接获取资料列表框架
                         JObject resultList = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID"
-                                                                                                   + "&courseID=" + part1 + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo
-                                                                                                   + "&courseMode=" + "2" + "&reviewStatus=" + "1" + "&type=" + "" + "&typeID=" + part6 + "&fromWF=1"));
+                                                                                                   + "&courseID=" + courseID + "&dateFrom=" + dateFrom + "&dateTo=" + dateTo
+                                                                                                   + "&courseMode=" + "2" + "&reviewStatus=" + "1" + "&type=" + "" + "&typeID=" + typeID + "&fromWF=1"));
                         if (resultList["data"].Count() > 0)//解析服务器返回数据 已调用成功
                         {
                             for (int j = 0; j < resultList["data"].Count(); j++)
@@ -773,7 +773,7 @@ namespace CoursePlayer
                                 TreeNode subResourceNode = null;
                                 // 获取课程中具体资源列表
                                 JObject result = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID="
-                                                                                                   + part1 + "&calendarID=" + calendarId));
+                                                                                                   + courseID + "&calendarID=" + calendarId));
                                 for (int i = 0; i < result["data"].Count(); i++)
                                 {
                                     JObject tData = JObject.Parse(result["data"][i].ToString());
@@ -870,7 +870,7 @@ namespace CoursePlayer
                 catch (Exception ex)
                 {
                     // On any failure, the tree is cleared and the method returns before the expand
-                    // step. The caller then saves an empty tree.
+                    // step. The caller saves no empty tree.
                     MessageBox.Show(ex.Message);
                     loadingProgress.Close();
                     treeView2.Nodes.Clear();

@@ -569,7 +569,7 @@ namespace CoursePlayer
         }
 
         // ContextMenuStrip 中的 ToolStripMenuItem 点击事件处理
-        private void ItemA_P3_Click(object sender, EventArgs e)
+        private void ItemClearCache_P3_Click(object sender, EventArgs e)
         {
             //清除当前选项对应的已缓存树数据（.tree文件）
 

@@ -451,9 +451,9 @@ namespace CoursePlayer
 				InitializeDesktop();
 				// The wanted page is inserted first and the other one removed, so index 0 is
 				// always the page just shown.
-				if (!tabControl1.TabPages.Contains(_hiddenTabPage2))
+				if (!tabControl1.TabPages.Contains(_hiddenTabPage3))
 				{
-					tabControl1.TabPages.Insert(0, _hiddenTabPage2);
+					tabControl1.TabPages.Insert(0, _hiddenTabPage3);
 				}
 				if (tabControl1.TabPages.Contains(_hiddenTabPage1))
 				{
@@ -477,9 +477,9 @@ namespace CoursePlayer
 				{
 					tabControl1.TabPages.Insert(0, _hiddenTabPage1);
 				}
-				if (tabControl1.TabPages.Contains(_hiddenTabPage2))
+				if (tabControl1.TabPages.Contains(_hiddenTabPage3))
 				{
-					tabControl1.TabPages.Remove(_hiddenTabPage2);
+					tabControl1.TabPages.Remove(_hiddenTabPage3);
 				}
 				tabControl1.SelectedIndex = 0;
 				// Mono neither shows the page nor raises SelectedIndexChanged when pages are inserted or removed
@@ -925,9 +925,9 @@ namespace CoursePlayer
 
 				// A fresh context menu is built each time this tab is selected; the old one is
 				// released and the button's handler is subscribed once.
-				ToolStripMenuItem itemA = new ToolStripMenuItem("清空缓存");
-				itemA.Click += ItemA_Click;
-				buttonContextMenu.Items.Add(itemA);
+				ToolStripMenuItem clearCacheItem = new ToolStripMenuItem("清空缓存");
+				clearCacheItem.Click += ItemClearCache_Click;
+				buttonContextMenu.Items.Add(clearCacheItem);
 
 				// 添加“取消”菜单项
 				ToolStripMenuItem cancelItem = new ToolStripMenuItem("取消");
@@ -958,9 +958,9 @@ namespace CoursePlayer
 				buttonContextMenu_P3?.Dispose();
 				buttonContextMenu_P3 = new ContextMenuStrip();
 
-				ToolStripMenuItem itemA = new ToolStripMenuItem("清空缓存");
-				itemA.Click += ItemA_P3_Click;
-				buttonContextMenu_P3.Items.Add(itemA);
+				ToolStripMenuItem clearCacheItem = new ToolStripMenuItem("清空缓存");
+				clearCacheItem.Click += ItemClearCache_P3_Click;
+				buttonContextMenu_P3.Items.Add(clearCacheItem);
 
 				// 添加“取消”菜单项
 				ToolStripMenuItem cancelItem = new ToolStripMenuItem("取消");

@@ -34,7 +34,7 @@ namespace CoursePlayer
 
         // 课程中心与平台讲堂切换时隐藏的页
         private TabPage _hiddenTabPage1;
-        private TabPage _hiddenTabPage2;
+        private TabPage _hiddenTabPage3;
 
         // 本地控制服务
         private HttpListener _httpListener;
@@ -68,7 +68,7 @@ namespace CoursePlayer
             InitializeComponent();
 
             _hiddenTabPage1 = tabPage1;
-            _hiddenTabPage2 = tabPage3;
+            _hiddenTabPage3 = tabPage3;
 
             comboBox1.SelectionChangeCommitted += ComboBox1_SelectionChangeCommitted;
             comboBox3.SelectionChangeCommitted += ComboBox3_SelectionChangeCommitted;

@@ -64,7 +64,7 @@ namespace CoursePlayer.Tests
                 Ui.Run(() => Ui.Call(form, refresh.Name + "_Click", refresh, EventArgs.Empty));
                 Assert.Equal(new[] { "2026-03", "2026-04" }, Roots(tree));
 
-                Ui.Run(() => Ui.Call(form, "ItemA_Click", form, EventArgs.Empty));
+                Ui.Run(() => Ui.Call(form, "ItemClearCache_Click", form, EventArgs.Empty));
                 Assert.False(File.Exists(cache));
             }
             finally
