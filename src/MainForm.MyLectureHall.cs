@@ -133,9 +133,9 @@ namespace CoursePlayer
             _fileRelations_P2.Clear();
 
             // 1. 定义动态ComboBox元素的集合
-            HashSet<string> part1_P2 = new HashSet<string>();
-            HashSet<string> part3_P2 = new HashSet<string>();
-            HashSet<string> part5_P2 = new HashSet<string>();
+            HashSet<string> courseItems = new HashSet<string>();
+            HashSet<string> yearItems = new HashSet<string>();
+            HashSet<string> categoryItems = new HashSet<string>();
 
             // 2. 校验目录合法性
             if (!Directory.Exists(directoryPath))
@@ -180,15 +180,15 @@ namespace CoursePlayer
                         )
                     {
                         // 获取有效字段（去除首尾空格）
-                        string currentPart2 = parts[2].Trim();
-                        string currentPart4 = parts[4].Trim();
-                        string currentPart5 = parts[5].Trim();
-                        if (!string.IsNullOrWhiteSpace(currentPart2)
-                        && !string.IsNullOrWhiteSpace(currentPart4)
-                        && !string.IsNullOrWhiteSpace(currentPart5))
+                        string courseName = parts[2].Trim();
+                        string year = parts[4].Trim();
+                        string category = parts[5].Trim();
+                        if (!string.IsNullOrWhiteSpace(courseName)
+                        && !string.IsNullOrWhiteSpace(year)
+                        && !string.IsNullOrWhiteSpace(category))
                         {
-                            //如果存在多个课程编号，part1需要拼接“-COS”加课程编号，以区分不同的课程。
-                            string currentPart1 = "";
+                            //如果存在多个课程编号，courseItem需要拼接“-COS”加课程编号，以区分不同的课程。
+                            string courseItem = "";
                             // With more than one course number in the cache, the same course name
                             // can occur under different courses. The "-COS" plus number suffix
                             // keeps those entries apart, e.g. "数学-COS7". btnRefreshTreeView_Click
@@ -196,44 +196,44 @@ namespace CoursePlayer
                             // to rebuild the cache file name.
                             if (cosNums.Count > 1)
                             {
-                                currentPart1 = currentPart2 + "-COS" + cos;
-                                part1_P2.Add(currentPart1);//加入ComboBox1需要显示的值集合
+                                courseItem = courseName + "-COS" + cos;
+                                courseItems.Add(courseItem);//加入ComboBox1需要显示的值集合
                             }
                             else 
                             {
-                                currentPart1 = currentPart2;
-                                part1_P2.Add(currentPart1);//加入ComboBox1需要显示的值集合
+                                courseItem = courseName;
+                                courseItems.Add(courseItem);//加入ComboBox1需要显示的值集合
                             }
-                            part3_P2.Add(currentPart4);//加入ComboBox3需要显示的值集合
-                            part5_P2.Add(currentPart5);//加入ComboBox2需要显示的值集合
+                            yearItems.Add(year);//加入ComboBox3需要显示的值集合
+                            categoryItems.Add(category);//加入ComboBox2需要显示的值集合
 
                             // 建立关系映射：
-                            // part1 - part3
-                            if (!_fileRelations_P2.ContainsKey(currentPart1))
+                            // courseItem - year - category
+                            if (!_fileRelations_P2.ContainsKey(courseItem))
                             {
-                                _fileRelations_P2[currentPart1] = new Dictionary<string, HashSet<string>>();
+                                _fileRelations_P2[courseItem] = new Dictionary<string, HashSet<string>>();
                             }
-                            if (!_fileRelations_P2[currentPart1].ContainsKey(currentPart4))
+                            if (!_fileRelations_P2[courseItem].ContainsKey(year))
                             {
-                                _fileRelations_P2[currentPart1][currentPart4] = new HashSet<string>();
+                                _fileRelations_P2[courseItem][year] = new HashSet<string>();
                             }
-                            _fileRelations_P2[currentPart1][currentPart4].Add(currentPart5);
+                            _fileRelations_P2[courseItem][year].Add(category);
                         }
                     }
                 }
             }
 
             // 4. 填充动态ComboBox的可选项
-            FillComboBox_P2(comboBox1, part1_P2, true); // 第一个静态控件绑定part1的选项
-            FillComboBox_P2(comboBox3, part3_P2, true); // 第二个静态控件绑定part3的选项
-            FillComboBox_P2(comboBox2, part5_P2, true);   // 最后一个静态控件绑定part5的选项
+            FillComboBox_P2(comboBox1, courseItems, true); // 第一个静态控件绑定课程的选项
+            FillComboBox_P2(comboBox3, yearItems, true); // 第二个静态控件绑定年份的选项
+            FillComboBox_P2(comboBox2, categoryItems, true);   // 最后一个静态控件绑定分区的选项
 
-            // 触发初始联动（比如part1选第一个选项，自动更新part3和part6的选项）
+            // 触发初始联动（比如课程选第一个选项，自动更新年份和分区的选项）
             TriggerInitialLinkage_P2();
         }
 
         /// <summary>
-        /// Simulates picking the first comboBox1 entry. It narrows comboBox3 to the part4 values of
+        /// Simulates picking the first comboBox1 entry. It narrows comboBox3 to the years of
         /// that entry, then narrows comboBox2 to the values under the first of those.
         /// </summary>
         private void TriggerInitialLinkage_P2()
@@ -241,49 +241,49 @@ namespace CoursePlayer
             // 取第一个静态控件的第一个选项，触发联动
             if (comboBox1?.Items.Count == 0) return;
 
-            string selectedPart1 = comboBox1.Items[0].ToString();
-            if (string.IsNullOrWhiteSpace(selectedPart1)) return;
+            string selectedCourse = comboBox1.Items[0].ToString();
+            if (string.IsNullOrWhiteSpace(selectedCourse)) return;
 
-            // 取part1对应的part3选项
-            if (_fileRelations_P2.ContainsKey(selectedPart1))
+            // 取课程对应的年份选项
+            if (_fileRelations_P2.ContainsKey(selectedCourse))
             {
-                HashSet<string> part3Options = new HashSet<string>(_fileRelations_P2[selectedPart1].Keys);
-                FillComboBox_P2(comboBox3, part3Options, true);
+                HashSet<string> yearOptions = new HashSet<string>(_fileRelations_P2[selectedCourse].Keys);
+                FillComboBox_P2(comboBox3, yearOptions, true);
                 if (comboBox3?.Items.Count > 0)
                 {
-                    // 选中第一个选项，继续联动part6
-                    string selectedPart3 = comboBox3.Items[0].ToString();
-                    UpdatePart6Options_P2(selectedPart1, selectedPart3);
+                    // 选中第一个选项，继续联动分区
+                    string selectedYear = comboBox3.Items[0].ToString();
+                    UpdateCategoryOptions_P2(selectedCourse, selectedYear);
                 }
                 else
                 {
-                    // 若part1无对应的part3选项，清空part5选项
+                    // 若课程无对应的年份选项，清空分区选项
                     FillComboBox_P2(comboBox2, new HashSet<string>(), true);
                 }
             }
             else
             {
-                // 若part1无对应关系，清空下级静态控件选项
+                // 若课程无对应关系，清空下级静态控件选项
                 FillComboBox_P2(comboBox3, new HashSet<string>(), true);
                 FillComboBox_P2(comboBox2, new HashSet<string>(), true);
             }
         }
 
         /// <summary>
-        /// The first argument is used as a comboBox1 key and the second as a part4 key of
-        /// _fileRelations_P2, whatever the parameter names say. An unknown pair empties comboBox2.
+        /// The course is a comboBox1 key of _fileRelations_P2 and the year a key under it. An
+        /// unknown pair empties comboBox2.
         /// </summary>
-        private void UpdatePart6Options_P2(string part3, string part5)
+        private void UpdateCategoryOptions_P2(string course, string year)
         {
-            // 校验part5是否存在于映射中
-            if (_fileRelations_P2.ContainsKey(part3) && _fileRelations_P2[part3].ContainsKey(part5))
+            // 校验年份是否存在于映射中
+            if (_fileRelations_P2.ContainsKey(course) && _fileRelations_P2[course].ContainsKey(year))
             {
-                HashSet<string> part6Options = _fileRelations_P2[part3][part5];
-                FillComboBox_P2(comboBox2, part6Options, false);
+                HashSet<string> categoryOptions = _fileRelations_P2[course][year];
+                FillComboBox_P2(comboBox2, categoryOptions, false);
             }
             else
             {
-                // 无对应part5时，清空part6选项
+                // 无对应年份时，清空分区选项
                 FillComboBox_P2(comboBox2, new HashSet<string>(), false);
             }
         }

@@ -585,29 +585,29 @@ namespace CoursePlayer
             // comboBox1 text, with a nested map whose keys fill comboBox3.
             if (!IsOffline) return;
 
-            string part5 = comboBox1?.SelectedItem?.ToString();
-            if (string.IsNullOrWhiteSpace(part5))
+            string selectedCourse = comboBox1?.SelectedItem?.ToString();
+            if (string.IsNullOrWhiteSpace(selectedCourse))
             {
-                // 选择为空，第6项也清空
+                // 选择为空，年份与分区也清空
                 ResetComboBox_P2(comboBox3);
                 ResetComboBox_P2(comboBox2);
                 return;
             }
 
-            if (_fileRelations_P2.ContainsKey(part5))
+            if (_fileRelations_P2.ContainsKey(selectedCourse))
             {
-                var nsKeys = _fileRelations_P2[part5].Keys; // 第6项选项
-                var part6Items = new HashSet<string>(nsKeys); // 直接是 Key集合
+                var yearKeys = _fileRelations_P2[selectedCourse].Keys; // 年份选项
+                var yearItems = new HashSet<string>(yearKeys); // 直接是 Key集合
                 // The comboBox3 options follow the keys of the nested map, and the first one is
                 // used to fill comboBox2 at once, so comboBox2 always matches what comboBox3
                 // shows.
-                FillComboBox_P2(comboBox3, part6Items, isInitialFill: false);
+                FillComboBox_P2(comboBox3, yearItems, isInitialFill: false);
 
                 // 默认选第1个
                 if (comboBox3?.Items.Count > 0)
                 {
-                    var p6 = comboBox3.Items[0].ToString();
-                    UpdatePart6Options_P2(part5, p6); // 自动刷新第7项
+                    var firstYear = comboBox3.Items[0].ToString();
+                    UpdateCategoryOptions_P2(selectedCourse, firstYear); // 自动刷新分区
                 }
                 else
                 {
@@ -724,17 +724,17 @@ namespace CoursePlayer
 
             // Both the course and the comboBox3 choice are needed to look up the comboBox2
             // options; if either is blank, comboBox2 is reset.
-            string part5 = comboBox1?.SelectedItem?.ToString(); // 第5项当前选中值
-            string part6 = comboBox3?.SelectedItem?.ToString(); // 第6项当前选中值
+            string selectedCourse = comboBox1?.SelectedItem?.ToString(); // 课程当前选中值
+            string selectedYear = comboBox3?.SelectedItem?.ToString(); // 年份当前选中值
 
-            if (string.IsNullOrWhiteSpace(part5) || string.IsNullOrWhiteSpace(part6))
+            if (string.IsNullOrWhiteSpace(selectedCourse) || string.IsNullOrWhiteSpace(selectedYear))
             {
                 ResetComboBox_P2(comboBox2);
                 return;
             }
 
-            // 刷新第7项
-            UpdatePart6Options_P2(part5, part6);
+            // 刷新分区
+            UpdateCategoryOptions_P2(selectedCourse, selectedYear);
         }
 
 

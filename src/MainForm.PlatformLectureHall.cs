@@ -210,9 +210,9 @@ namespace CoursePlayer
         private void ParseFilesAndFillComboBoxes_P3(string directoryPath)
         {
             _fileRelations_P3.Clear(); // 清空关系数据
-            HashSet<string> uniquePart3 = new HashSet<string>();
-            HashSet<string> uniquePart5 = new HashSet<string>();
-            HashSet<string> uniquePart6 = new HashSet<string>();
+            HashSet<string> uniqueCourses = new HashSet<string>();
+            HashSet<string> uniqueYears = new HashSet<string>();
+            HashSet<string> uniqueCategories = new HashSet<string>();
 
             if (!Directory.Exists(directoryPath))
             {
@@ -234,36 +234,36 @@ namespace CoursePlayer
                     parts[1].Trim() == "平台讲堂" &&
                     parts[3].Trim() == "课")
                 {
-                    string part3 = parts[2].Trim(); // 第三段
-                    string part5 = parts[4].Trim(); // 第五段
-                    string part6 = parts[5].Trim(); // 第六段
+                    string course = parts[2].Trim(); // 第三段
+                    string year = parts[4].Trim(); // 第五段
+                    string category = parts[5].Trim(); // 第六段
 
-                    if (!string.IsNullOrWhiteSpace(part3) &&
-                        !string.IsNullOrWhiteSpace(part5) &&
-                        !string.IsNullOrWhiteSpace(part6))
+                    if (!string.IsNullOrWhiteSpace(course) &&
+                        !string.IsNullOrWhiteSpace(year) &&
+                        !string.IsNullOrWhiteSpace(category))
                     {
-                        uniquePart3.Add(part3);
-                        uniquePart5.Add(part5);
-                        uniquePart6.Add(part6);
+                        uniqueCourses.Add(course);
+                        uniqueYears.Add(year);
+                        uniqueCategories.Add(category);
 
                         // 更新关系字典
-                        if (!_fileRelations_P3.ContainsKey(part3))
+                        if (!_fileRelations_P3.ContainsKey(course))
                         {
-                            _fileRelations_P3[part3] = new Dictionary<string, HashSet<string>>();
+                            _fileRelations_P3[course] = new Dictionary<string, HashSet<string>>();
                         }
-                        if (!_fileRelations_P3[part3].ContainsKey(part5))
+                        if (!_fileRelations_P3[course].ContainsKey(year))
                         {
-                            _fileRelations_P3[part3][part5] = new HashSet<string>();
+                            _fileRelations_P3[course][year] = new HashSet<string>();
                         }
-                        _fileRelations_P3[part3][part5].Add(part6);
+                        _fileRelations_P3[course][year].Add(category);
                     }
                 }
             }
 
             // 初始化下拉列表
-            FillComboBox_P3(comboBox1_P3, uniquePart3, true);//课程名称                          
-            FillComboBox_P3(comboBox3_P3, uniquePart5, true);//日期
-            FillComboBox_P3(comboBox2_P3, uniquePart6, true);//分区(离线)
+            FillComboBox_P3(comboBox1_P3, uniqueCourses, true);//课程名称                          
+            FillComboBox_P3(comboBox3_P3, uniqueYears, true);//日期
+            FillComboBox_P3(comboBox2_P3, uniqueCategories, true);//分区(离线)
 
             TriggerInitialLinkage_P3();
         }
@@ -289,23 +289,21 @@ namespace CoursePlayer
                     curriculumName = string.Empty;
                 }
             }
-            string part3 = curriculumName;
-
-            if (string.IsNullOrWhiteSpace(part3))
+            if (string.IsNullOrWhiteSpace(curriculumName))
             {
                 return;
             }
-            comboBox1_P3.Text = part3;
+            comboBox1_P3.Text = curriculumName;
 
-            if (_fileRelations_P3.ContainsKey(part3))
+            if (_fileRelations_P3.ContainsKey(curriculumName))
             {
-                HashSet<string> part5Items = new HashSet<string>(_fileRelations_P3[part3].Keys);
-                FillComboBox_P3(comboBox3_P3, part5Items, true);
+                HashSet<string> yearItems = new HashSet<string>(_fileRelations_P3[curriculumName].Keys);
+                FillComboBox_P3(comboBox3_P3, yearItems, true);
 
                 if (comboBox3_P3?.Items.Count > 0)
                 {
-                    string part5 = comboBox3_P3.Items[0].ToString();
-                    UpdatePart6Options_P3(part3, part5);
+                    string year = comboBox3_P3.Items[0].ToString();
+                    UpdateCategoryOptions_P3(curriculumName, year);
                 }
                 else
                 {
@@ -319,12 +317,12 @@ namespace CoursePlayer
             }
         }
 
-        private void UpdatePart6Options_P3(string part3, string part5)
+        private void UpdateCategoryOptions_P3(string course, string year)
         {
-            if (_fileRelations_P3.ContainsKey(part3) &&
-                _fileRelations_P3[part3].ContainsKey(part5))
+            if (_fileRelations_P3.ContainsKey(course) &&
+                _fileRelations_P3[course].ContainsKey(year))
             {
-                FillComboBox_P3(comboBox2_P3, _fileRelations_P3[part3][part5], false);
+                FillComboBox_P3(comboBox2_P3, _fileRelations_P3[course][year], false);
             }
             else
             {

@@ -475,33 +475,29 @@ namespace CoursePlayer
             if (!IsOffline)
                 return;
 
-            // [I. 提取选定值]
             string selectedComboBox1Value = comboBox1_P3?.SelectedItem?.ToString();
 
-            // [II. 校验与逻辑执行]
             if (string.IsNullOrWhiteSpace(selectedComboBox1Value))
             {
-                // 逻辑1: 如果 comboBox1 选中 Item 不存在或为空，清空 comboBox3 和 comboBox2
+                // 如果 comboBox1 选中 Item 不存在或为空，清空 comboBox3 和 comboBox2
                 ResetComboBox_P3(comboBox3_P3);
                 ResetComboBox_P3(comboBox2_P3);
             }
             else if (_fileRelations_P3.ContainsKey(selectedComboBox1Value))
             {
-                // 逻辑2: 如果存在，填充项 2 为所有第二层健
+                // 如果存在，填充项 2 为所有第二层健
                 HashSet<string> keysLevel2 = new HashSet<string>(_fileRelations_P3[selectedComboBox1Value].Keys);
                 // Offline the year box is filled with the second-level keys for the chosen course,
                 // and the first of them drives the category choices.
                 FillComboBox_P3(comboBox3_P3, keysLevel2, false);
 
-                // [III. 驱动项 2 联动]
                 // 必须确保项 2 被成功填充并有选中项
                 if (comboBox3_P3?.Items.Count > 0)
                 {
                     // 默认选择项 2 的第一个选项
                     string initialComboBox3Value = comboBox3_P3.Items[0].ToString();
 
-                    // 调用 UpdatePart6Options_P3
-                    UpdatePart6Options_P3(selectedComboBox1Value, initialComboBox3Value);
+                    UpdateCategoryOptions_P3(selectedComboBox1Value, initialComboBox3Value);
                 }
                 else
                 {
@@ -577,20 +573,17 @@ namespace CoursePlayer
 
             if (!IsOffline)
                 return;
-            // [I. 提取当前选定的父级值]
             string selectedComboBox1Value = comboBox1_P3?.SelectedItem?.ToString();
             string selectedComboBox3Value = comboBox3_P3?.SelectedItem?.ToString();
 
-            // [II. 校验与逻辑执行]
             if (string.IsNullOrWhiteSpace(selectedComboBox1Value) || string.IsNullOrWhiteSpace(selectedComboBox3Value))
             {
-                // 逻辑3: 清空项 3
+                // 清空项 3
                 ResetComboBox_P3(comboBox2_P3);
                 return; // 必须返回，避免继续执行后续的联动逻辑
             }
-            // [III. 调用核心联动逻辑]
             // 只要项 2 的值成功提取，就调用核心逻辑更新项 3。
-            UpdatePart6Options_P3(selectedComboBox1Value, selectedComboBox3Value);
+            UpdateCategoryOptions_P3(selectedComboBox1Value, selectedComboBox3Value);
         }
 
         private void comboBox2_P3_SelectedIndexChanged(object sender, EventArgs e)
