@@ -195,46 +195,46 @@ namespace CoursePlayer
                 foreach (KeyValuePair<string, JToken> item in JObject.Parse(content))
                 {
                     string id = item.Key;
-                    JToken json1 = item.Value;
+                    JToken courseJson = item.Value;
 
-                    string name = json1["name"].Value<string>();
-                    string image = json1["image"].Value<string>();
-                    string company = json1["company"].Value<string>();
-                    string desc = json1["desc"].Value<string>();
-                    string author = json1["author"].Value<string>();
-                    string date = json1["date"].Value<string>();
+                    string name = courseJson["name"].Value<string>();
+                    string image = courseJson["image"].Value<string>();
+                    string company = courseJson["company"].Value<string>();
+                    string desc = courseJson["desc"].Value<string>();
+                    string author = courseJson["author"].Value<string>();
+                    string date = courseJson["date"].Value<string>();
                     // These keys are optional and get defaults when absent: "false" for the save
                     // and print flags, and an empty string for the watermark and the page links.
-                    string pdf_enable_save = json1["pdf_enable_save"] != null ? json1["pdf_enable_save"].Value<string>() : "false";
-                    string pdf_enable_print = json1["pdf_enable_print"] != null ? json1["pdf_enable_print"].Value<string>() : "false";
-                    string pic_enable_save = json1["pic_enable_save"] != null ? json1["pic_enable_save"].Value<string>() : "false";
-                    string pic_enable_print = json1["pic_enable_print"] != null ? json1["pic_enable_print"].Value<string>() : "false";
-                    string pdf_watermark = json1["pdf_watermark"] != null ? json1["pdf_watermark"].Value<string>() : "";
-                    string official_page = json1["official_page"] != null ? json1["official_page"].Value<string>() : "";
-                    string teacher_page = json1["teacher_page"] != null ? json1["teacher_page"].Value<string>() : "";
+                    string pdf_enable_save = courseJson["pdf_enable_save"] != null ? courseJson["pdf_enable_save"].Value<string>() : "false";
+                    string pdf_enable_print = courseJson["pdf_enable_print"] != null ? courseJson["pdf_enable_print"].Value<string>() : "false";
+                    string pic_enable_save = courseJson["pic_enable_save"] != null ? courseJson["pic_enable_save"].Value<string>() : "false";
+                    string pic_enable_print = courseJson["pic_enable_print"] != null ? courseJson["pic_enable_print"].Value<string>() : "false";
+                    string pdf_watermark = courseJson["pdf_watermark"] != null ? courseJson["pdf_watermark"].Value<string>() : "";
+                    string official_page = courseJson["official_page"] != null ? courseJson["official_page"].Value<string>() : "";
+                    string teacher_page = courseJson["teacher_page"] != null ? courseJson["teacher_page"].Value<string>() : "";
                     // attr and its a0 and a1 keys are required. A missing key throws, the catch
                     // below reports a parse error, and the tree keeps only the courses added
                     // before that entry.
-                    JObject xlist1 = json1["attr"].Value<JObject>();
-                    int attr_0 = xlist1["a0"].Value<int>();
-                    int attr_1 = xlist1["a1"].Value<int>();
+                    JObject attr = courseJson["attr"].Value<JObject>();
+                    int attr_0 = attr["a0"].Value<int>();
+                    int attr_1 = attr["a1"].Value<int>();
 
 
                     List<string> categoryList = new List<string>();
                     List<string> categoryNameList = new List<string>();
-                    if (json1["category"] != null)
+                    if (courseJson["category"] != null)
                     {
-                        JObject category = json1["category"].Value<JObject>();
-                        foreach (JProperty item1 in category.Properties())
+                        JObject category = courseJson["category"].Value<JObject>();
+                        foreach (JProperty categoryProperty in category.Properties())
                         {
-                            categoryList.Add(item1.Name);
-                            categoryNameList.Add(item1.Value.ToString());
+                            categoryList.Add(categoryProperty.Name);
+                            categoryNameList.Add(categoryProperty.Value.ToString());
                         }
                     }
                     var media_list = new List<Media>();
-                    foreach (JToken item2 in json1["media"].Value<JArray>())
+                    foreach (JToken mediaToken in courseJson["media"].Value<JArray>())
                     {
-                        var jo = (JObject)item2;
+                        var jo = (JObject)mediaToken;
 
                         string title = jo["title"].Value<string>();
                         string imageItem = jo["image"].Value<string>();
@@ -316,19 +316,19 @@ namespace CoursePlayer
                             {
                                 for (int a = 0; a < media_list.Count; a++)
                                 {
-                                    Media item3 = media_list[a];
-                                    TreeNode tnCourseware_module = new TreeNode(item3.Title.ToString());
+                                    Media media = media_list[a];
+                                    TreeNode tnCourseware_module = new TreeNode(media.Title.ToString());
                                     CoursewareNodeData courseWare_Tag = new CoursewareNodeData()
                                     {
-                                        FileName = item3.File.ToString(),
-                                        Type = item3.Type.ToString(),
-                                        PicListFiles = item3.PicListFiles
+                                        FileName = media.File.ToString(),
+                                        Type = media.Type.ToString(),
+                                        PicListFiles = media.PicListFiles
                                     };
                                     tnCourseware_module.Tag = courseWare_Tag;
 
 
-                                    tnCourseware_module.ImageIndex = getIconIndexByFileType(item3.Type.ToString());
-                                    tnCourseware_module.SelectedImageIndex = getIconIndexByFileType(item3.Type.ToString());
+                                    tnCourseware_module.ImageIndex = getIconIndexByFileType(media.Type.ToString());
+                                    tnCourseware_module.SelectedImageIndex = getIconIndexByFileType(media.Type.ToString());
 
 
                                     tnCourse_module.Nodes.Add(tnCourseware_module);
@@ -347,14 +347,14 @@ namespace CoursePlayer
                                         // other type points to a single file.
                                         if (courseWare_Tag.Type != "piclist")
                                         {
-                                            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + item3.File))
+                                            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + media.File))
                                             {
                                                 tnCourseware_module.ForeColor = Color.LightGray;
                                             }
                                         }
                                         else
                                         {
-                                            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + item3.File))
+                                            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + media.File))
                                             {
                                                 tnCourseware_module.ForeColor = Color.LightGray;
                                             }
@@ -383,22 +383,22 @@ namespace CoursePlayer
                                     bool checkNull = true;
                                     for (int b = 0; b < media_list.Count; b++)
                                     {
-                                        Media item3 = media_list[b];
-                                        TreeNode tnCourseware_module = new TreeNode(item3.Title.ToString());
+                                        Media media = media_list[b];
+                                        TreeNode tnCourseware_module = new TreeNode(media.Title.ToString());
                                         CoursewareNodeData courseWare_Tag = new CoursewareNodeData()
                                         {
-                                            FileName = item3.File.ToString(),
-                                            Type = item3.Type.ToString(),
-                                            PicListFiles = item3.PicListFiles
+                                            FileName = media.File.ToString(),
+                                            Type = media.Type.ToString(),
+                                            PicListFiles = media.PicListFiles
                                         };
                                         tnCourseware_module.Tag = courseWare_Tag;
 
 
-                                        tnCourseware_module.ImageIndex = getIconIndexByFileType(item3.Type.ToString());
-                                        tnCourseware_module.SelectedImageIndex = getIconIndexByFileType(item3.Type.ToString());
+                                        tnCourseware_module.ImageIndex = getIconIndexByFileType(media.Type.ToString());
+                                        tnCourseware_module.SelectedImageIndex = getIconIndexByFileType(media.Type.ToString());
 
                                         //必须类型一致
-                                        if (item3.Category.ToString() == categoryList[a].ToString())
+                                        if (media.Category.ToString() == categoryList[a].ToString())
                                         {
                                             tnCourseware_module_category.Nodes.Add(tnCourseware_module);
 
@@ -414,7 +414,7 @@ namespace CoursePlayer
                                             {
                                                 if (courseWare_Tag.Type != "piclist")
                                                 {
-                                                    if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + item3.File))
+                                                    if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + media.File))
                                                     {
                                                         tnCourseware_module.ForeColor = Color.LightGray;
                                                     }
@@ -425,7 +425,7 @@ namespace CoursePlayer
                                                 }
                                                 else
                                                 {
-                                                    if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + item3.File))
+                                                    if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Courses\\" + media.File))
                                                     {
                                                         tnCourseware_module.ForeColor = Color.LightGray;
                                                     }
@@ -632,7 +632,7 @@ namespace CoursePlayer
                     else
                     {
                         int decryptResult = 0;
-                        string fileName = System.Convert.ToString(courseWareTag.FileName);
+                        string fileName = courseWareTag.FileName;
                         string untreatedFolderPath = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + fileName;
                         string coursesFolderPath = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses";
                         // The material file name comes from the catalogue, so the resolved path
@@ -687,14 +687,13 @@ namespace CoursePlayer
                             // The picture names in a piclist are separated by '|'. Each picture is
                             // decrypted to its own temp file.
                             string[] picnames = piclistfiles.Split('|');
-                            string untreatedFolderPath2 = untreatedFolderPath;
 
                             foreach (string picname in picnames)
                             {
-                                string untreatedFilePath = untreatedFolderPath2 + "/" + picname;
+                                string untreatedFilePath = untreatedFolderPath + "/" + picname;
                                 // Each picture name is checked against its own piclist folder, not
                                 // just against Courses.
-                                if (!IsPathInsideFolder(untreatedFolderPath2, untreatedFilePath))
+                                if (!IsPathInsideFolder(untreatedFolderPath, untreatedFilePath))
                                 {
                                     return;
                                 }
@@ -737,32 +736,32 @@ namespace CoursePlayer
             }
             else if (e.Button == MouseButtons.Right)
             {
-                TreeNode treenode_2 = this.treeView1.GetNodeAt(e.X, e.Y);
+                TreeNode treenode = this.treeView1.GetNodeAt(e.X, e.Y);
                 // The menu is cleared on every right-click, so a node that gets no menu never
                 // shows the menu of the previous node.
                 treeView1.ContextMenu = null;
-                if (treenode_2 == null)
+                if (treenode == null)
                 {
                     return;
                 }
-                else if (treenode_2.Text == GlobalResource.GetString("备课入口"))
+                else if (treenode.Text == GlobalResource.GetString("备课入口"))
                 {
                     return;
                 }
                 else
                 {
-                    if (treenode_2.Parent == null)
+                    if (treenode.Parent == null)
                     {
-                        treeView1.SelectedNode = treenode_2;
+                        treeView1.SelectedNode = treenode;
 
                         ContextMenu cm = new ContextMenu();
-                        CourseNodeData courseNodeData = treenode_2.Tag as CourseNodeData;
+                        CourseNodeData courseNodeData = treenode.Tag as CourseNodeData;
 
                         MenuItem menuItem = new MenuItem();
                         MenuItem menuOfficialItem = new MenuItem();
                         MenuItem menuTeacherItem = new MenuItem();
 
-                        if (treenode_2.ForeColor == Color.LightGray)
+                        if (treenode.ForeColor == Color.LightGray)
                         {
                             menuItem.Text = GlobalResource.GetString("下载该课程");
 
@@ -811,13 +810,13 @@ namespace CoursePlayer
                         }
                         return;
                     }
-                    else if (treenode_2.Tag.ToString() == "category")
+                    else if (treenode.Tag.ToString() == "category")
                     {
-                        treeView1.SelectedNode = treenode_2;
+                        treeView1.SelectedNode = treenode;
 
                         ContextMenu cm = new ContextMenu();
                         MenuItem menuItem = new MenuItem();
-                        if (treenode_2.ForeColor == Color.LightGray)
+                        if (treenode.ForeColor == Color.LightGray)
                         {
                             menuItem.Text = GlobalResource.GetString("下载该目录");
                         }
@@ -835,11 +834,11 @@ namespace CoursePlayer
                     }
                     else
                     {
-                        treeView1.SelectedNode = treenode_2;
+                        treeView1.SelectedNode = treenode;
 
                         ContextMenu cm = new ContextMenu();
                         MenuItem menuItem = new MenuItem();
-                        if (treenode_2.ForeColor == Color.LightGray)
+                        if (treenode.ForeColor == Color.LightGray)
                         {
                             menuItem.Text = GlobalResource.GetString("下载该课件");
                         }
@@ -849,7 +848,7 @@ namespace CoursePlayer
                         }
                         menuItem.Click += new System.EventHandler(miDownloadFile_Click);
                         // A url material gets an empty menu, because there is nothing to download.
-                        if ((treenode_2.Tag as CoursewareNodeData).Type != "url")
+                        if ((treenode.Tag as CoursewareNodeData).Type != "url")
                         {
                             cm.MenuItems.Add(menuItem);
                         }
