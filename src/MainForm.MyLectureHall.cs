@@ -78,9 +78,9 @@ namespace CoursePlayer
                 }
 
                 // 反序列化json数据
-                JObject result2 = JObject.Parse(result);
+                JObject resultJson = JObject.Parse(result);
                 // 课程列表为空时隐藏相关控件
-                if (result2["data"].Count() == 0)
+                if (resultJson["data"].Count() == 0)
                 {
                     this.btnActivity.Visible = false;
                     this.btnCourse.Visible = false;
@@ -91,11 +91,11 @@ namespace CoursePlayer
                 }
 
                 List<CourseInfo> fileList = new List<CourseInfo>();
-                for (int i = 0; i < result2["data"].Count(); i++)
+                for (int i = 0; i < resultJson["data"].Count(); i++)
                 {
                     // Each course entry must carry ID, CourseName and CourseNum. A missing key
                     // makes ToString throw on null.
-                    JObject tData = JObject.Parse(result2["data"][i].ToString());
+                    JObject tData = JObject.Parse(resultJson["data"][i].ToString());
                     fileList.Add(new CourseInfo
                     {
                         ID = tData["ID"].ToString(),
@@ -113,13 +113,11 @@ namespace CoursePlayer
                 if (CA == "0")
                 {
                     initComboBox3();
-                    string year3 = this.comboBox3.Text.ToString();
                     getCategory();
                 }
                 else if (CA == "1")//在线学习 + 讲堂列表
                 {
                     initComboBox3();
-                    string year3 = this.comboBox3.Text.ToString();
                     getCategory();
                 }
             }
@@ -507,7 +505,6 @@ namespace CoursePlayer
                     CA = btnCourse.BackColor == Color.LightBlue ? "0" : "1";
                     if (CA == "0")
                     {
-                        string year3 = this.comboBox3.Text.ToString();
                         getCurriculum();
                     }
                     else if (CA == "1")//在线学习 + 讲堂列表

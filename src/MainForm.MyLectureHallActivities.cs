@@ -412,10 +412,10 @@ namespace CoursePlayer
                 }
                 else
                 {
-                    TreeNode childNode2 = new TreeNode(GlobalResource.GetString("没有活动"));
-                    childNode2.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                    childNode2.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                    treeView2.Nodes.Add(childNode2);
+                    TreeNode noActivityNode = new TreeNode(GlobalResource.GetString("没有活动"));
+                    noActivityNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    noActivityNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                    treeView2.Nodes.Add(noActivityNode);
                 }
 
             }

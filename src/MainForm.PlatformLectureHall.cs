@@ -165,12 +165,12 @@ namespace CoursePlayer
                     // 向下拉列表添加课程名称
                     for (int i = 0; i < o["data"].Count(); i++)
                     {
-                        JObject o1 = JObject.Parse(o["data"][i].ToString());
+                        JObject courseData = JObject.Parse(o["data"][i].ToString());
                         items.Add(new CourseInfo
                         {
-                            ID = o1["ID"].ToString(),
-                            CourseName = o1["CourseName"].ToString(),
-                            CourseNum = o1["CourseNum"].ToString()
+                            ID = courseData["ID"].ToString(),
+                            CourseName = courseData["CourseName"].ToString(),
+                            CourseNum = courseData["CourseNum"].ToString()
                         });
                     }
 
@@ -183,14 +183,12 @@ namespace CoursePlayer
                     if (CA == "0")
                     {
                         initComboBox3_P3();
-                        String epd_calYear = comboBox3_P3.Text.ToString();
                         getCategory_P3();
 
                     }
                     else if (CA == "1")
                     {
                         initComboBox3_P3();
-                        String epd_calYear = comboBox3_P3.Text.ToString();
                         getCategory_P3();
 
                     }
@@ -633,24 +631,24 @@ namespace CoursePlayer
             try //屏蔽可能会出现的异常
             {
                 // 获取当前操作课程的ID(用于后面get数据使用)
-                String epd_cosID = comboBox1_P3.SelectedValue.ToString();
-                String epd_cosName = comboBox1_P3.Text.ToString();
+                String courseID = comboBox1_P3.SelectedValue.ToString();
+                String courseName = comboBox1_P3.Text.ToString();
                 // 获取日期ID
                 if (comboBox2_P3.DataSource != null)
                 {
-                    String epd_CalID = comboBox2_P3.SelectedValue.ToString();
+                    String typeID = comboBox2_P3.SelectedValue.ToString();
                     string startDate = "";
                     string endDate = "";
-                    string epd_calYearAndMonth = "";
+                    string year = "";
                     bool isEmpty = true;
                     if (comboBox3_P3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
                         // 要显示的课程的年份
-                        epd_calYearAndMonth = comboBox3_P3.Text.ToString();
+                        year = comboBox3_P3.Text.ToString();
 
                         for (int month = 1; month <= 12; month++)
                         {
-                            DateTime firstDayOfMonth = new DateTime(Convert.ToInt32(epd_calYearAndMonth), month, 1);
+                            DateTime firstDayOfMonth = new DateTime(Convert.ToInt32(year), month, 1);
                             DateTime lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
 
                             // get the date of from and to
@@ -658,13 +656,13 @@ namespace CoursePlayer
                             endDate = lastDayOfMonth.ToString("yyyy-MM-dd");
 
                             //拿月份的课程列表
-                            JObject thisJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + epd_cosID + "&dateFrom=" + startDate + "&dateTo=" + endDate + "&courseMode=2&reviewStatus=1&type=&typeID=" + epd_CalID));//学生端的地址
+                            JObject thisJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + startDate + "&dateTo=" + endDate + "&courseMode=2&reviewStatus=1&type=&typeID=" + typeID));//学生端的地址
                             if (thisJo["data"].Count() > 0)
                             {
                                 isEmpty = false;
 
                                 //获得月份名称
-                                string month_name = epd_calYearAndMonth + string.Format("-{0:D2}", month);
+                                string month_name = year + string.Format("-{0:D2}", month);
 
                                 //设置一个月份列表
                                 TreeNode myCategory_month = new TreeNode(month_name);
@@ -677,10 +675,10 @@ namespace CoursePlayer
 
                                 for (int i = 0; i < thisJo["data"].Count(); i++)
                                 {
-                                    JObject thisJo1 = JObject.Parse(thisJo["data"][i].ToString());
-                                    String CalendarName = thisJo1["CalendarName"].ToString();//获取日历名称
+                                    JObject calendarData = JObject.Parse(thisJo["data"][i].ToString());
+                                    String CalendarName = calendarData["CalendarName"].ToString();//获取日历名称
 
-                                    String CalendarID = thisJo1["ID"].ToString();//日历ID，为拿到课程服务的参数CalendarID作准备
+                                    String CalendarID = calendarData["ID"].ToString();//日历ID，为拿到课程服务的参数CalendarID作准备
 
                                     // 构建课程树
                                     TreeNode myCategory = new TreeNode(CalendarName);
@@ -691,43 +689,43 @@ namespace CoursePlayer
                                     myCategory_month.Nodes.Add(myCategory);
 
                                     //在课程节点下添加该月份所有课件(一个栏目节点下可以有多个课件)
-                                    TreeNode courseNode = null;
-                                    JObject courseJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + epd_cosID + "&calendarID=" + CalendarID));
-                                    for (int j = 0; j < courseJo["data"].Count(); j++)
+                                    TreeNode fileNode = null;
+                                    JObject filesJson = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + CalendarID));
+                                    for (int j = 0; j < filesJson["data"].Count(); j++)
                                     {
-                                        JObject courseJo1 = JObject.Parse(courseJo["data"][j].ToString());
-                                        string fileName = courseJo1["FileName"].ToString();
-                                        string path = courseJo1["Path"].ToString();
-                                        string type = courseJo1["Type"].ToString();
-                                        courseNode = new TreeNode(fileName);
+                                        JObject fileData = JObject.Parse(filesJson["data"][j].ToString());
+                                        string fileName = fileData["FileName"].ToString();
+                                        string path = fileData["Path"].ToString();
+                                        string type = fileData["Type"].ToString();
+                                        fileNode = new TreeNode(fileName);
                                         CoursewareNodeData nodeTag = new CoursewareNodeData();
                                         nodeTag.FileName = path;
                                         nodeTag.Type = type;
                                         nodeTag.PicListFiles = "";
-                                        courseNode.Tag = nodeTag;
+                                        fileNode.Tag = nodeTag;
 
                                         if (type == "ChapterFile")//如果课件类型就是章节的文档时
                                         {
                                             string docType = path.Split('.')[path.Split('.').Length - 1];
-                                            courseNode.ImageIndex = getIconIndexByFileType(docType);
-                                            courseNode.SelectedImageIndex = getIconIndexByFileType(docType);
+                                            fileNode.ImageIndex = getIconIndexByFileType(docType);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(docType);
                                         }
                                         else
                                         {
-                                            courseNode.ImageIndex = getIconIndexByFileType(type);
-                                            courseNode.SelectedImageIndex = getIconIndexByFileType(type);
+                                            fileNode.ImageIndex = getIconIndexByFileType(type);
+                                            fileNode.SelectedImageIndex = getIconIndexByFileType(type);
                                         }
 
                                         //除去空节点和文件夹节点是本地的，其他节点就设置为灰色
-                                        if (courseNode.ImageIndex != CommonConst.ICON_TXT && courseNode.ImageIndex != CommonConst.ICON_URL)
+                                        if (fileNode.ImageIndex != CommonConst.ICON_TXT && fileNode.ImageIndex != CommonConst.ICON_URL)
                                         {
                                             string fileNameOrURL = path;
 
-                                            if (courseNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
+                                            if (fileNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
                                             {
                                                 fileNameOrURL = nodeTag.PicListFiles.Split('|')[0];
                                             }
-                                            else if (courseNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
+                                            else if (fileNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
                                             {
                                                 // 使用正则表达式提取FileName字段中的URL
                                                 string regexStr = @"(http[s]?://[^\s\""]+)";
@@ -746,11 +744,11 @@ namespace CoursePlayer
 
                                             if (!File.Exists(tmpFilePath) && !File.Exists(encryptedTmpFilePath))
                                             {
-                                                courseNode.ForeColor = System.Drawing.Color.LightGray;
+                                                fileNode.ForeColor = System.Drawing.Color.LightGray;
                                             }
                                         }
 
-                                        myCategory.Nodes.Add(courseNode);
+                                        myCategory.Nodes.Add(fileNode);
                                     }
                                 }
                             }
@@ -759,10 +757,10 @@ namespace CoursePlayer
                         if (isEmpty) // 什么都没有
                         {
                             //如果没有课件，也得显示一个节点，因为确实第一个日历节点下没有课件
-                            TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                            courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                            courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                            treeView2_P3.Nodes.Add(courseNode1);
+                            TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
+                            noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                            treeView2_P3.Nodes.Add(noCourseNode);
                         }
                     }
                     else
@@ -771,15 +769,15 @@ namespace CoursePlayer
                         endDate = "";
                         //日期不挂钩时，是以树的第二个层级为日历的，以日为单位
                         //拿课程列表
-                        JObject thisJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + epd_cosID + "&dateFrom=" + startDate + "&dateTo=" + endDate + "&courseMode=2&reviewStatus=1&type=&typeID=" + epd_CalID+"&fromWF=1"));//学生端的地址
+                        JObject thisJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCalendarByCourseID&courseID=" + courseID + "&dateFrom=" + startDate + "&dateTo=" + endDate + "&courseMode=2&reviewStatus=1&type=&typeID=" + typeID+"&fromWF=1"));//学生端的地址
                         if (thisJo["data"].Count() > 0)
                         {
                             for (int i = 0; i < thisJo["data"].Count(); i++)
                             {
-                                JObject thisJo1 = JObject.Parse(thisJo["data"][i].ToString());
-                                String CalendarName = thisJo1["CalendarName"].ToString();//获取日历名称
+                                JObject calendarData = JObject.Parse(thisJo["data"][i].ToString());
+                                String CalendarName = calendarData["CalendarName"].ToString();//获取日历名称
 
-                                String CalendarID = thisJo1["ID"].ToString();//日历ID，为拿到课程服务的参数CalendarID作准备
+                                String CalendarID = calendarData["ID"].ToString();//日历ID，为拿到课程服务的参数CalendarID作准备
 
                                 // 构建课程树
                                 TreeNode myCategory = new TreeNode(CalendarName);
@@ -789,20 +787,20 @@ namespace CoursePlayer
                                 treeView2_P3.Nodes.Add(myCategory);
 
                                 //在课程节点下添加该月份所有课件(一个栏目节点下可以有多个课件)
-                                TreeNode courseNode = null;
-                                JObject courseJo = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + epd_cosID + "&calendarID=" + CalendarID));
-                                for (int j = 0; j < courseJo["data"].Count(); j++)
+                                TreeNode fileNode = null;
+                                JObject filesJson = JObject.Parse(ToolFunctions.CreateGetHttpResponse("http://203.0.113.10/NormeRoRoom/CosClass.aspx?method=getCourseFiles&courseID=" + courseID + "&calendarID=" + CalendarID));
+                                for (int j = 0; j < filesJson["data"].Count(); j++)
                                 {
-                                    JObject courseJo1 = JObject.Parse(courseJo["data"][j].ToString());
-                                    string fileName = courseJo1["FileName"].ToString();
-                                    string path = courseJo1["Path"].ToString();
-                                    string type = courseJo1["Type"].ToString();
-                                    courseNode = new TreeNode(fileName);
+                                    JObject fileData = JObject.Parse(filesJson["data"][j].ToString());
+                                    string fileName = fileData["FileName"].ToString();
+                                    string path = fileData["Path"].ToString();
+                                    string type = fileData["Type"].ToString();
+                                    fileNode = new TreeNode(fileName);
                                     CoursewareNodeData nodeTag = new CoursewareNodeData();
                                     nodeTag.FileName = path;
                                     nodeTag.Type = type;
                                     nodeTag.PicListFiles = "";
-                                    courseNode.Tag = nodeTag;
+                                    fileNode.Tag = nodeTag;
 
                                     if (ToolFunctions.IsValidJson(path))//如果path是个json数组
                                     {
@@ -821,37 +819,37 @@ namespace CoursePlayer
 
                                             path = "";
                                             type = "piclist";
-                                            string pdflist = String.Join("|", arr);
+                                            string picListFiles = String.Join("|", arr);
                                             nodeTag = new CoursewareNodeData();
                                             nodeTag.FileName = path;
                                             nodeTag.Type = type;
-                                            nodeTag.PicListFiles = pdflist;
-                                            courseNode.Tag = nodeTag;
+                                            nodeTag.PicListFiles = picListFiles;
+                                            fileNode.Tag = nodeTag;
                                         }
                                     }
 
                                     if (type == "ChapterFile")//如果课件类型就是章节的文档时
                                     {
                                         string docType = path.Split('.')[path.Split('.').Length - 1];
-                                        courseNode.ImageIndex = getIconIndexByFileType(docType);
-                                        courseNode.SelectedImageIndex = getIconIndexByFileType(docType);
+                                        fileNode.ImageIndex = getIconIndexByFileType(docType);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(docType);
                                     }
                                     else
                                     {
-                                        courseNode.ImageIndex = getIconIndexByFileType(type);
-                                        courseNode.SelectedImageIndex = getIconIndexByFileType(type);
+                                        fileNode.ImageIndex = getIconIndexByFileType(type);
+                                        fileNode.SelectedImageIndex = getIconIndexByFileType(type);
                                     }
 
                                     //除去空节点和文件夹节点是本地的，其他节点就设置为灰色
-                                    if (courseNode.ImageIndex != CommonConst.ICON_TXT && courseNode.ImageIndex != CommonConst.ICON_URL)
+                                    if (fileNode.ImageIndex != CommonConst.ICON_TXT && fileNode.ImageIndex != CommonConst.ICON_URL)
                                     {
                                         string fileNameOrURL = path;
 
-                                        if (courseNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
+                                        if (fileNode.ImageIndex == CommonConst.ICON_PICLIST) // 图片列表类型
                                         {
                                             fileNameOrURL = nodeTag.PicListFiles.Split('|')[0];
                                         }
-                                        else if (courseNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
+                                        else if (fileNode.ImageIndex == CommonConst.ICON_PIC) // 图文混编类型
                                         {
                                             // 使用正则表达式提取FileName字段中的URL
                                             string regexStr = @"(http[s]?://[^\s\""]+)";
@@ -870,31 +868,31 @@ namespace CoursePlayer
 
                                         if (!File.Exists(tmpFilePath) && !File.Exists(encryptedTmpFilePath))
                                         {
-                                            courseNode.ForeColor = System.Drawing.Color.LightGray;
+                                            fileNode.ForeColor = System.Drawing.Color.LightGray;
                                         }
                                     }
 
-                                    myCategory.Nodes.Add(courseNode);
+                                    myCategory.Nodes.Add(fileNode);
                                 }
                             }
                         }
                         else // 什么都没有
                         {
                             //如果没有课件，也得显示一个节点，因为确实第一个日历节点下没有课件
-                            TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                            courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                            courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                            treeView2_P3.Nodes.Add(courseNode1);
+                            TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
+                            noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                            treeView2_P3.Nodes.Add(noCourseNode);
                         }
                     }
                 }
                 else
                 {
                     //如果没有课程，也得显示一个节点，因为确实第一个课程节点下没有课件
-                    TreeNode courseNode1 = new TreeNode(GlobalResource.GetString("没有课程"));
-                    courseNode1.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                    courseNode1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                    treeView2_P3.Nodes.Add(courseNode1);
+                    TreeNode noCourseNode = new TreeNode(GlobalResource.GetString("没有课程"));
+                    noCourseNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    noCourseNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                    treeView2_P3.Nodes.Add(noCourseNode);
                 }
 
             }

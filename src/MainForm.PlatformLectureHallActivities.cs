@@ -194,10 +194,10 @@ namespace CoursePlayer
                         }
                         if (noActivityFound == true)
                         {
-                            TreeNode tn = new TreeNode(GlobalResource.GetString("没有活动"));
-                            tn.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                            tn.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                            treeView2_P3.Nodes.Add(tn);
+                            TreeNode noActivityNode = new TreeNode(GlobalResource.GetString("没有活动"));
+                            noActivityNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noActivityNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                            treeView2_P3.Nodes.Add(noActivityNode);
                         }
                     }
                     else
@@ -306,19 +306,19 @@ namespace CoursePlayer
                         }
                         else
                         {
-                            TreeNode tn1 = new TreeNode(GlobalResource.GetString("没有活动"));
-                            tn1.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                            tn1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                            treeView2_P3.Nodes.Add(tn1);
+                            TreeNode noActivityNode = new TreeNode(GlobalResource.GetString("没有活动"));
+                            noActivityNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                            noActivityNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                            treeView2_P3.Nodes.Add(noActivityNode);
                         }
                     }
                 }
                 else
                 {
-                    TreeNode tn1 = new TreeNode(GlobalResource.GetString("没有活动"));
-                    tn1.ImageIndex = CommonConst.ICON_EXCLAMATION;
-                    tn1.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
-                    treeView2_P3.Nodes.Add(tn1);
+                    TreeNode noActivityNode = new TreeNode(GlobalResource.GetString("没有活动"));
+                    noActivityNode.ImageIndex = CommonConst.ICON_EXCLAMATION;
+                    noActivityNode.SelectedImageIndex = CommonConst.ICON_EXCLAMATION;
+                    treeView2_P3.Nodes.Add(noActivityNode);
                 }
             }
             catch (Exception ex)
