@@ -33,11 +33,11 @@ namespace CoursePlayer
             string cosNum = "";
             if (this_tn.Parent == null)
             {
-                cosNum = Convert.ToString((this_tn.Tag as CourseNodeData).CourseId);
+                cosNum = (this_tn.Tag as CourseNodeData).CourseId;
             }
             else
             {
-                cosNum = Convert.ToString((this_tn.Parent.Tag as CourseNodeData).CourseId);
+                cosNum = (this_tn.Parent.Tag as CourseNodeData).CourseId;
             }
 
             // 检查是否有文件正在下载
@@ -80,11 +80,11 @@ namespace CoursePlayer
 
                         if (cw.Type != "piclist")
                         {
-                            string url = System.Convert.ToString("http://course-files.example/Courses/") + System.Convert.ToString(cw.FileName);
+                            string url = "http://course-files.example/Courses/" + cw.FileName;
                             lstUrl.Add(url);
                             lstTreeNode.Add(cwNode);
 
-                            string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + System.Convert.ToString(cw.FileName);
+                            string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + cw.FileName;
                             string decryptFilePath = GetTempFileFullPath(cwFileName);
 
                             // 下载之前先把可能存在的临时文件删除
@@ -105,11 +105,11 @@ namespace CoursePlayer
                             string[] arrPicFile = cw.PicListFiles.Split(new char[] { '|' });
                             foreach (string file in arrPicFile)
                             {
-                                string url = System.Convert.ToString("http://course-files.example/Courses/") + System.Convert.ToString(cw.FileName);
+                                string url = "http://course-files.example/Courses/" + cw.FileName;
                                 lstUrl.Add(url + "/" + file);
                                 lstTreeNode.Add(cwNode);
 
-                                string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + System.Convert.ToString(cw.FileName) + "/" + file;
+                                string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + cw.FileName + "/" + file;
                                 string decryptFilePath = GetTempFileFullPath(cwFileName);
 
                                 // 下载之前先把可能存在的临时文件删除
@@ -132,7 +132,7 @@ namespace CoursePlayer
                 {
                     CoursewareNodeData cw = tn.Tag as CoursewareNodeData;
                     
-                    string url = System.Convert.ToString("http://course-files.example/Courses/") + System.Convert.ToString(cw.FileName);
+                    string url = "http://course-files.example/Courses/" + cw.FileName;
                     if (cw.Type != "piclist")
                     {
                         lstUrl.Add(url);
@@ -162,7 +162,7 @@ namespace CoursePlayer
                             lstUrl.Add(url + "/" + file);
                             lstTreeNode.Add(tn);
 
-                            string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + System.Convert.ToString(cw.FileName) + "/" + file;
+                            string cwFileName = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + cw.FileName + "/" + file;
                             string decryptFilePath = GetTempFileFullPath(cwFileName);
 
                             // 下载之前先把可能存在的临时文件删除
@@ -185,7 +185,7 @@ namespace CoursePlayer
             // 灰掉这些树节点
             foreach (TreeNode node in lstTreeNode)
             {
-                if ((node.Tag as CoursewareNodeData).Type.ToString().ToLower() != "url")
+                if ((node.Tag as CoursewareNodeData).Type.ToLower() != "url")
                 {
                     node.ForeColor = System.Drawing.Color.LightGray;
                 }
@@ -258,9 +258,7 @@ namespace CoursePlayer
                         Task.Run(() =>
                         {
                             Thread.Yield();
-                            var thisTn = downloadTn;
-                            var webClientDl = webClient;
-                            webClientDl.DownloadFileAsync(new Uri(url), localFilePath,thisTn);
+                            webClient.DownloadFileAsync(new Uri(url), localFilePath, downloadTn);
                         });
                     }
                     catch (Exception ex)
@@ -281,7 +279,7 @@ namespace CoursePlayer
             TreeNode tn = treeView1.SelectedNode;                       
 
             CoursewareNodeData cw = tn.Tag as CoursewareNodeData;
-            string cwFileName = System.Convert.ToString(cw.FileName);
+            string cwFileName = cw.FileName;
 
             // 检查是否有文件正在下载
             if (this.lblProgress.Text.IndexOf(GlobalResource.GetString("下载进度")) != -1 || this.lblProgress.Text.IndexOf(GlobalResource.GetString("正在下载...")) != -1)
@@ -301,19 +299,19 @@ namespace CoursePlayer
             List<string> lstUrl = new List<string>();
             if (cw.Type != "piclist")
             {
-                string url = System.Convert.ToString("http://course-files.example/Courses/") + cwFileName;
+                string url = "http://course-files.example/Courses/" + cwFileName;
 
                 lstUrl.Add(url);
 
-                string cwFileName1 = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + System.Convert.ToString(cw.FileName);
-                string decryptFilePath = GetTempFileFullPath(cwFileName1);
+                string courseFilePath = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + cw.FileName;
+                string decryptFilePath = GetTempFileFullPath(courseFilePath);
 
                 // 下载之前先把可能存在的临时文件删除
                 if (File.Exists(decryptFilePath))
                 {
                     try
                     {
-                        string ext = Path.GetExtension(cwFileName1).ToLower();
+                        string ext = Path.GetExtension(courseFilePath).ToLower();
                         if (ext.Equals(".jpg") || ext.Equals(".png") || ext.Equals(".gif") || ext.Equals(".bmp"))
                         {
                             if (pictureBox1.Image != null)
@@ -346,13 +344,13 @@ namespace CoursePlayer
             else
             {
                 string[] arrPicFile = cw.PicListFiles.Split(new char[] { '|' });
-                string url = System.Convert.ToString("http://course-files.example/Courses/") + cwFileName;
+                string url = "http://course-files.example/Courses/" + cwFileName;
                 foreach (string file in arrPicFile)
                 {
                     lstUrl.Add(url + "/" + file);
 
-                    string cwFileName1 = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + System.Convert.ToString(cw.FileName) + "/" + file;
-                    string decryptFilePath = GetTempFileFullPath(cwFileName1);
+                    string courseFilePath = System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + cw.FileName + "/" + file;
+                    string decryptFilePath = GetTempFileFullPath(courseFilePath);
 
                     // 下载之前先把可能存在的临时文件删除
                     if (File.Exists(decryptFilePath))
@@ -535,35 +533,31 @@ namespace CoursePlayer
 
             // 获取文件名的MD5值
             string md5Value = ToolFunctions.CalculateMD5(fileName);
-            string mp4Or_Tmp = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
+            string extension = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
 
-            string strTempFolder = AppTempFolder;
-            string ret = Path.Combine(strTempFolder, md5Value + "_decrypt" + mp4Or_Tmp);
-            return ret;
+            return Path.Combine(AppTempFolder, md5Value + "_decrypt" + extension);
         }
-        private string GetTempFileFullPath1(string fileName)
+        private string GetUserTempFileFullPath(string fileName)
         {
             fileName = fileName.Replace('/', Path.DirectorySeparatorChar);
 
             // 获取文件名的MD5值
             string md5Value = ToolFunctions.CalculateMD5(fileName);
-            string mp4Or_Tmp = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
+            string extension = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
 
             string strTempFolder = Environment.GetEnvironmentVariable("TEMP");
-            string ret = strTempFolder + @"\" + md5Value + "_decrypt" + mp4Or_Tmp;
-            return ret;
+            return strTempFolder + @"\" + md5Value + "_decrypt" + extension;
         }
-        private string GetTempFileFullPath2(string fileName)
+        private string GetWindowsTempFileFullPath(string fileName)
         {
             fileName = fileName.Replace('/', Path.DirectorySeparatorChar);
 
             // 获取文件名的MD5值
             string md5Value = ToolFunctions.CalculateMD5(fileName);
-            string mp4Or_Tmp = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
+            string extension = (Path.GetExtension(fileName) == ".mp4") ? ".mp4" : ".tmp";
 
             string strTempFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp");
-            string ret = strTempFolder + @"\" + md5Value + "_decrypt" + mp4Or_Tmp;
-            return ret;
+            return strTempFolder + @"\" + md5Value + "_decrypt" + extension;
         }
 
         private void EnsureCoursewareReady(string localTempFilePath, string localTempFilePath_encrypted, string appTempFilePath_decrypted)
@@ -622,9 +616,9 @@ namespace CoursePlayer
 
                     string url = "http://course-center.example/CosCenter.aspx?method=getCoursePlatformCurriculumVersion";
                     string newContent = webClient.DownloadString(url);
-                    var ext = JsonConvert.DeserializeObject<ResponseData>(newContent);
+                    var responseData = JsonConvert.DeserializeObject<ResponseData>(newContent);
 
-                    string curriculumVersion = ext.Data[0].VersionNum;
+                    string curriculumVersion = responseData.Data[0].VersionNum;
 
 
                     Version server_version = new Version(curriculumVersion);
@@ -654,10 +648,10 @@ namespace CoursePlayer
                     Version version = Assembly.GetExecutingAssembly().GetName().Version; // 当前版本
                     string url = "http://course-center.example/CosCenter.aspx?method=getCoursePlatformVersion";
                     string content = webClient.DownloadString(url);
-                    var ext = JsonConvert.DeserializeObject<ResponseData>(content);
+                    var responseData = JsonConvert.DeserializeObject<ResponseData>(content);
 
-                    string versionNum = ext.Data[0].VersionNum;
-                    string forceUpdateSchoolNums = ext.Data[0].ForceUpdate;
+                    string versionNum = responseData.Data[0].VersionNum;
+                    string forceUpdateSchoolNums = responseData.Data[0].ForceUpdate;
                     
                     string[] forceUpdateSchoolNumArr = null;
                     if (!string.IsNullOrEmpty(forceUpdateSchoolNums))
@@ -668,7 +662,7 @@ namespace CoursePlayer
 
                     Version newestVersion = new Version(versionNum);
 
-                    HasNewVersion = (newestVersion > version) ? true : false;
+                    HasNewVersion = newestVersion > version;
 
                     if (HasNewVersion)
                     {

@@ -361,7 +361,7 @@ namespace CoursePlayer
                             ClearFlowLayoutPanelResources();
                             // PicListFiles is a '|'-separated list of image URLs. Each URL is
                             // cached and decrypted on its own under its own MD5 name.
-                            string[] picfilenames = data.PicListFiles.ToString().Split('|');
+                            string[] picfilenames = data.PicListFiles.Split('|');
                             Item[] items = new Item[picfilenames.Length];
                             for (int i = 0; i < picfilenames.Length; i++)
                             {
@@ -823,7 +823,7 @@ namespace CoursePlayer
                 if (treeNode.SelectedImageIndex == CommonConst.ICON_PICLIST)//如果是图片集文件我们根据第一张图片是否存在判断
                 {
                     //判断是否下载过图片集
-                    string[] picfilenames = data.PicListFiles.ToString().Split('|');
+                    string[] picfilenames = data.PicListFiles.Split('|');
                     Item[] items = new Item[picfilenames.Length];
                     for (int i = 0; i < picfilenames.Length; i++)
                     {
@@ -917,8 +917,6 @@ namespace CoursePlayer
             TreeNode myNode = (treeView2.Visible ? treeView2 : treeView2_P3).SelectedNode;
             //获取当前节点中的扩展属性
             CoursewareNodeData data = myNode.Tag as CoursewareNodeData;
-            //获取扩展属性中的课件编号
-            string courseWareCosNum = Convert.ToString(data.FileName);
             //判断当前是否正在下载
             if ((lblProgress.Text.IndexOf(GlobalResource.GetString("下载进度")) != -1) || (lblProgress.Text.IndexOf(GlobalResource.GetString("正在下载...")) != -1))
             {
@@ -941,7 +939,7 @@ namespace CoursePlayer
             //判断类型是图片集还是普通录播
             if (data.Type != "piclist")
             {
-                string md5name =data.FileName;
+                string sourceUrl =data.FileName;
                 // Pictures use the URL found in the node text as the cache key and as the download
                 // source, matching the left-click branch.
                 if (myNode.SelectedImageIndex == CommonConst.ICON_PIC)
@@ -952,11 +950,11 @@ namespace CoursePlayer
 
                     if (match.Success)
                     {
-                        md5name = match.Value;
+                        sourceUrl = match.Value;
                     }
                 }
                 //设置MD5
-                string md5 = ToolFunctions.CalculateMD5(md5name);
+                string md5 = ToolFunctions.CalculateMD5(sourceUrl);
                 //获取设置的文件名以便进行删除操作
                 string  file = Path.Combine(MyNormeroCourseFolder, md5 + ".tmp");
                 //判断本地文件是否存在，如果存在则删除
@@ -1000,7 +998,7 @@ namespace CoursePlayer
                 {
                     // The download is asynchronous, so this handler returns before the file
                     // exists. Errors inside the download do not reach this catch.
-                    webClientDownloadFileAsync(md5name, file);
+                    webClientDownloadFileAsync(sourceUrl, file);
                 }
                 catch (Exception ex)
                 {
@@ -1010,7 +1008,7 @@ namespace CoursePlayer
             else//图片文件
             {
                 //获取图片名称
-                string[] picfilenames = data.PicListFiles.ToString().Split('|');
+                string[] picfilenames = data.PicListFiles.Split('|');
                 Item[] items = new Item[picfilenames.Length];
                 //实例化图片对象
                 try

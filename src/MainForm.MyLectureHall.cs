@@ -611,7 +611,7 @@ namespace CoursePlayer
             treeView2.ShowNodeToolTips = true;
 
             string courseID = comboBox1.SelectedValue.ToString();
-            string courseName = comboBox1.Text.ToString();
+            string courseName = comboBox1.Text;
             if (comboBox2.DataSource != null)
             {
                 string typeID = comboBox2.SelectedValue.ToString();
@@ -623,7 +623,7 @@ namespace CoursePlayer
                 {
                     if (comboBox3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
-                        year = comboBox3.Text.ToString();
+                        year = comboBox3.Text;
                         // Twelve calendar requests are made for every refresh, even for months
                         // without lessons. Each month with lessons adds one request per lesson.
                         for (int month = 1; month <= 12; month++)

@@ -43,7 +43,7 @@ namespace CoursePlayer
                 // SelectedValue must not be null here; an exception goes to the catch below, which
                 // shows the message and leaves the tree empty.
                 string CourseID = comboBox1.SelectedValue.ToString();
-                string CourseName = comboBox1.Text.ToString();
+                string CourseName = comboBox1.Text;
                 // With no category list bound, for example when getCategory found no types, the
                 // tree shows only the "no activity" node.
                 if (comboBox2.DataSource != null)
@@ -55,7 +55,7 @@ namespace CoursePlayer
                     bool noActivityFound = true;
                     if (comboBox3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
-                        year = comboBox3.Text.ToString();
+                        year = comboBox3.Text;
                         for (int month = 1; month <= 12; month++)
                         {
                             // Each month is queried separately, so a year costs 12 calendar
@@ -478,7 +478,7 @@ namespace CoursePlayer
                 // 获取选定的课程ID
                 string CourseID = comboBox1.SelectedValue.ToString();
 
-                string yearText = comboBox3.Text.ToString();
+                string yearText = comboBox3.Text;
                 string isLinkDate = "";
                 if (yearText == GlobalResource.GetString("日期不挂钩"))
                 {
@@ -562,7 +562,7 @@ namespace CoursePlayer
             this.InitializeDesktop(false, false, false, false, false, false);
             if (CA == "0")//课件
             {
-                string date = comboBox3.Text.ToString();
+                string date = comboBox3.Text;
                 getCategory();
             }
             else if (CA == "1")//活动

@@ -28,7 +28,7 @@ namespace CoursePlayer
             try
             {
                 string courseID = comboBox1_P3.SelectedValue.ToString();
-                string courseName = comboBox1_P3.Text.ToString();
+                string courseName = comboBox1_P3.Text;
 
                 if (comboBox2_P3.DataSource != null)
                 {
@@ -40,7 +40,7 @@ namespace CoursePlayer
 
                     if (comboBox3_P3.Text != GlobalResource.GetString("日期不挂钩"))
                     {
-                        year = comboBox3_P3.Text.ToString();
+                        year = comboBox3_P3.Text;
                         for (int i = 1; i <= 12; i++)
                         {
                             DateTime firstDayOfMonth = new DateTime(Convert.ToInt32(year), i, 1);
@@ -369,7 +369,7 @@ namespace CoursePlayer
         private void getCategory_P3()
         {
             string courseID = comboBox1_P3.SelectedValue.ToString();
-            string year = comboBox3_P3.Text.ToString();
+            string year = comboBox3_P3.Text;
             string isLinkDate = "";
             if (year == GlobalResource.GetString("日期不挂钩"))
             {
@@ -455,7 +455,7 @@ namespace CoursePlayer
             InitializeDesktop(false, false, false, false, false, false);
             if (CA == "0")
             {
-                string month = comboBox3_P3.Text.ToString();
+                string month = comboBox3_P3.Text;
                 getCategory_P3();
             }
             else if (CA == "1")

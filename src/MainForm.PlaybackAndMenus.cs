@@ -30,7 +30,7 @@ namespace CoursePlayer
 		{
 			CoursewareNodeData cd = tn.Tag as CoursewareNodeData;
 
-			string myfolderPath = Convert.ToString(cd.FileName);
+			string myfolderPath = cd.FileName;
 
 			string folderPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + myfolderPath;
 			string courseFullPath = GetTempFileFullPath(folderPath);
