@@ -53,10 +53,10 @@ namespace CoursePlayer
 
 				// The comparison ignores case, so "true" and "True" both enable saving. Any other
 				// text, including an empty string, disables it.
-				bool pdfEnableSave = (pCourse.PdfEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool pdfEnablePrint = (pCourse.PdfEnablePrint.ToUpper() == "TRUE") ? true : false;
-				bool picEnableSave = (pCourse.PicEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool picEnablePrint = (pCourse.PicEnablePrint.ToUpper() == "TRUE") ? true : false;
+				bool pdfEnableSave = pCourse.PdfEnableSave.ToUpper() == "TRUE";
+				bool pdfEnablePrint = pCourse.PdfEnablePrint.ToUpper() == "TRUE";
+				bool picEnableSave = pCourse.PicEnableSave.ToUpper() == "TRUE";
+				bool picEnablePrint = pCourse.PicEnablePrint.ToUpper() == "TRUE";
 
 				//1是pdfium展示pdf,2是转换为图片展示pdf
 				bool TransformToPic = false;
@@ -201,18 +201,17 @@ namespace CoursePlayer
 					lblProgress.Refresh();
 				}
 			}
-			else if (tn.ImageIndex == CommonConst.ICON_PICLIST)//pdf
+			else if (tn.ImageIndex == CommonConst.ICON_PICLIST)//图片集
 			{
 				InitializeDesktop(false, false, true);
 				TreeNode parentNode = tn.Parent.Parent != null ? tn.Parent.Parent : tn.Parent;//课件节点的父节点的父节点就是jnode
 				CourseNodeData pCourse = parentNode.Tag as CourseNodeData;
 
-				bool pdfEnableSave = (pCourse.PdfEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool pdfEnablePrint = (pCourse.PdfEnablePrint.ToUpper() == "TRUE") ? true : false;
-				bool picEnableSave = (pCourse.PicEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool picEnablePrint = (pCourse.PicEnablePrint.ToUpper() == "TRUE") ? true : false;
+				bool pdfEnableSave = pCourse.PdfEnableSave.ToUpper() == "TRUE";
+				bool pdfEnablePrint = pCourse.PdfEnablePrint.ToUpper() == "TRUE";
+				bool picEnableSave = pCourse.PicEnableSave.ToUpper() == "TRUE";
+				bool picEnablePrint = pCourse.PicEnablePrint.ToUpper() == "TRUE";
 
-				string folderPath2 = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/Courses/" + myfolderPath;
 				// For this node type, PicListFiles holds names relative to the course folder. Each
 				// name goes through GetTempFileFullPath before it is loaded.
 				string[] pcis = cd.PicListFiles.Split('|');
@@ -222,8 +221,8 @@ namespace CoursePlayer
 
 				foreach (string pci in pcis)
 				{
-					string courseFullPath2 = folderPath2 + "/" + pci;
-					string tempFileName = GetTempFileFullPath(courseFullPath2);
+					string picturePath = folderPath + "/" + pci;
+					string tempFileName = GetTempFileFullPath(picturePath);
 
 					PictureBoxExtraData pbe = new PictureBoxExtraData();
 					pbe.ImageFilePath = tempFileName;
@@ -282,10 +281,10 @@ namespace CoursePlayer
 				TreeNode parentNode = tn.Parent.Parent != null ? tn.Parent.Parent : tn.Parent;//课件节点的父节点的父节点就是jnode
 				CourseNodeData pCourse = parentNode.Tag as CourseNodeData;
 
-				bool pdfEnableSave = (pCourse.PdfEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool pdfEnablePrint = (pCourse.PdfEnablePrint.ToUpper() == "TRUE") ? true : false;
-				bool picEnableSave = (pCourse.PicEnableSave.ToUpper() == "TRUE") ? true : false;
-				bool picEnablePrint = (pCourse.PicEnablePrint.ToUpper() == "TRUE") ? true : false;
+				bool pdfEnableSave = pCourse.PdfEnableSave.ToUpper() == "TRUE";
+				bool pdfEnablePrint = pCourse.PdfEnablePrint.ToUpper() == "TRUE";
+				bool picEnableSave = pCourse.PicEnableSave.ToUpper() == "TRUE";
+				bool picEnablePrint = pCourse.PicEnablePrint.ToUpper() == "TRUE";
 
 				PictureBoxExtraData pbe = new PictureBoxExtraData();
 				pbe.ImageFilePath = courseFullPath;
@@ -500,7 +499,7 @@ namespace CoursePlayer
 			}
 		}
 
-		private void ToolStripMenuItem_Click(object sender, EventArgs e)
+		private void 退出ToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			//关闭页面前先释放资源并清除临时文件
 			try

@@ -407,7 +407,7 @@ public partial class MainForm : Form
 		退出ToolStripMenuItem.Name = "退出ToolStripMenuItem";
 		退出ToolStripMenuItem.Size = new System.Drawing.Size(148, 22);
 		退出ToolStripMenuItem.Text = GlobalResource.GetString("退出");
-		退出ToolStripMenuItem.Click += new System.EventHandler(ToolStripMenuItem_Click);
+		退出ToolStripMenuItem.Click += new System.EventHandler(退出ToolStripMenuItem_Click);
 		工具ToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[4] { 大秋助教ToolStripMenuItem, 个性化学习系统ToolStripMenuItem, menuSeparator_Tool_1, 选项ToolStripMenuItem });
 		工具ToolStripMenuItem.Name = "工具ToolStripMenuItem";
 		工具ToolStripMenuItem.Size = new System.Drawing.Size(44, 21);

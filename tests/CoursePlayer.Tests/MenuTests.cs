@@ -244,13 +244,13 @@ namespace CoursePlayer.Tests
                 File.WriteAllText(copy, "decrypted");
                 Ui.Run(() => Ui.Get<Label>(form, "lblProgress").Text = "下载进度：40%");
                 Ui.MessageAnswer = DialogResult.Cancel;
-                Menu(form, "ToolStripMenuItem_Click");
+                Menu(form, "退出ToolStripMenuItem_Click");
                 Assert.Equal("有文件在下载中，继续退出将停止下载。您确定要继续吗？", Ui.Messages.Last());
                 Assert.False(File.Exists(copy));
                 Assert.True(Ui.Run(() => form.Visible));
 
                 Ui.MessageAnswer = DialogResult.OK;
-                Menu(form, "ToolStripMenuItem_Click");
+                Menu(form, "退出ToolStripMenuItem_Click");
                 Assert.True(Ui.WaitFor(() => form.IsDisposed || !form.Visible));
             }
             finally
