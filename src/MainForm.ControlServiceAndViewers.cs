@@ -166,17 +166,17 @@ namespace CoursePlayer
                         else
                         {
                             // 对于其它类型课件，使用 FileName（可能为典藏封面图片或其它课件文件）
-                            string picListStr = data.FileName;
+                            string fileOrUrl = data.FileName;
                             if (node.ImageIndex == CommonConst.ICON_PIC)
                             {
                                 string urlPattern = @"(http[s]?://[^\s""]+)";
                                 Match match = Regex.Match(data.FileName, urlPattern);
                                 if (match.Success)
                                 {
-                                    picListStr = match.Value;
+                                    fileOrUrl = match.Value;
                                 }
                             }
-                            urls.Add(picListStr);
+                            urls.Add(fileOrUrl);
                             treeNodes.Add(node);
                         }
                     }
@@ -455,7 +455,7 @@ namespace CoursePlayer
         {
             this.Invoke(new Action(() =>
             {
-                this.axWindowsMediaPlayer1!.Ctlcontrols.play();
+                this.axWindowsMediaPlayer1.Ctlcontrols.play();
             }));
         }
 
@@ -464,7 +464,7 @@ namespace CoursePlayer
         {
             this.Invoke(new Action(() =>
             {
-                this.axWindowsMediaPlayer1!.Ctlcontrols.pause();
+                this.axWindowsMediaPlayer1.Ctlcontrols.pause();
             }));
         }
 
@@ -708,21 +708,21 @@ namespace CoursePlayer
         //浏览器后退
         private void toolStripBtnBack_Click(object? sender, EventArgs e)
         {
-            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1!.Controls[0];
+            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1.Controls[0];
             browser.Back();
         }
 
         //浏览器前进
         private void toolStripBtnForward_Click(object? sender, EventArgs e)
         {
-            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1!.Controls[0];
+            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1.Controls[0];
             browser.Forward();
         }
 
         //浏览器新窗口打开
         private void toolStripBtnNewWindow_Click(object? sender, EventArgs e)
         {
-            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1!.Controls[0];
+            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1.Controls[0];
             try
             {
                 Process.Start(this.currentUrl);
@@ -737,14 +737,14 @@ namespace CoursePlayer
         //文字区域放大
         private void toolStripBtnZoomin_Click(object? sender, EventArgs e)
         {
-            int currFontSize = Convert.ToInt32(textBox1!.Font.SizeInPoints);
+            int currFontSize = Convert.ToInt32(textBox1.Font.SizeInPoints);
             textBox1.Font = new Font(textBox1.Font.FontFamily, currFontSize + 1, textBox1.Font.Style);
         }
 
         //文字区域缩小
         private void toolStripBtnZoomout_Click(object? sender, EventArgs e)
         {
-            int currFontSize = Convert.ToInt32(textBox1!.Font.SizeInPoints);
+            int currFontSize = Convert.ToInt32(textBox1.Font.SizeInPoints);
             if (currFontSize <= 1)
             {
                 return;
@@ -754,7 +754,6 @@ namespace CoursePlayer
 
         private void Browser_LoadingStateChanged(object? sender, LoadingStateChangedEventArgs e)
         {
-            var isLoading = e.IsLoading;
         }
 
         private void Browser_AddressChanged(object? sender, AddressChangedEventArgs e)
@@ -847,9 +846,8 @@ namespace CoursePlayer
                         rk.Close();
                         if (sOpenMethod == null || sOpenMethod.Equals("") || sOpenMethod.Equals("Courseware Player Window"))
                         {
-                            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1!.Controls[0];
-                            string encodedUrl = url;
-                            browser.Load(encodedUrl);
+                            ChromiumWebBrowser browser = (ChromiumWebBrowser)this.webBrowser1.Controls[0];
+                            browser.Load(url);
 
                             var loadingForm = new LoadingProgress();
                             loadingForm.StartPosition = FormStartPosition.Manual;
@@ -938,67 +936,67 @@ namespace CoursePlayer
         /// </summary>
         private void InitializeDesktop()
         {
-            this.axWindowsMediaPlayer1!.URL = "";
+            this.axWindowsMediaPlayer1.URL = "";
             this.axWindowsMediaPlayer1.Visible = true;
 
-            this.pdfViewer1!.Visible = false;
-            this.flowLayoutPanel1!.Visible = false;
-            this.pictureBox1!.Visible = false;
-            this.textBox1!.Visible = false;
-            this.webBrowser1!.Visible = false;
+            this.pdfViewer1.Visible = false;
+            this.flowLayoutPanel1.Visible = false;
+            this.pictureBox1.Visible = false;
+            this.textBox1.Visible = false;
+            this.webBrowser1.Visible = false;
         }
 
         private void InitializeDesktop(bool showVideo, bool showPdf = false, bool showPicList = false, bool showPic = false, bool showTextBox = false, bool showHtml = false)
         {
-            if (this.pictureBox1!.Image != null)
+            if (this.pictureBox1.Image != null)
             {
                 this.pictureBox1.Image.Dispose();
                 this.pictureBox1.Image = null;
             }
 
             //防止中途离开存在问题
-            if (this.pdfViewer1!.Document != null && !showPdf)
+            if (this.pdfViewer1.Document != null && !showPdf)
             {
                 this.pdfViewer1.Document.Dispose();
                 this.pdfViewer1.Document = null;
 
-                String emptyFilePath = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory)!, "emptypdf.pdf");
+                String emptyFilePath = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), "emptypdf.pdf");
                 this.pdfViewer1.Document = PdfDocument.Load(this, emptyFilePath);
             }
 
-            this.axWindowsMediaPlayer1!.Visible = showVideo;
+            this.axWindowsMediaPlayer1.Visible = showVideo;
             if (this.axWindowsMediaPlayer1.playState == WMPLib.WMPPlayState.wmppsPlaying)
             {
                 this.axWindowsMediaPlayer1.Ctlcontrols.stop();
             }
 
             this.pdfViewer1.Visible = showPdf;
-            this.flowLayoutPanel1!.Visible = showPicList;
+            this.flowLayoutPanel1.Visible = showPicList;
             this.pictureBox1.Visible = showPic;
-            this.textBox1!.Visible = showTextBox;
-            this.webBrowser1!.Visible = showHtml;
+            this.textBox1.Visible = showTextBox;
+            this.webBrowser1.Visible = showHtml;
 
             if (this.webBrowser1.Visible)
             {
-                this.toolStrip1!.Visible = true;
-                this.toolStripBtnBack!.Visible = true;
-                this.toolStripBtnForward!.Visible = true;
-                this.toolStripBtnNewWindow!.Visible = true;
-                this.toolStripBtnZoomin!.Visible = false;
-                this.toolStripBtnZoomout!.Visible = false;
+                this.toolStrip1.Visible = true;
+                this.toolStripBtnBack.Visible = true;
+                this.toolStripBtnForward.Visible = true;
+                this.toolStripBtnNewWindow.Visible = true;
+                this.toolStripBtnZoomin.Visible = false;
+                this.toolStripBtnZoomout.Visible = false;
             }
             else if (this.textBox1.Visible)
             {
-                this.toolStrip1!.Visible = true;
-                this.toolStripBtnBack!.Visible = false;
-                this.toolStripBtnForward!.Visible = false;
-                this.toolStripBtnNewWindow!.Visible = false;
-                this.toolStripBtnZoomin!.Visible = true;
-                this.toolStripBtnZoomout!.Visible = true;
+                this.toolStrip1.Visible = true;
+                this.toolStripBtnBack.Visible = false;
+                this.toolStripBtnForward.Visible = false;
+                this.toolStripBtnNewWindow.Visible = false;
+                this.toolStripBtnZoomin.Visible = true;
+                this.toolStripBtnZoomout.Visible = true;
             }
             else
             {
-                this.toolStrip1!.Visible = false;
+                this.toolStrip1.Visible = false;
             }
         }
     }
