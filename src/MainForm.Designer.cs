@@ -149,8 +149,8 @@ namespace CoursePlayer
                 // 确保文件名包含足够的部分来访问索引0、2、3、5
                 if (parts.Length >= 6)
                 {
-                    string COSNUM = parts[0].Trim();
-                    cosnumList.Add(COSNUM);
+                    string cosNum = parts[0].Trim();
+                    cosnumList.Add(cosNum);
                 }
             }
             return cosnumList.Distinct().ToList();
@@ -159,7 +159,7 @@ namespace CoursePlayer
         private int ParseFilesAndGetNormeroCount(String NormeroType, string directoryPath)
         {
 
-            HashSet<string> ALLCOSNUMset = new HashSet<string>();
+            HashSet<string> courseNames = new HashSet<string>();
 
             if (!Directory.Exists(directoryPath))
             {
@@ -181,20 +181,20 @@ namespace CoursePlayer
                 // 解析文件名
                 string[] parts = Regex.Split(fileName, @"(?![^(]*\))-");
                 parts = Array.FindAll(parts, part => !string.IsNullOrWhiteSpace(part));
-                foreach (string ccosnum in cosnumList)
+                foreach (string cosNum in cosnumList)
                 {
                     // 确保文件名包含足够的部分来访问索引0、2、3、5
-                    if (parts.Length >= 6 && parts[0].Trim() == ccosnum && parts[1].Trim() == NormeroType)
+                    if (parts.Length >= 6 && parts[0].Trim() == cosNum && parts[1].Trim() == NormeroType)
                     {
-                        string COSNUM = parts[2].Trim();
-                        if (!string.IsNullOrWhiteSpace(COSNUM))
+                        string courseName = parts[2].Trim();
+                        if (!string.IsNullOrWhiteSpace(courseName))
                         {
-                            ALLCOSNUMset.Add(COSNUM);
+                            courseNames.Add(courseName);
                         }                        
                     }
                 }
             }
-            return ALLCOSNUMset.Count;
+            return courseNames.Count;
         }
 
         /// <summary>

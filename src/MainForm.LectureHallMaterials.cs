@@ -31,14 +31,14 @@ namespace CoursePlayer
         /// </summary>
         private void treeView2_P3_MouseDown(object sender, MouseEventArgs e)
         {
-            TreeView treeView2_P3 = (TreeView)sender; // treeView2 (我的讲堂) comes here too, through treeView2_MouseDown
+            TreeView treeView = (TreeView)sender; // treeView2 (我的讲堂) comes here too, through treeView2_MouseDown
             // As in treeView1_MouseDown, a button value of 0 (the control service) opens the selection.
             if (e.Button == MouseButtons.Left || (int)e.Button == 0)
             {
                 // The status text is reset on every left click. This clears any earlier "right
                 // click to download" hint.
                 lblProgress.Text = GlobalResource.GetString("蜂堡课程平台");
-                TreeNode myNode = (int)e.Button == 0 ? treeView2_P3.SelectedNode : treeView2_P3.GetNodeAt(e.X, e.Y);
+                TreeNode myNode = (int)e.Button == 0 ? treeView.SelectedNode : treeView.GetNodeAt(e.X, e.Y);
                 if (myNode != null)
                 {
                     // Copying ImageIndex into SelectedImageIndex keeps the icon unchanged when the
@@ -79,12 +79,12 @@ namespace CoursePlayer
                 else
                 {
                     //每次点击节点时，只显示当前选中的节点，不显示上次选中的节点
-                    treeView2_P3.SelectedNode = myNode;
+                    treeView.SelectedNode = myNode;
                     //首先获取当前选定的节点，存储在树中的ID和名称  
                     CoursewareNodeData data = myNode.Tag as CoursewareNodeData;
                     // Icon indices set the file type: 3 video, 4 PDF, 5 picture set, 6 picture, 7
-                    // HTML, 8 word, 9 excel, 10 text, 11 online courseware. Any other index shows
-                    // an "unsupported" message.
+                    // Word, 8 PowerPoint, 9 Excel, 10 text, 11 online courseware. Any other index
+                    // shows an "unsupported" message.
                     if (myNode.ImageIndex == CommonConst.ICON_VIDEO)//视频文件
                     {
                         InitializeDesktop(true, false, false, false, false, false);
@@ -269,7 +269,7 @@ namespace CoursePlayer
                                 string baseName = Path.GetFileNameWithoutExtension(tempFilePath);
                                 // 先于测试当前页是否已经存在
                                 data.PicListFiles = "";
-                                string firstExistingPageFileName = $"{baseName}_page{1}.png";
+                                string firstExistingPageFileName = $"{baseName}_page1.png";
                                 // Rendering is skipped completely when page 1's image exists. A
                                 // run that stopped after page 1 leaves later pages missing, and
                                 // they are not rendered again.
@@ -319,10 +319,10 @@ namespace CoursePlayer
                                 }
 
                                 // 显示转换后的图片
-                                List<string> plngfileps = new List<string>(data.PicListFiles.Split('|'));
+                                List<string> pageImagePaths = new List<string>(data.PicListFiles.Split('|'));
 
                                 SyncImageBatchLoader loader = new SyncImageBatchLoader(flowLayoutPanel1, PictureBox_Click, maxConcurrency: 8, pageSize: 100);
-                                loader.LoadImagesBatch(plngfileps, true, false);
+                                loader.LoadImagesBatch(pageImagePaths, true, false);
                                 // The image panel is shown only after loading succeeds. If loading
                                 // throws, the previous call has already hidden every pane.
                                 InitializeDesktop(false, false, true, false, false, false);
@@ -547,7 +547,7 @@ namespace CoursePlayer
                             {
                                 pictureBox1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;
                             }
-                            // The previous image is replaced without being disposed. The download
+                            // InitializeDesktop above released the previous image. The download
                             // handler disposes pictureBox1.Image before deleting its file, to
                             // release the lock.
                             pictureBox1.Image = img;
@@ -757,14 +757,14 @@ namespace CoursePlayer
             }
             else if (e.Button == MouseButtons.Right)
             {
-                TreeNode treeNode = treeView2_P3.GetNodeAt(e.X, e.Y);
+                TreeNode treeNode = treeView.GetNodeAt(e.X, e.Y);
                 if (treeNode != null)
                 {
-                    treeView2_P3.SelectedNode = treeNode;
+                    treeView.SelectedNode = treeNode;
                 }
                 // The old menu is cleared first, so a click on empty space or on a
                 // non-downloadable node shows no stale menu.
-                treeView2_P3.ContextMenu = null;
+                treeView.ContextMenu = null;
                 if (treeNode == null)
                 {
                     return;
@@ -772,7 +772,7 @@ namespace CoursePlayer
                 // 如果节点是分类节点，显示下载目录的菜单
                 if ((treeNode.Tag != null && treeNode.Tag.ToString() == "category")||(treeNode.Nodes.Count>0))
                 {
-                    treeView2_P3.SelectedNode = treeNode;
+                    treeView.SelectedNode = treeNode;
                     ContextMenu cmenu = new ContextMenu();
                     MenuItem miDownloadFolder = new MenuItem();
                     //如果目录下的所有文件都已经下载过了，则显示重新下载该目录
@@ -784,9 +784,9 @@ namespace CoursePlayer
                     {
                         miDownloadFolder.Text = GlobalResource.GetString("下载该目录");
                     }
-                    miDownloadFolder.Click += treeView2_P3 == this.treeView2 ? new System.EventHandler(this.miDownloadFolderTreeView2_Click) : new System.EventHandler(this.miDownloadFolderTreeView2_P3_Click);
+                    miDownloadFolder.Click += treeView == this.treeView2 ? new System.EventHandler(this.miDownloadFolderTreeView2_Click) : new System.EventHandler(this.miDownloadFolderTreeView2_P3_Click);
                     cmenu.MenuItems.Add(miDownloadFolder);
-                    treeView2_P3.ContextMenu = cmenu;
+                    treeView.ContextMenu = cmenu;
                     return;
                 }
                 // 确保myNode不为null并且它没有应该处理的空图标  
@@ -807,7 +807,7 @@ namespace CoursePlayer
                 }
 
                 //每次点击节点时，只显示当前选中的节点，不显示上次选中的节点（所点的那棵树）
-                treeView2_P3.SelectedNode = treeNode;
+                treeView.SelectedNode = treeNode;
                 //首先获取当前选定的节点，存储在树中的ID和名称  
                 CoursewareNodeData data = treeNode.Tag as CoursewareNodeData;
                 //创建右菜单
@@ -902,7 +902,7 @@ namespace CoursePlayer
                 //菜单显示在鼠标点击的客户区位置（默认为控件左上角为参考）
                 if (!IsOffline)
                 {
-                    treeView2_P3.ContextMenu = cm;
+                    treeView.ContextMenu = cm;
                 }
 
             }
