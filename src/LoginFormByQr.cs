@@ -51,11 +51,11 @@ namespace CoursePlayer
                 // extracted from its "uuid" field. If that field is missing, no code is shown and
                 // no polling starts.
                 uuid = response.Trim();
-                string uuid1 = ExtractUuidWithRegex(uuid);
+                string uuidValue = ExtractUuidWithRegex(uuid);
 
-                if (!string.IsNullOrEmpty(uuid1))
+                if (!string.IsNullOrEmpty(uuidValue))
                 {
-                    GenerateQRCode("cosQRCodeLogin:"+ uuid1);
+                    GenerateQRCode("cosQRCodeLogin:"+ uuidValue);
                     // Polling starts only after the QR image is set, so a check never runs against
                     // a code that is not yet shown.
                     checkTimer.Start(); //开始检查登录状态

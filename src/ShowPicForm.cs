@@ -19,7 +19,7 @@ namespace CoursePlayer
         /// finds a match.
         /// </summary>
         int _index = -1;
-        private bool _isFromflowLayoutPanel;
+        private bool _isFromFlowLayoutPanel;
         /// <summary>
         /// True while the box is still in Zoom mode and no scaled bitmap has been built. Page
         /// switches and size resets set it back.
@@ -55,7 +55,7 @@ namespace CoursePlayer
         {
             InitializeComponent();
             InitFloatToolPanel();
-            _isFromflowLayoutPanel = false;
+            _isFromFlowLayoutPanel = false;
             pictureBox1.Image?.Dispose();
             try
             {
@@ -108,7 +108,7 @@ namespace CoursePlayer
         {
             InitializeComponent();
             InitFloatToolPanel();
-            _isFromflowLayoutPanel = true;
+            _isFromFlowLayoutPanel = true;
             _flowLayoutPanel = flowLayoutPanel;
             pictureBox1.Image?.Dispose();
             try
@@ -214,7 +214,7 @@ namespace CoursePlayer
         /// </summary>
         private void SwitchImage(bool forward)
         {
-            var temp = pictureBox1.Image;
+            var previousImage = pictureBox1.Image;
             bool hasNewImage = false;
             if (forward == false)
             {
@@ -283,9 +283,9 @@ namespace CoursePlayer
             // The old image is disposed only when a new one actually loaded, and never when it is
             // the same object as originalImage. The constructor points originalImage at the first
             // loaded image, and zoom and size code still read it.
-            if (hasNewImage && temp != null && !object.ReferenceEquals(temp, originalImage))
+            if (hasNewImage && previousImage != null && !object.ReferenceEquals(previousImage, originalImage))
             {
-                temp.Dispose();
+                previousImage.Dispose();
             }
         }
         private void btnPrint_Click(object sender, EventArgs e)
@@ -302,7 +302,7 @@ namespace CoursePlayer
         private void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {
             ReleaseReloadedImage();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
@@ -335,7 +335,7 @@ namespace CoursePlayer
             ReleaseReloadedImage();
             // The pictures of the previous print are released before they are loaded again.
             if (images != null) foreach (Image old in images) old.Dispose();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 // Every sibling file is loaded up front, one per page.
                 images = new Image[_flowLayoutPanel.Controls.Count];
@@ -401,7 +401,7 @@ namespace CoursePlayer
         private void btnZoomIn_Click(object sender, EventArgs e)
         {
             ReleaseReloadedImage();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
@@ -428,7 +428,7 @@ namespace CoursePlayer
         private void btnZoomOut_Click(object sender, EventArgs e)
         {
             ReleaseReloadedImage();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
@@ -451,7 +451,7 @@ namespace CoursePlayer
         private void btnResetSize_Click(object sender, EventArgs e)
         {
             ReleaseReloadedImage();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
@@ -882,7 +882,7 @@ namespace CoursePlayer
         private void btnSave_Click(object sender, EventArgs e)
         {
             ReleaseReloadedImage();
-            if (_isFromflowLayoutPanel)
+            if (_isFromFlowLayoutPanel)
             {
                 var pb = (PictureBox)_flowLayoutPanel.Controls[_index];
                 PictureBoxExtraData data = (PictureBoxExtraData)pb.Tag;
