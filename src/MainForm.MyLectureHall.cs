@@ -611,7 +611,6 @@ namespace CoursePlayer
             treeView2.ShowNodeToolTips = true;
 
             string courseID = comboBox1.SelectedValue.ToString();
-            string courseName = comboBox1.Text;
             if (comboBox2.DataSource != null)
             {
                 string typeID = comboBox2.SelectedValue.ToString();

@@ -562,7 +562,6 @@ namespace CoursePlayer
             this.InitializeDesktop(false, false, false, false, false, false);
             if (CA == "0")//课件
             {
-                string date = comboBox3.Text;
                 getCategory();
             }
             else if (CA == "1")//活动

@@ -521,7 +521,6 @@ namespace CoursePlayer
                 //此时光有天的信息，并没有形成课程的父子关系
                 if (CA == "0")
                 {
-                    String calMonthStr = comboBox3_P3.Text;
                     getCurriculum_P3();
 
                 }
@@ -632,7 +631,6 @@ namespace CoursePlayer
             {
                 // 获取当前操作课程的ID(用于后面get数据使用)
                 String courseID = comboBox1_P3.SelectedValue.ToString();
-                String courseName = comboBox1_P3.Text;
                 // 获取日期ID
                 if (comboBox2_P3.DataSource != null)
                 {

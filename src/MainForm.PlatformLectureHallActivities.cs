@@ -362,7 +362,7 @@ namespace CoursePlayer
             {
                 // Index 0 is the "dates not linked" entry, so the default is always the unlinked
                 // view.
-                comboBox3_P3.SelectedIndex = (0);
+                comboBox3_P3.SelectedIndex = 0;
             }
         }
 
@@ -455,7 +455,6 @@ namespace CoursePlayer
             InitializeDesktop(false, false, false, false, false, false);
             if (CA == "0")
             {
-                string month = comboBox3_P3.Text;
                 getCategory_P3();
             }
             else if (CA == "1")
