@@ -837,7 +837,7 @@ namespace CoursePlayer
             else
             {
                 //Read from registry.
-                String subKey = GlobalResource.IsGlobalVersion() ? "Software\\Jallatra\\CoursePlayer" : "Software\\Jallatra\\蜂堡课程平台";
+                String subKey = GlobalResource.IsGlobalVersion() ? CommonConst.REGISTRY_KEY_GLOBAL : CommonConst.REGISTRY_KEY_CHINA;
                 using (RegistryKey? rk = Registry.CurrentUser.OpenSubKey(subKey))
                 {
                     if (rk != null)

@@ -160,7 +160,7 @@ namespace CoursePlayer
                         bool convertPdfToImages = false;
                         // The registry path depends on the build variant. Both branches read the
                         // same PdfOpenMethod value name.
-                        RegistryKey rKeyOn = (GlobalResource.IsGlobalVersion()) ? Registry.CurrentUser.OpenSubKey(@"Software\Jallatra\CoursePlayer") : Registry.CurrentUser.OpenSubKey(@"Software\Jallatra\蜂堡课程平台");
+                        RegistryKey rKeyOn = (GlobalResource.IsGlobalVersion()) ? Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_GLOBAL) : Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_CHINA);
                         if (rKeyOn != null)
                         {
                             //结果转成字符串

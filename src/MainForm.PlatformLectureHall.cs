@@ -275,7 +275,7 @@ namespace CoursePlayer
 
             // 从注册表读取课程名称
             string curriculumName;
-            using (RegistryKey key = GlobalResource.IsGlobalVersion() ? Registry.CurrentUser.OpenSubKey("Software\\Jallatra\\CoursePlayer") : Registry.CurrentUser.OpenSubKey("Software\\Jallatra\\蜂堡课程平台"))
+            using (RegistryKey key = GlobalResource.IsGlobalVersion() ? Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_GLOBAL) : Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_CHINA))
             {
                 if (key != null)
                 {

@@ -60,7 +60,7 @@ namespace CoursePlayer
 
 				//1是pdfium展示pdf,2是转换为图片展示pdf
 				bool TransformToPic = false;
-				using (RegistryKey key = GlobalResource.IsGlobalVersion() ? Registry.CurrentUser.OpenSubKey("Software\\Jallatra\\CoursePlayer") : Registry.CurrentUser.OpenSubKey("Software\\Jallatra\\蜂堡课程平台"))
+				using (RegistryKey key = GlobalResource.IsGlobalVersion() ? Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_GLOBAL) : Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_CHINA))
 				{
 					if (key != null)
 					{
@@ -694,7 +694,7 @@ namespace CoursePlayer
 			
 			try
 			{
-				using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Jallatra\\大秋助教"))
+				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(CommonConst.REGISTRY_KEY_SHIBA_ASSISTANT))
 				{
 					if (key != null)
 					{
@@ -704,7 +704,7 @@ namespace CoursePlayer
 						// counts as installed. Otherwise a download is offered.
 						if (InstallDirectory != null && !InstallDirectory.Equals(""))
 						{
-							strAssistantFilePath = Path.Combine(InstallDirectory, "ShibaAssistantWPF.exe");
+							strAssistantFilePath = Path.Combine(InstallDirectory, CommonConst.APP_NAME_KEY_SHIBA_ASSISTANT);
 
 							if (File.Exists(strAssistantFilePath))
 							{
