@@ -635,7 +635,7 @@ namespace CoursePlayer
                 MessageBox.Show(GlobalResource.GetString("离线模式下该功能无法使用！"), GlobalResource.GetString("提示"));
                 return;
             }
-            string htmlStr = "";
+            string qrLink = "";
             // The QR link is asked for only when the item is a CourseInfo. Otherwise the form
             // opens with an empty link and the CourseNum left from before.
             if (comboBox1.SelectedItem is CourseInfo selectedCourse)
@@ -647,14 +647,14 @@ namespace CoursePlayer
                     // The "qrcode" field holds a JSON string that is parsed again to read its
                     // "url". Any parse failure is shown, and the form still opens with an empty
                     // link.
-                    htmlStr = JObject.Parse(JObject.Parse(resp)["qrcode"].ToString())["url"].ToString();
+                    qrLink = JObject.Parse(JObject.Parse(resp)["qrcode"].ToString())["url"].ToString();
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
                 }
             }
-            NormeroInfoForm normeroInfoForm = new NormeroInfoForm(comboBox1.Text, CourseNum, htmlStr);
+            NormeroInfoForm normeroInfoForm = new NormeroInfoForm(comboBox1.Text, CourseNum, qrLink);
             normeroInfoForm.StartPosition = FormStartPosition.CenterScreen;
             normeroInfoForm.ShowDialog();
         }
@@ -683,9 +683,6 @@ namespace CoursePlayer
             getCategory();
         }
 
-        /// <summary>
-        /// Unlike btnCourse_Click this button has no offline check.
-        /// </summary>
         private void btnActivity_Click(object sender, EventArgs e)
         {
             if (IsOffline)

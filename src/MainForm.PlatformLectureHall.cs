@@ -387,26 +387,26 @@ namespace CoursePlayer
                     return;
                 }
 
-                string enhanceCacheFileName = "";//创建文件名拼接的字符串
-                enhanceCacheFileName += COSNUM.ToString();
-                enhanceCacheFileName += "-";
-                enhanceCacheFileName += "平台讲堂";
-                enhanceCacheFileName += "-";
-                enhanceCacheFileName += comboBox1_P3.Text;
-                enhanceCacheFileName += "-";
-                enhanceCacheFileName += CA == "0" ? "课" : "活";
-                enhanceCacheFileName += "-";
-                enhanceCacheFileName += comboBox3_P3.Text.Equals("No Date")?"日期不挂钩": comboBox3_P3.Text;
-                enhanceCacheFileName += "-";
-                enhanceCacheFileName += comboBox2_P3.Text.Equals("") ? "无分区" : comboBox2_P3.Text;
-                enhanceCacheFileName += ".tree";
+                string cacheFileName = "";//创建文件名拼接的字符串
+                cacheFileName += COSNUM.ToString();
+                cacheFileName += "-";
+                cacheFileName += "平台讲堂";
+                cacheFileName += "-";
+                cacheFileName += comboBox1_P3.Text;
+                cacheFileName += "-";
+                cacheFileName += CA == "0" ? "课" : "活";
+                cacheFileName += "-";
+                cacheFileName += comboBox3_P3.Text.Equals("No Date")?"日期不挂钩": comboBox3_P3.Text;
+                cacheFileName += "-";
+                cacheFileName += comboBox2_P3.Text.Equals("") ? "无分区" : comboBox2_P3.Text;
+                cacheFileName += ".tree";
 
                 if (!System.IO.Directory.Exists("TreeCache"))
                 {
                     // 如果文件夹不存在，则创建
                     System.IO.Directory.CreateDirectory("TreeCache");
                 }
-                string filePath = Path.Combine("TreeCache", enhanceCacheFileName); // 文件路径
+                string filePath = Path.Combine("TreeCache", cacheFileName); // 文件路径
                 if (File.Exists(filePath))//判断本地文件存在，就直接从本地文件加载缓存树，如果没有就从网络拉取
                 {
                     MainForm.TreeSerializationHelper.LoadTreeFromFile(treeView2_P3, filePath);
@@ -569,20 +569,20 @@ namespace CoursePlayer
             //清除当前选项对应的已缓存树数据（.tree文件）
 
             //构建出来的拼接在一起的文件名
-            String enhanceCacheFileName = "";
-            enhanceCacheFileName += COSNUM.ToString();
-            enhanceCacheFileName += "-";
-            enhanceCacheFileName += "平台讲堂";
-            enhanceCacheFileName += "-";
-            enhanceCacheFileName += comboBox1_P3.Text;
-            enhanceCacheFileName += "-";
-            enhanceCacheFileName += CA == "0" ? "课" : "活";
-            enhanceCacheFileName += "-";
-            enhanceCacheFileName += comboBox3_P3.Text.Equals("No Date") ? "日期不挂钩" : comboBox3_P3.Text;
-            enhanceCacheFileName += "-";
-            enhanceCacheFileName += comboBox2_P3.Text.Equals("") ? "无分区" : comboBox2_P3.Text;
-            enhanceCacheFileName += ".tree";
-            string filePath = Path.Combine("TreeCache", enhanceCacheFileName); // 文件路径
+            String cacheFileName = "";
+            cacheFileName += COSNUM.ToString();
+            cacheFileName += "-";
+            cacheFileName += "平台讲堂";
+            cacheFileName += "-";
+            cacheFileName += comboBox1_P3.Text;
+            cacheFileName += "-";
+            cacheFileName += CA == "0" ? "课" : "活";
+            cacheFileName += "-";
+            cacheFileName += comboBox3_P3.Text.Equals("No Date") ? "日期不挂钩" : comboBox3_P3.Text;
+            cacheFileName += "-";
+            cacheFileName += comboBox2_P3.Text.Equals("") ? "无分区" : comboBox2_P3.Text;
+            cacheFileName += ".tree";
+            string filePath = Path.Combine("TreeCache", cacheFileName); // 文件路径
             try
             {
                 // 删除文件
