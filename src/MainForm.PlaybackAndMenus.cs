@@ -128,10 +128,10 @@ namespace CoursePlayer
 					cd.PicListFiles = "";
 					
 					// 快速检查：如果第一张已缓存，则直接使用缓存
-					string firstPageFileNameWithoutExt = pdfFileNameNoExt + "_page1.png";
+					string firstPageFileName = pdfFileNameNoExt + "_page1.png";
 					// Only the first page's PNG is checked. If it exists, no pages are rendered
 					// again, even if later pages are missing or the PDF has changed.
-					if (!File.Exists(Path.Combine(currentPdfFileFolderPath, firstPageFileNameWithoutExt)))
+					if (!File.Exists(Path.Combine(currentPdfFileFolderPath, firstPageFileName)))
 					{
 						// Pages are rendered in groups of 10, but the groups run one after another
 						// with no pause. Each image is disposed right after it is saved, so only
@@ -161,8 +161,8 @@ namespace CoursePlayer
 					// 轻量处理，只收集文件信息不加载图片到内存
 					for (int i = 0; i < pageCount; i++)
 					{
-						string fileNameWithoutExt = pdfFileNameNoExt + "_page" + (i + 1).ToString() + ".png";
-						string tempCurrentFileFullpath = Path.Combine(currentPdfFileFolderPath, fileNameWithoutExt);
+						string pageFileName = pdfFileNameNoExt + "_page" + (i + 1).ToString() + ".png";
+						string tempCurrentFileFullpath = Path.Combine(currentPdfFileFolderPath, pageFileName);
 						if (i == 0)
 						{
 							cd.PicListFiles += tempCurrentFileFullpath;
