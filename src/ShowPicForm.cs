@@ -504,8 +504,8 @@ namespace CoursePlayer
         }
         /// <summary>
         /// Resizes by building a pre-scaled bitmap rather than using Zoom mode. On the first call
-        /// the box switches to Normal mode, so its pixels and the bitmap's pixels coincide from
-        /// then on.
+        /// the box switches to Normal mode and a top-left anchor, so its pixels and the bitmap's
+        /// pixels coincide from then on and the form's layout no longer resizes it.
         /// </summary>
         private void ApplyZoom()
         {
@@ -514,6 +514,7 @@ namespace CoursePlayer
             if (isFirstZoom)
             {
                 pictureBox1.SizeMode = PictureBoxSizeMode.Normal;
+                pictureBox1.Anchor = AnchorStyles.Top | AnchorStyles.Left;
                 isFirstZoom = false;
                 this.AutoScroll = false;
                 this.AutoScrollMinSize = Size.Empty;

@@ -79,6 +79,8 @@ namespace CoursePlayer.Tests
                 Assert.InRange(zoomed.Width * 60f / (zoomed.Height * 80f), 0.99f, 1.01f);
                 Ui.Run(() => Ui.Call(form, "btnResetSize_Click", form, EventArgs.Empty));
                 Assert.Equal(1.0f, Factor(), 3);
+                PictureBox box = Ui.Get<PictureBox>(form, "pictureBox1");
+                Assert.Equal(Ui.Run(() => box.Image.Size), Ui.Run(() => box.Size));
             }
             finally
             {
